@@ -1,0 +1,18 @@
+using Pellara.Office365.SharePoint.Model;
+using System;
+
+namespace EvroZa.Model
+{
+    public interface IArcList : IClientObject
+    {
+        Guid Id { get; }
+
+        Guid ParentWebId { get; }
+        string Title { get; }
+        int BaseTemplate {get;}
+
+        long PID { get; set; }
+
+        bool Hidden { get; }
+    }
+}

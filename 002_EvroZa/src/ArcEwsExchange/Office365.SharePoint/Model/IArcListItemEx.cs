@@ -1,0 +1,11 @@
+using Pellara.Office365.SharePoint.Model;
+
+namespace EvroZa.Model
+{
+    public interface IArcListItemEx : IArcListItem, IClientObject
+    {
+        string FieldValues { get; set; }
+        string RelativeUrl { get; set; }
+        string RelativeDirUrl { get; set; }
+    }
+}

@@ -1,0 +1,16 @@
+using Pellara.Office365.Util;
+using Pellara.Office365.WorkItems;
+
+namespace EvroZa.Model
+{
+    public interface IArcRoleDefinition : IPermission, IMetaData
+    {
+        int Id { get; }
+
+        string Name { get; }
+
+        int Order { get; }
+
+        int RoleTypeKind { get; }
+    }
+}

@@ -1,0 +1,12 @@
+using Pellara.Office365.Util;
+using Pellara.Office365.WorkItems;
+
+namespace EvroZa.Model
+{
+    public interface IArcUser : IPermission, IMetaData
+    {
+        int Id { get; }
+
+        string Title { get; }
+    }
+}

@@ -1,0 +1,18 @@
+using Pellara.Office365.SharePoint.Model;
+using Pellara.Office365.Util;
+using Pellara.Office365.WorkItems;
+using System;
+
+namespace EvroZa.Model
+{
+    public interface IArcWeb : IClientObject
+    {
+        Guid Id { get; }
+        Guid ParentWebId { get; }
+
+        string Title { get; }
+        string Url { get; }
+
+        long PID { get; set; }
+    }
+}

@@ -1,0 +1,12 @@
+using Pellara.Office365.Util;
+using Pellara.Office365.WorkItems;
+using EvroZa.DbModel;
+using System;
+
+namespace EvroZa.Model
+{
+    public interface IArcWebRoleDefinition : IArcRoleDefinition
+    {
+        Guid WebId { get; }
+    }
+}

@@ -1,0 +1,9 @@
+using System;
+
+namespace EvroZa.Db
+{
+    public interface IDisposalUtil : IDisposable
+    {
+        bool IsSuccess { get; set; }
+    }
+}

@@ -1,0 +1,7 @@
+namespace EvroZa.DbModel
+{
+    public interface IKey
+    {
+        long PID { get; set; }
+    }
+}

@@ -1,0 +1,36 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EvroZa.DbModel
+{
+    [Table("ArcWebFolderCollection")]
+    public class ArcWebFolderCollection
+    {
+        [Key]
+        [Column(Order = 0)]
+        public Int64 WebPId
+        {
+            get; set;
+        }
+        [Index]
+        [Column(Order = 1)]
+        public Guid WebId
+        {
+            get; set;
+        }
+        [Key]
+        [Column(Order = 2)]
+        public Int64 FolderPId
+        {
+            get; set;
+        }
+        [Index]
+        [Column(Order = 3)]
+        public Guid FolderId
+        {
+            get; set;
+        }
+
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EvroZa.DbModel.Permission
+{
+    [Table("ArcWebRoleAssignmentMember")]
+    public class ArcWebRoleAssignmentMember : RoleAssignmentMember
+    {
+        [Key]
+        public int WebPId
+        {
+            get; set;
+        }
+        public Guid WebId
+        {
+            get; set;
+        }
+    }
+}

@@ -1,0 +1,29 @@
+using System.ComponentModel.DataAnnotations;
+using System.ComponentModel.DataAnnotations.Schema;
+
+namespace EvroZa.DbModel.Permission
+{
+    public class RoleAssignmentMember
+    {
+        public int Id
+        {
+            get; set;
+        }
+        public bool IsHiddenInUI
+        {
+            get; set;
+        }
+        public string LoginName
+        {
+            get; set;
+        }
+        public string Title
+        {
+            get; set;
+        }
+        public int PrincipalType
+        {
+            get; set;
+        }
+    }
+}
