@@ -11,7 +11,7 @@ namespace CTraceLog
     public class TraceLog : IDisposable
     {
         private const string sD2DInstallPathRegKey = @"SOFTWARE\CA\CA PellaRa D2D\InstallPath";
-        private static bool m_bInitialzied = false;
+        private bool m_bInitialzied = false;
         private Mutex m_WriteMutex = new Mutex();
         private String m_sLogFilePath = "";
         private String m_sLogFileName = "";
@@ -42,13 +42,13 @@ namespace CTraceLog
             if (m_bInitialzied == false)
             {
                 GetLogConfigFromRegistryTable();
-                String sFilePath = Process.GetCurrentProcess().MainModule.FileName;
+                String sFilePath = AppContext.BaseDirectory;
                 int i = 0;
                 if (m_sLogFilePath.Length == 0)
                 {
-                    i = sFilePath.LastIndexOf('\\');
+                    i = sFilePath.LastIndexOf(Path.DirectorySeparatorChar);
                     m_sLogFilePath = sFilePath.Substring(0, i + 1);
-                    m_sLogFilePath += @"Logs\";
+                    m_sLogFilePath += "Logs" + Path.DirectorySeparatorChar;
                 }
                 Module myModule = Assembly.GetExecutingAssembly().GetModules()[0];
                 m_sLogFileName = myModule.Name;

@@ -366,7 +366,7 @@ namespace MonadMgrDlls
 
             if (bValidateOnly)
             {
-                Params += " -ValidateOnly$true ";
+                Params += " -ValidateOnly:$true ";
             }
 
             trc.Trace(TLogLevel.EMERG, Params);
@@ -489,7 +489,7 @@ namespace MonadMgrDlls
                 {
                     m_ErrorCode = 1;
                     trc.Trace(TLogLevel.WARNING, "execute command {0} timeout", m_commonCmd);
-                    workThread.Abort();
+                    while (!workThread.Join(50)) m_ri.Stop();
                 }
                 else
                 {
@@ -547,7 +547,7 @@ namespace MonadMgrDlls
                 {
                     m_ErrorCode = 1;
                     trc.Trace(TLogLevel.WARNING, "execute command {0} timeout", m_commonCmd);
-                    workThread.Abort();
+                    while (!workThread.Join(50)) m_ri.Stop();
                 }
                 else
                     trc.Trace(TLogLevel.EMERG, "Enable overwritten for database[{0:s}] successfully.", strDatabaseDN);
@@ -603,7 +603,7 @@ namespace MonadMgrDlls
                 {
                     m_ErrorCode = 1;
                     trc.Trace(TLogLevel.WARNING, "execute command {0} timeout", m_commonCmd);
-                    workThread.Abort();
+                    while (!workThread.Join(50)) m_ri.Stop();
                 }
                 else
                     trc.Trace(TLogLevel.EMERG, "Disable overwritten for database[{0:s}] successfully.", strDatabaseDN);
@@ -954,7 +954,7 @@ namespace MonadMgrDlls
         {
             if (m_RestoreMailboxThread != null)
             {
-                m_RestoreMailboxThread.Abort();
+                while (m_RestoreMailboxThread?.Join(50) == false) m_riRBL.Stop();
             }
         }
 
@@ -1543,12 +1543,12 @@ namespace MonadMgrDlls
 
 					// it is returned by Exchange::get-mailboxdatabase as
 					// 09/22/2009 16:31:43, which is readable.
-                    if (info.Members["lastincrmentalbackup"] != null && info.Members["lastincrmentalbackup"].Value != null)
+                    if (info.Members["lastincrementalbackup"] != null && info.Members["lastincrementalbackup"].Value != null)
                     {
-                        trc.Trace(TLogLevel.EMERG, "lastincrmentalbackup:{0}", info.Members["lastincrmentalbackup"].Value.ToString());
-                        if (info.Members["lastincrmentalbackup"].Value.ToString() != "")
+                        trc.Trace(TLogLevel.EMERG, "lastincrmentalbackup:{0}", info.Members["lastincrementalbackup"].Value.ToString());
+                        if (info.Members["lastincrementalbackup"].Value.ToString() != "")
                         {
-                            DateTime dt = Convert.ToDateTime(info.Members["lastincrmentalbackup"].Value.ToString());
+                            DateTime dt = Convert.ToDateTime(info.Members["lastincrementalbackup"].Value.ToString());
                             DBStatus.LastIncrBackupTime = dt.ToFileTime();
                         }
                     }
