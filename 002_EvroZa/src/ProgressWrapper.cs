@@ -1,5 +1,5 @@
 using Pellara.Office365;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Util;
 using Pellara.Office365.Util;
 using System;
 using System.Collections.Generic;
@@ -10,7 +10,7 @@ using Pellara.Office365.Log;
 
 namespace EvroZa.Util
 {
-    public class ProgressManager : IDisposable
+    public partial class ProgressManager : IDisposable
     {
         private ILog m_Log;
 

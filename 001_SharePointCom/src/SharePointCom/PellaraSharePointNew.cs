@@ -4,34 +4,26 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq.Expressions;
 using System.Runtime.CompilerServices;
-using Pellara.Office365.Core.Download;
-using Pellara.Office365.Core.Security;
 using Pellara.Office365.Exchange;
-using Pellara.Office365.Exchange.Data;
 using Pellara.Office365.Exchange.Ex;
-using Pellara.Office365.Exchange.Progress;
 using Pellara.Office365.Exchange.Upgrade.DataAccess;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;
-using Pellara.Office365.SharePoint;
-using Pellara.Office365.SharePoint.Db;
-using Pellara.Office365.SharePoint.DbModel;
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Network;
-using Pellara.Office365.SharePoint.Protect;
+using Pellara.Office365;
+using EvroZa.Db;
+using EvroZa.DbModel;
+using EvroZa.Model;
+using EvroZa.Network;
+using EvroZa;
 using Pellara.Office365.SharePoint.Protect.Backup;
-using Pellara.Office365.SharePoint.Protect.Restore;
+using EvroZa.Restore;
 using Pellara.Office365.SharePoint.Protect.Upgrade;
-using Pellara.Office365.SharePoint.Protect.Utils;
-using Pellara.Office365.SharePoint.Util;
-using Pellara.Office365.SharePoint.sideview;
+using EvroZa.Utils;
+using EvroZa.Util;
 using Pellara.Office365.Util;
 using Microsoft.SharePoint.Client;
-using GlobalJobType = Pellara.Office365.SharePoint.Util.GlobalJobType;
 using IContext = Pellara.Office365.Exchange.Util.IContext;
-using SPEventSink = Pellara.Office365.SharePoint.sideview.SPEventSink;
-using Utils = Pellara.Office365.SharePoint.Protect.Utils;
 using Task = System.Threading.Tasks.Task;
 
 namespace SharePointCom
@@ -168,6 +160,9 @@ namespace SharePointCom
                     Microsoft.SharePoint.Client.Web root = null;
                     SharePointContextPool.GetInstance(parentSPObject.RootUrl).ExecuteQuery(parentSPObject.CurrentUrl, context =>
                     {
+                        context.Load(context.Web.Webs);
+                        context.Load(context.Web.Lists, lists => lists.IncludeWithDefaultProperties(l => l.RootFolder));
+                        context.ExecuteQuery();
                         root = context.Web;
                     }, "Load web [{0}] for tree", parentSPObject.CurrentUrl);
 
@@ -294,7 +289,7 @@ namespace SharePointCom
                 foreach (var arcList in arcObjs as IEnumerable<ArcListItem>)
                 {
                     var child = new SharePointObject();
-                    SPItemType childType = SPItemType.Item;
+                    SPItemType childType = SPItemType.ListItem;
                     child.Title = arcList.DisplayName;
                     if (ListExtension.IsDocument(listBaseTemplate))
                     {
@@ -316,7 +311,7 @@ namespace SharePointCom
                     }
                     var parentSiteList = parentObject.GetParentSiteUrl_RB();
                     TypeAndPID currentUrl = GetListPID_RB(parentObject);
-                    TypeAndPID typeAndPID = new TypeAndPID(childType, currentUrl.ListId, arcList.Id, "");
+                    TypeAndPID typeAndPID = new TypeAndPID(childType, currentUrl.ListId, arcList.PID, "");
                     child.SetUrl_RB(typeAndPID);
                     var parentUrlList = new List<TypeAndPID>();
                     parentUrlList.AddRange(parentObject.GetParentSiteUrl_RB());
@@ -333,19 +328,11 @@ namespace SharePointCom
             ThreadData.LogFileNameSuffix = "SP365_RestoreBrowser";
             InitContext();
             LoadQueryExpression.InitProperties();
-            var db = new Pellara.Office365.SharePoint.Db.ISharePointDbAccessForRestore(localSession);
+            var db = new ISharePointDbAccessForRestore(localSession);
             resault = new SharePointObjectCollection();
             try
             {
                 ContextForUpgrade.Upgrade(localSession, true);
-            }
-            catch (System.Exception ex)
-            {
-                LogFactory.LogInstance.WriteException(LogLevel.ERROR, ex.Message, ex);
-                throw;
-            }
-            try
-            {
                 LogFactory.LogInstance.WriteInfo(string.Format("BrowseChildrenForRestore begin, ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", parentObject.ParentSiteUrl, parentObject.Url, parentObject.Title, parentObject.Type));
                 if (parentObject.Url == null)
                 {
@@ -368,7 +355,7 @@ namespace SharePointCom
                         int typeListItems = 0;
                         var Folders = parentObject.GetParentSiteUrl_RB();
                         TypeAndPID webPID = GetWebPId_RB(parentObject);
-                        var arcListItems = db.GetDirectChildItemsForList(webPID.Pid, currentUrl.Pid, ref typeListItems);
+                        var arcListItems = db.GetDirectChildItemsForList(currentUrl.Pid, out typeListItems);
                         BuildBrowseItem(arcListItems, parentObject, resault, typeListItems);
                     }
                     else if (currentUrl.Type == SPItemType.Folder)
@@ -376,7 +363,7 @@ namespace SharePointCom
                         int typeListItems = 0;
                         TypeAndPID webPID = GetWebPId_RB(parentObject);
                         TypeAndPID listPID = GetListPID_RB(parentObject);
-                        var arcListItems = db.GetItemsForFolder(webPID.Pid, listPID.Pid, currentUrl.Pid, ref typeListItems);
+                        var arcListItems = db.GetItemsForFolder(currentUrl.Pid, listPID.Pid, out typeListItems);
                         BuildBrowseItem(arcListItems, parentObject, resault, typeListItems);
                     }
                 }
@@ -423,20 +410,12 @@ namespace SharePointCom
             int ret = 0;
             using (var context = ContextProtectUtil.Protect())
             {
-                try
-                {
-                    ContextForUpgrade.Upgrade(localDestFolder, true);
-                }
-                catch (System.Exception ex)
-                {
-                    LogFactory.LogInstance.WriteException(LogLevel.ERROR, ex.Message, ex);
-                    throw;
-                }
                 TempFolderObj.SetRootTempFolderName(PlanType.Disk);
                 TempFolderObj.TempFolderForBackupObj backupFolder = TempFolderObj.NewBackupTempFolderObj();
 
                 try
                 {
+                    ContextForUpgrade.Upgrade(localDestFolder, true);
                     Stopwatch sw = new Stopwatch();
                     sw.Start();
 

@@ -2,8 +2,8 @@ using Pellara.Office365;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365.SharePoint;
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Model;
+using EvroZa.Util;
 using Pellara.Office365.Util;
 using EvroZa.DbModel;
 using Microsoft.SharePoint.Client;
@@ -89,15 +89,15 @@ namespace EvroZa
 					Util.ProgressManager.Instance.IsJobCanceled();
 					Util.ExceptionHandlerFactory.Instance.IsCanceled();
 					TypeAndPID url_RB = item.GetUrl_RB();
-					if (url_RB.Type == SPItemType.WEB)
+					if (url_RB.Type == SPItemType.Web)
 					{
 						GetFilesInWeb(url_RB.Pid);
 					}
-					else if (url_RB.Type == SPItemType.LIST)
+					else if (url_RB.Type == SPItemType.List)
 					{
 						GetFilesInList(url_RB.ListId, url_RB.Pid);
 					}
-					else if (url_RB.Type == SPItemType.FILE || url_RB.Type == SPItemType.LISTITEM || url_RB.Type == SPItemType.FOLDER)
+					else if (url_RB.Type == SPItemType.File || url_RB.Type == SPItemType.ListItem || url_RB.Type == SPItemType.Folder)
 					{
 						GetFileInItem(url_RB.ListId, url_RB.Pid);
 					}

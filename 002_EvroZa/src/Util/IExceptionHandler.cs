@@ -31,5 +31,6 @@ namespace EvroZa.Util
         /// If is cancelled.
         /// </summary>
         void IsCanceled();
+        bool GetExistReason(ref Pellara.Office365.Exchange.Ex.ExistReason existReason);
     }
 }

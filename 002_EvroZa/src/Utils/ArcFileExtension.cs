@@ -13,7 +13,7 @@ namespace EvroZa.Utils
             return IOEx.PathCombine(strParentFolder, string.Format("{0}_{1}", file.UIVersionLabel, file.Name));
         }
 
-        public static string GetFolderLocalPath(string folderRelativeUrl, string rootFolder)
+        public static string GetFolderLocalPath(this string folderRelativeUrl, string rootFolder)
         {
             string tempUrl = folderRelativeUrl.Replace('/', '\\').Trim('\\');
             return string.Format("{0}{1}", rootFolder, tempUrl);

@@ -1,5 +1,4 @@
 using Pellara.Office365.Util;
-using EvroZa.Errors;
 using EvroZa.Model;
 using EvroZa.Network;
 using EvroZa.Service;

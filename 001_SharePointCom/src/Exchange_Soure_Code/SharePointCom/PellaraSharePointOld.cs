@@ -5,9 +5,8 @@ using Pellara.Office365;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
-using Pellara.Office365.SharePoint.Db;
 
-using SPBase = Pellara.Office365.SharePoint.Model;
+using SPBase = EvroZa.Model;
 using EvroZa.Network;
 using Pellara.Office365.Log;
 using EvroZa.Util;
@@ -17,17 +16,9 @@ using EvroZa.Db;
 using EvroZa.DbModel;
 using EvroZa;
 using EvroZa.Restore;
-using Pellara.Office365.XSerializer;
-using Pellara.Office365.SharePoint.Util;
-using Pellara.Office365.Backup;
-using Pellara.Office365.SharePoint.Network;
-using Pellara.Office365.SharePoint.Backup;
-using ListExtension = Pellara.Office365.SharePoint.Util.ListExtension;
-using Pellara.Office365.SharePoint.DAO;
+using ListExtension = EvroZa.Util.ListExtension;
 using EvroZa.Verify;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.Exchange.Progress;
-using Pellara.Office365.Exchange.Data;
 
 namespace SharePointCom
 {
@@ -302,7 +293,7 @@ namespace SharePointCom
                     else if (item.FileSystemObjectType == 0)
                     {
                         child.Type = DisplayItemType.Other.GetTypeString();
-                        type = SPBase.SPItemType.FileSystemObject;
+                        type = SPBase.SPItemType.File;
                     }
                     else
                     {

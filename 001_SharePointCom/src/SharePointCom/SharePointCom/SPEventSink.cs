@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Util;
 
 namespace SharePointCom
 {

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Util;
 using System.Diagnostics;
 using Newtonsoft.Json;
 

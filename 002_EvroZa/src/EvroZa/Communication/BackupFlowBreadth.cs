@@ -1,14 +1,5 @@
-using Pellara.Office365.BlobData;
-using Pellara.Office365.Exchange.Utility;
-using Pellara.Office365.Http;
-using Pellara.Office365.Http.Credentials;
 using Pellara.Office365.Log;
-using Pellara.Office365.MetaData;
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Utilities;
-using Pellara.Office365.SharePoint.Utilities.Exceptions;
 using Pellara.Office365.Util;
-using EvroZa.Database;
 using EvroZa.Model;
 using EvroZa.Util;
 using Microsoft.SharePoint.Client;
@@ -16,7 +7,6 @@ using Microsoft.SharePoint.Client.Taxonomy;
 using Newtonsoft.Json;
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices.WindowsRuntime;
 
 namespace EvroZa
 {

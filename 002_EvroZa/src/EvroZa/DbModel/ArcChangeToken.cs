@@ -1,5 +1,5 @@
 using Pellara.Office365.Exchange.DbUtil;
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 
@@ -37,6 +37,7 @@ namespace EvroZa.DbModel
     public class ArcWebChangeToken : ArcChangeToken
     {
         [System.ComponentModel.DataAnnotations.Key]
+        [DatabaseGenerated(DatabaseGeneratedOption.None)]
         public long WebPId { get; set; }
         [Index]
         public Guid WebId { get; set; }

@@ -1,5 +1,4 @@
 using Pellara.Office365;
-using Pellara.Office365.Exchange.Job;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;
 using System;

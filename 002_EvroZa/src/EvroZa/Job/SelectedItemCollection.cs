@@ -1,6 +1,5 @@
 using Pellara.Office365;
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Util;
 using EvroZa.Model;
 using System;
 using System.Collections;

@@ -1,5 +1,4 @@
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Model;
 using EvroZa.Db;
 using EvroZa.DbModel;
 using EvroZa.Util;

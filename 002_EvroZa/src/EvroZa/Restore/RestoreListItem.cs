@@ -1,5 +1,4 @@
 using Pellara.Office365;
-using EvroZa.Browser.SelectNodes;
 using Microsoft.SharePoint.Client;
 using Microsoft.Win32.SafeHandles;
 using Newtonsoft.Json;
@@ -497,7 +496,7 @@ namespace EvroZa.Restore
             ListItemCreationInformation info = new Microsoft.SharePoint.Client.ListItemCreationInformation();
             info.UnderlyingObjectType = (FileSystemObjectType)addListInDb.FileSystemObjectType;
             info.FolderUrl = parentfolderUrl;
-            if (Pellara.Office365.SharePoint.Util.ListExtension.IsDocument(newList.BaseTemplate))
+            if (EvroZa.Util.ListExtension.IsDocument(newList.BaseTemplate))
             {
                 info.LeafName = addListInDb.DisplayName;
             }

@@ -2,7 +2,7 @@ using Pellara.Office365.Log;
 using Pellara.Office365.Util;
 using EvroZa.Db;
 using EvroZa.DbModel;
-using EvroZa.Exceptions;
+using EvroZa.Ex;
 using EvroZa.Model;
 using EvroZa.Network;
 using EvroZa.Network.Model;

@@ -7,7 +7,7 @@ using EvroZa.Utils;
 using System;
 using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
-using EvroZa.Exceptions;
+using EvroZa.Ex;
 using Pellara.Office365.Log;
 using Pellara.Office365.Util;
 

@@ -2,7 +2,6 @@ namespace EvroZa.Util.Tree
 {
     using Pellara.Office365;
     using Pellara.Office365.Exchange.Util;
-    using Pellara.Office365.SharePoint.Model;
     using EvroZa.Model;
     using System;
     using System.Collections.Generic;
@@ -191,7 +190,7 @@ namespace EvroZa.Util.Tree
         public int ListCount { get; private set; }
         public int WebCount { get; private set; }
 
-        public SelectType GetSelectType(Pellara.Office365.SharePoint.Model.IClientObject obj)
+        public SelectType GetSelectType(EvroZa.Model.IClientObject obj)
         {
             var node = this.GetNode(SharePointTree.GetSelfKey(obj));
 

@@ -5,10 +5,9 @@ using Pellara.Office365.Log;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Util;
 using EvroZa.Restore;
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using Microsoft.SharePoint.Client;
 using EvroZa.DbModel;
-using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Exchange.Util.Setting;
 using EvroZa.Browser;
 using EvroZa.Network.Utils;
@@ -116,7 +115,7 @@ namespace EvroZa
         {
             SharePointTreeUtilForRestore sharePointTree = new SharePointTreeUtilForRestore(SelectedItems, DbAccess);
             _selectTree = sharePointTree.CreateTree();
-            List<Pellara.Office365.SharePoint.Model.IClientObject> parentInDb = new List<Pellara.Office365.SharePoint.Model.IClientObject>();
+            List<EvroZa.Model.IClientObject> parentInDb = new List<EvroZa.Model.IClientObject>();
             List<Microsoft.SharePoint.Client.ClientObject> parentInServer = new List<Microsoft.SharePoint.Client.ClientObject>();
             List<RestoreListFromTree> restoreLists = new List<RestoreListFromTree>();
             RestoreNode(_selectTree.Root, 0, parentInDb, parentInServer, restoreLists);
@@ -135,7 +134,7 @@ namespace EvroZa
             };
             return RestoreList(list);
         }
-        public virtual void RestoreWeb(DbModel.ArcWeb webInDb, int level, List<Pellara.Office365.SharePoint.Model.IClientObject> parentsInDb,
+        public virtual void RestoreWeb(DbModel.ArcWeb webInDb, int level, List<EvroZa.Model.IClientObject> parentsInDb,
             List<Microsoft.SharePoint.Client.ClientObject> parentsInServer,
             List<RestoreListFromTree> restoreLists,
             SelectType webSelectType
@@ -179,7 +178,7 @@ namespace EvroZa
             }
         }
         public virtual void RestoreNode(Pellara.Office365.Exchange.Util.TreeNode<TreeData, string> node, int level,
-            List<Pellara.Office365.SharePoint.Model.IClientObject> parentsInDb,
+            List<EvroZa.Model.IClientObject> parentsInDb,
             List<Microsoft.SharePoint.Client.ClientObject> parentsInServer,
             List<RestoreListFromTree> restorelists
             )
@@ -421,13 +420,13 @@ namespace EvroZa
         }
         public virtual ListTemplate GetListTemplateFromWeb(Microsoft.SharePoint.Client.Web parentWeb, 
             DbModel.ArcList listInDb, 
-            IList<Pellara.Office365.SharePoint.Model.IClientObject> parentObjs)
+            IList<EvroZa.Model.IClientObject> parentObjs)
         {
             Guid listTemplateFeatureId = listInDb.TemplateFeatureId;
             Guid listTemplateFeatureParentId = listInDb.TemplateFeaturePId;
             for (int i = parentObjs.Count - 1; i >= 0; --i)
             {
-                string webId = (parentObjs[i] as DbModel.ArcWeb).Id;
+                Guid webId = (parentObjs[i] as DbModel.ArcWeb).Id;
                 return WebServiceNetWork.GetListTemplate(parentWeb, listTemplateFeatureId);
             }
             return null;
@@ -784,7 +783,7 @@ namespace EvroZa
         public virtual bool SetViewFieldProperties(Microsoft.SharePoint.Client.View viewInServer,
             DbModel.ArcView viewInDb, Dictionary<string, Microsoft.SharePoint.Client.Field> oldInternalNameToFieldForServer)
         {
-            List<string> viewsInServer = viewInServer.ViewFields.ToList().GetViewFieldsStr();
+            string viewsInServer = viewInServer.ViewFields.ToList().GetViewFieldsStr();
             var viewFieldsInDb = viewInDb.ViewFields.GetViewFields();
             viewInServer.ViewFields.RemoveAll();
             foreach (string viewField in viewFieldsInDb)
@@ -937,14 +936,14 @@ namespace EvroZa
             return isChange;
         }
 
-        public virtual void RestoreSite(DbModel.ArcWeb web, IEnumerable<EvroZa.Db.DbModel.IDbClientObject> parentWebs)
+        public virtual void RestoreSite(DbModel.ArcWeb web, IEnumerable<EvroZa.DbModel.IDbClientObject> parentWebs)
         {
         }
         #endregion
 
         public class RestoreListFromTree
         {
-            public List<Pellara.Office365.SharePoint.Model.IClientObject> parentsInDb { get; set; }
+            public List<EvroZa.Model.IClientObject> parentsInDb { get; set; }
             public List<Microsoft.SharePoint.Client.ClientObject> parentsInServer { get; set; }            
             public Web ParentWeb
             {

@@ -1,17 +1,12 @@
-using Pellara.Office365.Exchange.PowerShell;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365;
 using Pellara.Office365.Log;
-using Pellara.Office365.SharePointOnline;
-using Pellara.Office365.SharePointOnline.Interface;
-using EvroZa.BackgroundFunction;
 using EvroZa.Db;
 using EvroZa.DbModel;
 using EvroZa.Model;
 using EvroZa.Util;
 using EvroZa.Util.Tree;
 using Pellara.Office365.Util;
-using Pellara.Office365.Util.Authentication;
 using Microsoft.SharePoint.Client;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Newtonsoft.Json;

@@ -1,4 +1,3 @@
-using Pellara.Office365.Backup.Model;
 using Pellara.Office365.Exchange.Ex;
 using Pellara.Office365.Log;
 using System;
@@ -6,7 +5,7 @@ using System;
 
 namespace EvroZa.Utils
 {
-    public class DefaultExceptionHandler : Util.IExceptionHandler
+    public partial class DefaultExceptionHandler : Util.IExceptionHandler
     {
         /// <summary>
         /// Cancel the Job

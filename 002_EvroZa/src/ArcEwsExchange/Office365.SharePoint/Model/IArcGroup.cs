@@ -1,5 +1,4 @@
 using Pellara.Office365.Util;
-using Pellara.Office365.WorkItems;
 
 namespace EvroZa.Model
 {

@@ -1,6 +1,5 @@
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using Pellara.Office365.Util;
-using Pellara.Office365.WorkItems;
 
 namespace EvroZa.Model
 {

@@ -1,4 +1,4 @@
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using System;
 
 namespace EvroZa.Model

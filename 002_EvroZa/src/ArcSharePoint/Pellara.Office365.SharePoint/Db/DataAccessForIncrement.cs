@@ -32,6 +32,14 @@ namespace EvroZa.Db
             }
         }
 
+        public void DeleteWebMetaData(string webUrl, bool isDeleteChildren = true)
+        {
+            foreach (ArcWeb web in this.QueryAllWebs().Where(m => m.Url == webUrl))
+            {
+                this.DeleteWebMetaData(web.PID, isDeleteChildren);
+            }
+        }
+
         private void DeleteWebAvailableField(long webPID)
         {
             using (ArcSharePointDbContext db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
@@ -40,8 +48,8 @@ namespace EvroZa.Db
                 {
                     try
                     {
-                        db.WebContext.ArcWebAvailableContentTypes.RemoveRange(
-                        from m in db.WebContext.ArcWebAvailableContentTypes
+                        db.WebContext.ArcWebAvailableFields.RemoveRange(
+                        from m in db.WebContext.ArcWebAvailableFields
                         where m.WebPId == webPID
                         select m);
 

@@ -1,8 +1,6 @@
 using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.Log;
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Util;
 using Pellara.Office365.Util;
 using EvroZa.Db;
 using EvroZa.DbModel;
@@ -165,7 +163,7 @@ namespace EvroZa
 
             //根据已选择的Site更新树
             ProgressManager.Instance.SiteCollectionFilterTreeStart(uri, SelectedItems.Count());
-            var selectType = SelectedItems.IsSelected(createBackupTreeWorkFlow.RootWeb) ? SelectType.Exact : SelectType.UnSelect;
+            var selectType = SelectedItems.IsSelected(createBackupTreeWorkFlow.RootWeb) ? SelectType.DirectSelect : SelectType.ItsChildSelected;
             SharePointTreeWithSelect = new SharePointTreeWithSelect(new Pellara.Office365.Exchange.Util.TreeNode<ClientObjectWithSelect, Guid>
             { Data = new ClientObjectWithSelect { ClientObject = createBackupTreeWorkFlow.RootWeb, SelectType = selectType }, Key = createBackupTreeWorkFlow.RootWeb.Id });
             SharePointTreeWithSelect.BuildTree(tree, SelectedItems);

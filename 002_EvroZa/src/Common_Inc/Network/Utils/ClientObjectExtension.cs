@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Microsoft.SharePoint.Client;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Util;
 using Newtonsoft.Json;
 using EvroZa.Model;
 using Pellara.Office365;

@@ -71,7 +71,7 @@ namespace EvroZa
         /// <param name="reason"></param>
         internal void RemoveList(Guid listId, ChangeReason reason)
         {
-            if (reason == ChangeReason.DeleteAdd ||
+            if (reason == (ChangeReason.Delete | ChangeReason.Add) ||
                 reason == ChangeReason.Delete ||
                 reason == ChangeReason.RestoreAdd)
             {

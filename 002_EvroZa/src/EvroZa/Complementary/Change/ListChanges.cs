@@ -80,7 +80,7 @@ namespace EvroZa
         /// <param name="reason"></param>
         internal void RemoveList(Guid webId, ChangeReason reason)
         {
-            if (reason == ChangeReason.DeleteAdd ||
+            if (reason == (ChangeReason.Delete | ChangeReason.Add) ||
                 reason == ChangeReason.Delete ||
                 reason == ChangeReason.RestoreAdd)
             {

@@ -1,4 +1,3 @@
-using Pellara.Office365.SharePoint.Model;
 using EvroZa.Model;
 using EvroZa.Network.Model;
 using EvroZa.Network.Utils;

@@ -1,4 +1,3 @@
-using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.Util;
 using EvroZa.Model;
 using EvroZa.Network.Model;

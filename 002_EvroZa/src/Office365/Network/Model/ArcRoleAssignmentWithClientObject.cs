@@ -1,6 +1,5 @@
 using EvroZa.Model;
 using EvroZa.Network.Model;
-using EvroZa.SharePoint.Model;
 using Microsoft.SharePoint.Client;
 using System.Collections.Generic;
 

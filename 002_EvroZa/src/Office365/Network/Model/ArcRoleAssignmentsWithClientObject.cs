@@ -1,7 +1,5 @@
 using EvroZa.Model;
-using Pellara.Office365.SharePoint.Model;
 using EvroZa.Network.Model;
-using EvroZa.SharePoint.Model;
 using System.Collections.Generic;
 
 namespace EvroZa.Network.Model
@@ -17,6 +15,6 @@ namespace EvroZa.Network.Model
         public IEnumerable<IArcGroup> Groups { get; set; }
         #endregion
 
-        Pellara.Office365.SharePoint.Model.IClientObject IArcRoleAssignments.ClientObject { get ; set ; }
+        EvroZa.Model.IClientObject IArcRoleAssignments.ClientObject { get ; set ; }
     }
 }

@@ -1,7 +1,5 @@
 using EvroZa.Model;
-using Pellara.Office365.SharePoint.Model;
 using EvroZa.Network.Model;
-using EvroZa.SharePoint.Model;
 using System;
 
 namespace EvroZa.Network.Model

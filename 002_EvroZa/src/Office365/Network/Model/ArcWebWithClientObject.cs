@@ -1,9 +1,7 @@
-using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.Util;
 using EvroZa.Model;
 using EvroZa.Network.Model;
 using EvroZa.Network.Utils;
-using EvroZa.SharePoint.Model;
 using Microsoft.SharePoint.Client;
 using System;
 

@@ -1,7 +1,5 @@
 using Pellara.Office365.SharePoint;
-using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.Util;
-using Pellara.Office365.WorkItems;
 using EvroZa.DbModel;
 using EvroZa.Model;
 using EvroZa.Network;

@@ -1,13 +1,9 @@
 using Pellara.Office365;
-using Pellara.Office365.DB;
-using Pellara.Office365.Exchange.DB;
 using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.Exchange.Manager;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.Logging;
 using Pellara.Office365.SharePoint;
 using Pellara.Office365.Util;
-using Pellara.Office365.WorkItems;
 using EvroZa.DbModel;
 using System;
 using System.Collections.Generic;

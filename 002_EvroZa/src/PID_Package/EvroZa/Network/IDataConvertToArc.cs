@@ -1,7 +1,5 @@
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.SharePoint.Model;
 using Pellara.Office365.Util;
-using Pellara.Office365.WorkItems;
 using EvroZa.DbModel;
 using EvroZa.Model;
 using Microsoft.SharePoint.Client;

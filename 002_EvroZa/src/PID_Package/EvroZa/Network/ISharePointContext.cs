@@ -1,4 +1,3 @@
-using Pellara.Office365.ExchangeServices;
 using Pellara.Office365.Util;
 using Microsoft.SharePoint.Client;
 using System;

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using Microsoft.SharePoint.Client;
 using Pellara.Office365.Util;
 using Pellara.Office365.Exchange.Util;
-using Pellara.Office365.SharePoint.Util;
+using EvroZa.Util;
 
 namespace EvroZa.Restore
 {

@@ -1,4 +1,3 @@
-using Pellara.Office365.Exchange.DbModel;
 using Pellara.Office365.Exchange.DbUtil;
 using Pellara.Office365.Log;
 using EvroZa.DbModel;
@@ -332,7 +331,9 @@ namespace EvroZa.Db
                 {
                     try
                     {
-                        dbContext.Context.ArcGroups.AddRange(arcGroups);
+                        var ids = arcGroups.Select(m => m.Id).ToList();
+                        var idsInDb = new HashSet<int>(dbContext.Context.ArcGroups.Where(m => ids.Contains(m.Id)).Select(m => m.Id));
+                        dbContext.Context.ArcGroups.AddRange(arcGroups.Where(m => !idsInDb.Contains(m.Id)));
                         dbContext.SaveChanges(true);
                         disposal.IsSuccess = true;
                     }
@@ -354,7 +355,9 @@ namespace EvroZa.Db
                 {
                     try
                     {
-                        dbContext.Context.ArcUsers.AddRange(arcUsers);
+                        var ids = arcUsers.Select(m => m.Id).ToList();
+                        var idsInDb = new HashSet<int>(dbContext.Context.ArcUsers.Where(m => ids.Contains(m.Id)).Select(m => m.Id));
+                        dbContext.Context.ArcUsers.AddRange(arcUsers.Where(m => !idsInDb.Contains(m.Id)));
                         dbContext.SaveChanges(true);
                         disposal.IsSuccess = true;
                     }
@@ -673,6 +676,30 @@ namespace EvroZa.Db
             else
             {
                 throw new NotSupportedException();
+            }
+        }
+        #endregion
+
+        #region WebIncomplete
+        public void SaveOrUpdateSiteFailed(Pellara.Office365.Util.UriEx site, IArcWeb currentWeb)
+        {
+            using (var dbContext = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+            {
+                using (var disposal = dbContext.UsingTransaction())
+                {
+                    string siteUrl = site.ToString();
+                    if (null == dbContext.WebContext.ArcWebIncomplete.Where(m => m.SiteUrl == siteUrl).FirstOrDefault())
+                    {
+                        dbContext.WebContext.ArcWebIncomplete.Add(new ArcWebIncomplete()
+                        {
+                            SiteUrl = siteUrl,
+                            WebId = currentWeb == null ? Guid.Empty : currentWeb.Id,
+                            WebPId = currentWeb == null ? 0 : currentWeb.PID,
+                        });
+                        dbContext.SaveChanges(true);
+                    }
+                    disposal.IsSuccess = true;
+                }
             }
         }
         #endregion

@@ -135,7 +135,7 @@ namespace EvroZa
                 IsMultilingual = web.IsMultilingual,
                 Language = web.Language,
                 LastItemModifiedDate = web.LastItemModifiedDate,
-                LastItemUserModifiedDate = localServer ? DateTime.MinValue : web.LastItemModifiedDate,
+                LastItemUserModifiedDate = localServer ? DateTime.MinValue : web.LastItemUserModifiedDate,
                 MasterUrl = web.MasterUrl,
                 DisableFlows = localServer ? false : web.DisableFlows,
                 DisableAppViews = localServer ? false : web.DisableAppViews,

@@ -1,4 +1,3 @@
-using Pellara.Office365.SharePoint.Util;
 using EvroZa.Util;
 using System;
 using System.Collections.Generic;
@@ -37,7 +36,7 @@ namespace EvroZa.Browser
         public SelectType SelectType { get; set; }
         public List<TypeAndPID> ParentPath { get; set; }
 
-        public Pellara.Office365.SharePoint.Model.IClientObject DataInDb { get; set; }
+        public EvroZa.Model.IClientObject DataInDb { get; set; }
 
         public List<TypeAndPID> GetParentPath(bool isContainSelf)
         {

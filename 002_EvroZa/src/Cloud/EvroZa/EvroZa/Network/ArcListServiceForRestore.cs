@@ -1,7 +1,5 @@
 namespace EvroZa.Network
 {
-    using Pellara.Office365.SharePoint.Util;
-    using EvroZa.Model.ModelFactory;
     using EvroZa.Network.Model;
     using EvroZa.Service;
     using EvroZa.Util;

@@ -3,7 +3,6 @@ namespace EvroZa.Network
     using Pellara.Office365;
     using Pellara.Office365.SharePoint;
     using Pellara.Office365.Util;
-    using EvroZa.Model.ModelFactory;
     using EvroZa.Network.Model;
     using EvroZa.Model;
     using EvroZa.Service;

@@ -5,14 +5,11 @@ using System.Linq;
 using EvroZa.Model;
 using EvroZa.Service;
 using Microsoft.SharePoint.Client;
-using Pellara.Office365.SharePoint.Model;
-using Pellara.Office365.SharePoint.Util;
 using EvroZa.Util;
 using File = System.IO.File;
-using EvroZa.Exceptions;
+using EvroZa.Ex;
 using Microsoft.SharePoint.Client.Taxonomy;
 using Pellara.Office365.Util;
-using Pellara.Office365.SharePoint.ServiceEntry;
 
 namespace EvroZa
 {

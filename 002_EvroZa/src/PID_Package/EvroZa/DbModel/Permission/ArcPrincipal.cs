@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel.DataAnnotations.Schema;
 
-namespace EvroZa.Db.DbModel.Permission
+namespace EvroZa.DbModel.Permission
 {
     [Table("ArcPrincipal")]
     public class ArcPrincipal

@@ -79,7 +79,7 @@ namespace EvroZa
                 throw new NotSupportedException(string.Format("Not support this change merge [{0}]", addChange.ChangeType));
             }
             if (updateInfoChange != null) {
-                return new ChangeWithReason(updateInfoChange, updateInfoChange.ChangeType == ChangeType.Update ? ChangeReason.Update : ChangeReason.UpdateList);
+                return new ChangeWithReason(updateInfoChange, updateInfoChange.ChangeType == ChangeType.Update ? ChangeReason.Update : ChangeReason.Rename);
             }
             throw new NotSupportedException(string.Format("Not support this change merge [{0}]", changes.Count()));
 

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Collections.Concurrent;
 using EvroZa.DbModel;
 using Pellara.Office365;
-using Pellara.Office365.Caching;
 using Pellara.Office365.Log;
 using Pellara.Office365.Util;
 using EvroZa.Db;

@@ -2,18 +2,13 @@ using System;
 using Microsoft.SharePoint.Client;
 using EvroZa.Util;
 using EvroZa.Util.Tree;
-using EvroZa.Util.Logic;
 using Pellara.Office365.Util;
 using Pellara.Office365.Log;
 using Pellara.Office365;
 using System.Web;
 using EvroZa.Model;
 using System.Collections.Concurrent;
-using Pellara.Office365.Container;
 using EvroZa.DbModel;
-using StorageManagement.Respository;
-using Pellara.Office365.DataSource.SharePoint.StorageStructures.Repository;
-using Pellara.Office365.Util.Tasks;
 namespace EvroZa
 {
     public static class IncrementChangeUtil

@@ -6,9 +6,6 @@ using Pellara.Office365.Log;
 using EvroZa.Util;
 using Pellara.Office365.Util;
 using EvroZa.Network;
-using Pellara.Office365.Exchange.Log.Dump;
-using Pellara.Office365.Collection;
-using Pellara.Office365.Util.Tasks;
 using EvroZa.Util.Tree;
 
 namespace EvroZa

@@ -13,6 +13,11 @@ namespace EvroZa.Db
             this.localSessionPath = localSessionPath;
             SharePointDbContextPool.InitPool(localSessionPath);
         }
+        /// <summary>The catalog folder of a backup session.</summary>
+        public static string GetDbServiceIns(string localSessionPath)
+        {
+            return localSessionPath.TrimEnd('\\', '/');
+        }
         public ArcWeb GetRootWebForBrowser()
         {
             ArcWeb rootWeb = null;

@@ -11,7 +11,7 @@ using System.Linq.Expressions;
 
 namespace EvroZa.Network
 {
-    internal class DefaultArcWebServiceForBackup : DefaultArcWebServiceForTree, IArcWebServiceForClientData, IArcWebServiceForMetaData
+    internal partial class DefaultArcWebServiceForBackup : DefaultArcWebServiceForTree, IArcWebServiceForClientData, IArcWebServiceForMetaData
     {
         #region Constructors
 

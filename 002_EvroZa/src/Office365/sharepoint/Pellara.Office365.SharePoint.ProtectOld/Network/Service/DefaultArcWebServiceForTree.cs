@@ -11,7 +11,7 @@ using System.Linq.Expressions;
 
 namespace EvroZa.Network
 {
-    internal class DefaultArcWebServiceForTree : IArcWebService, IArcWebServiceForClientData
+    internal partial class DefaultArcWebServiceForTree : IArcWebService, IArcWebServiceForClientData
     {
         #region Fields
 

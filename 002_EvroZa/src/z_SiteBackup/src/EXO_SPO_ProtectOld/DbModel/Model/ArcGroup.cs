@@ -35,6 +35,7 @@ namespace EvroZa.DbModel
             get; set;
         }
         [Key]
+        [DatabaseGenerated(DatabaseGeneratedOption.None)]
         public int Id
         {
             get; set;

@@ -11,6 +11,7 @@ namespace EvroZa.DbModel
             get; set;
         }
         [Key]
+        [DatabaseGenerated(DatabaseGeneratedOption.None)]
         public int Id
         {
             get; set;

@@ -7,6 +7,7 @@ namespace EvroZa.DbModel
     public class ArcUserUserIdInfo
     {
         [Key]
+        [DatabaseGenerated(DatabaseGeneratedOption.None)]
         public int UserId
         {
             get; set;

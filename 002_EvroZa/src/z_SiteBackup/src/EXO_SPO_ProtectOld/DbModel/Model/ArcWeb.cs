@@ -1,4 +1,4 @@
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using System;
 using System.ComponentModel.DataAnnotations;
 using System.ComponentModel.DataAnnotations.Schema;

@@ -5,7 +5,7 @@ using Microsoft.SharePoint.Client;
 using EvroZa.Db;
 using EvroZa.Restore;
 using EvroZa.Util;
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using EvroZa.DbModel;
 using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365;

@@ -1,11 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Pellara.Office365.CollectionUtil;
+using static Pellara.Office365.CollectionUtil;
 using Pellara.Office365.Log;
-using Pellara.Office365.SharePoint.ErrorHandle;
 using Pellara.Office365.Util;
-using EvroZa.ArcProtectExtensions;
 using EvroZa.Db;
 using EvroZa.DbModel;
 using EvroZa.Model;

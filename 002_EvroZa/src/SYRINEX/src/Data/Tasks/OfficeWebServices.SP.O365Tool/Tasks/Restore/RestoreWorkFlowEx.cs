@@ -5,7 +5,7 @@ using EvroZa.Browser;
 using EvroZa.DbModel;
 using EvroZa.Restore;
 using EvroZa.Util;
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 using Pellara.Office365.Exchange.Util;
 using Pellara.Office365.Log;
 
@@ -176,7 +176,7 @@ namespace EvroZa
             return base.SetViewProperties(viewInServer, viewInDb, dbContentTypeIdToNewContentType, oldInternalNameToFieldForServer);
         }
 
-        public override void RestoreSite(ArcWeb web, IEnumerable<Db.DbModel.IDbClientObject> parentWebs)
+        public override void RestoreSite(ArcWeb web, IEnumerable<DbModel.IDbClientObject> parentWebs)
         {
             ProgressManager.Instance.RestoreSite_Start(web.Url);
             base.RestoreSite(web, parentWebs);

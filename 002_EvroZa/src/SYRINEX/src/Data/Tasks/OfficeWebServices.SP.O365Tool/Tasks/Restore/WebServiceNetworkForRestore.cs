@@ -6,7 +6,7 @@ using Pellara.Office365.Exchange.Util.Setting;
 using EvroZa.Util;
 using EvroZa.Network;
 using EvroZa.Network.Utils;
-using Pellara.Office365.SharePoint.Model;
+using EvroZa.Model;
 
 namespace EvroZa
 {

@@ -1,0 +1,11 @@
+namespace EvroZa.Model
+{
+    public enum SPItemType
+    {
+        Web,
+        List,
+        ListItem,
+        Folder,
+        File
+    }
+}
