@@ -14,7 +14,7 @@ namespace Backend.Tests.Catalog
     /// The catalog rules the jobs rest on: a new file gets its tables, BatchInsert's PIDs go on across runs,
     /// UpdateListItemFolderId links items to their folders, and what backup writes restore reads back.
     /// </summary>
-    [Collection("Catalog")]
+    [Collection("SharePoint")]
     public class CatalogTests : IDisposable
     {
         private readonly string _folder = Path.Combine(Path.GetTempPath(), "catalog_" + Guid.NewGuid().ToString("N"));

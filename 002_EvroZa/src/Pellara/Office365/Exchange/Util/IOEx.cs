@@ -27,13 +27,14 @@ namespace Pellara.Office365.Exchange.Util
         }
 
         /// <summary>
-        /// Makes a destination or session folder given by the host an absolute path of this machine.
+        /// Makes a destination or session folder given by the host an absolute path of this machine,
+        /// ending with a separator: the workflows append relative paths to it.
         /// </summary>
         public static void SetMountVolPath(ref string path)
         {
             if (!string.IsNullOrEmpty(path))
             {
-                path = Path.GetFullPath(Norm(path));
+                path = Path.TrimEndingDirectorySeparator(Path.GetFullPath(Norm(path))) + Path.DirectorySeparatorChar;
             }
         }
 
