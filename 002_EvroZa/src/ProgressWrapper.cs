@@ -111,6 +111,8 @@ namespace EvroZa.Util
             m_Log = LogFactory.LogInstance;
             m_action = action;
             MainThreadId = mainThreadId;
+            _BackupListCurrentCount = _DownloadFileTotalCount = _DownloadFileCurrentCount = 0;
+            m_TotalFileTransferDataSize = 0;
         }
 
         private readonly AutoResetEvent _eventForCom = new AutoResetEvent(false);

@@ -13,7 +13,6 @@ namespace SharePointHost
     //   restore-original SITEURL USER PASSWORD SESSIONFOLDER OPTIONS OBJECT...
     // OBJECT: the JSON of an object as a browse prints it (for a backup its Url alone will do).
     // OPTIONS: comma separated, e.g. ConflictOption:replace,RestoreVersion:all
-    // Folders are passed as the engine passes them: ending with a separator.
     class Program
     {
         private const string Topic = "JobCommand";
@@ -58,19 +57,19 @@ namespace SharePointHost
                     break;
                 case 1:
                     sp.SetJobInfo(Environment.ProcessId, 0);
-                    ret = Print("RunBackup", sp.RunBackup(a[1], a[2], a[3], a[0] == "full", ToFolder(a[4]), ToCollection(a.Skip(5))));
+                    ret = Print("RunBackup", sp.RunBackup(a[1], a[2], a[3], a[0] == "full", a[4], ToCollection(a.Skip(5))));
                     break;
                 case 2:
-                    ret = Print("BrowseChildrenForRestore", sp.BrowseChildrenForRestore(ToFolder(a[0]), a.Length > 1 ? ToObject(a[1]) : new SharePointObject(), out children));
+                    ret = Print("BrowseChildrenForRestore", sp.BrowseChildrenForRestore(a[0], a.Length > 1 ? ToObject(a[1]) : new SharePointObject(), out children));
                     Print(children);
                     break;
                 case 3:
                     sp.SetJobInfo(Environment.ProcessId, 1);
-                    ret = Print("RunRestoreToDisk", sp.RunRestoreToDisk(ToFolder(a[0]), a[1], ToOptions(a[2]), ToCollection(a.Skip(3))));
+                    ret = Print("RunRestoreToDisk", sp.RunRestoreToDisk(a[0], a[1], ToOptions(a[2]), ToCollection(a.Skip(3))));
                     break;
                 default:
                     sp.SetJobInfo(Environment.ProcessId, 1);
-                    ret = Print("RunRestoreToOriginal", sp.RunRestoreToOriginal(a[0], a[1], a[2], ToFolder(a[3]), ToOptions(a[4]), ToCollection(a.Skip(5))));
+                    ret = Print("RunRestoreToOriginal", sp.RunRestoreToOriginal(a[0], a[1], a[2], a[3], ToOptions(a[4]), ToCollection(a.Skip(5))));
                     break;
             }
             sp.removeObserver(Topic, observer);
@@ -114,11 +113,6 @@ namespace SharePointHost
                 objs.AddItem(ToObject(arg));
             }
             return objs;
-        }
-
-        static string ToFolder(string arg)
-        {
-            return arg.TrimEnd('/', '\\') + "/";
         }
 
         static string ToOptions(string arg)

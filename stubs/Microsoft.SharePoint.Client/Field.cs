@@ -35,7 +35,7 @@ namespace Microsoft.SharePoint.Client
         public string EntityPropertyName { get => G<string>(); set => S(value); }
         public string DefaultValue { get => G<string>(); set => S(value); }
         public string ValidationMessage { get => G<string>(); set => S(value); }
-        public string SchemaXmlWithResourceTokens { get => G<string>(); set => S(value); }
+        public string SchemaXmlWithResourceTokens { get => G<string>(SchemaXml); set => S(value); }
         public Guid ClientSideComponentId { get => G<Guid>(); set => S(value); }
         public ShowInFiltersPaneStatus ShowInFiltersPane { get => G<ShowInFiltersPaneStatus>(); set => S(value); }
         public Guid Id => G<Guid>();

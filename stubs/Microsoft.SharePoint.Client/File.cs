@@ -176,7 +176,7 @@ namespace Microsoft.SharePoint.Client
                 context.CheckSignIn(store);
                 var url = store.ServerRelative(serverRelativeUrl);
                 var holder = (JObject)store.FindItemByUrl(url, out _)?["File"] ?? SiteModel.AttachmentNode(store, url);
-                if (holder == null) throw new WebException("The remote server returned an error: (404) Not Found.");
+                if (holder == null || holder["Content"] == null && holder["Text"] == null) throw new WebException("The remote server returned an error: (404) Not Found.");
                 return new FileInformation { Stream = new MemoryStream(SiteStore.Content(holder)) };
             }
         }
@@ -260,7 +260,7 @@ namespace Microsoft.SharePoint.Client
         public ClientResult<Stream> OpenBinaryStream()
         {
             var result = new ClientResult<Stream>();
-            Ctx.Queue(store => result.Value = new MemoryStream(SiteStore.Content(Must)));
+            Ctx.Queue(store => result.Value = Must["Content"] == null && Must["Text"] == null ? throw new ServerException("File Not Found.") : new MemoryStream(SiteStore.Content(Must)));
             return result;
         }
     }

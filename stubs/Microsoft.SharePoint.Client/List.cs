@@ -318,10 +318,10 @@ namespace Microsoft.SharePoint.Client
                 var values = (JObject)node["FieldValues"];
                 lock (SiteStore.Sync)
                 {
+                    values["Modified"] = DateTime.UtcNow;
                     foreach (var kv in Pend) values[kv.Key] = ToToken(kv.Value);
                     Pend.Clear();
                 }
-                values["Modified"] = DateTime.UtcNow;
                 var list = store.ListOf(node);
                 store.Record(adding ? ChangeType.Add : ChangeType.Update, "Item", store.WebOf(list), (Guid)list["Id"], (int)node["Id"]);
             });

@@ -368,7 +368,7 @@ namespace EvroZa
 				string displayName = item.DisplayName;
 				string fileName = attachment.FileName;
 				text = IOEx.GetParentDirectory(fileFullPath);
-				int num = text.LastIndexOf('\\');
+				int num = text.LastIndexOfAny(new char[2] { '\\', '/' });
 				text = text.Remove(num + 1);
 				text = $"{text}{displayName}\\{fileName}";
 			}

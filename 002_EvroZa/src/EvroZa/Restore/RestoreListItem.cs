@@ -48,7 +48,7 @@ namespace EvroZa.Restore
             public ListUriEx(Web parentWeb, List parentList, DbModel.ArcList parentListInDb, bool isNew)
             {
                 ParentWebRelativeUrl = parentWeb.ServerRelativeUrl;
-                IsNewList = IsNewList;
+                IsNewList = isNew;
                 ListNewName = parentList.RootFolder.Name;
                 ListOldName = parentListInDb.RootFolderName;
                 ParentWebUrl = parentWeb.Url;

@@ -61,7 +61,7 @@ namespace EvroZa
                 }, (fileGuid, versionId) =>
                 {
                     LogFactory.LogInstance.WriteError($"SaveOrUpdateListItemFileFailed, fileRelativeUrl:{((IArcListItemEx)listItem).RelativeUrl}, versionId:{versionId}");
-                    DbAccess.SaveOrUpdateListItemFailed(parentWeb, parentList, listItem);
+                    DbAccess.SaveOrUpdateListItemFileFailed(parentWeb, parentList, listItem, fileGuid, versionId);
                 });
             }
         }

@@ -33,7 +33,15 @@ namespace EvroZa.Util
         public void WaitTaskFinishedAndNotExist()
         {
             this.WaitInternalThreadRunning();
-            this._internalWaitingTaskFinished.Wait();
+            bool noTasks;
+            lock (this._taskManagerLock)
+            {
+                this._excutorTaskManager.IsAllTaskIsFinished(out noTasks);
+            }
+            if (!noTasks)
+            {
+                this._internalWaitingTaskFinished.Wait();
+            }
         }
 
         public void Dispose() {
@@ -45,7 +53,7 @@ namespace EvroZa.Util
                 {
                     bool isNoTasks = false;
                     bool isFinished = this._excutorTaskManager.IsAllTaskIsFinished(out isNoTasks);
-                    if (!isFinished && !(this._threadEnded && isNoTasks))
+                    if (!isFinished && !isNoTasks)
                     {
                         throw new InvalidOperationException("Internal error. Please check the log files under \\Engine\\Logs\\Office365.");
                     }

@@ -257,7 +257,7 @@ namespace EvroZa
             {
                 DbAccessForIncrement.DeleteWebIncomplete(webInDb.Url);
                 DbAccessForIncrement.DeleteListOfWebIncomplete(webInDb.Id, true);
-                DbAccessForIncrement.DeleteWebMetaData(webInDb.Url, true);
+                DbAccessForIncrement.DeleteWebMetaData(webInDb.PID, true);
             }
             catch (Exception)
             {

@@ -32,14 +32,6 @@ namespace EvroZa.Db
             }
         }
 
-        public void DeleteWebMetaData(string webUrl, bool isDeleteChildren = true)
-        {
-            foreach (ArcWeb web in this.QueryAllWebs().Where(m => m.Url == webUrl))
-            {
-                this.DeleteWebMetaData(web.PID, isDeleteChildren);
-            }
-        }
-
         private void DeleteWebAvailableField(long webPID)
         {
             using (ArcSharePointDbContext db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))

@@ -30,6 +30,7 @@ namespace EvroZa
         public FullBackupWorkFlow(String userName, String password, string rootFolder) : base(userName, password)
         {
             RootFolder = rootFolder;
+            m_fileCount = m_BackupListSuccessCount = m_BackupListFailedCount = 0;
             DbAccess = new Db.SharePointDbAccessForBackup();
 
             _listTaskManager = TaskManagerFactory.NewBackupSiteTaskManager(CloudConfig.Instance.SharepointListMaxThreadCount, "");

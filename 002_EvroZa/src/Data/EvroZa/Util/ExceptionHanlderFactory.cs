@@ -17,6 +17,7 @@ namespace EvroZa.Util
                             var configName = Pellara.Office365.Exchange.Util.Setting.CloudConfig.Instance.SharePointConfig.ExceptionHandler.GetDefaultElement();
                             _instance = System.Reflection.Assembly.LoadFrom(Pellara.Office365.Exchange.Util.IOEx.PathCombine(Pellara.Office365.FactoryBase.LibPath, configName.Assembly))
                                         .CreateInstance(configName.TypeFullName) as IExceptionHandler;
+                            Pellara.Office365.Exchange.InitDisposeStaticObject.RegisterDisposeObjectAction(() => { _instance = null; });
                         }
                     }
                 }

@@ -89,18 +89,21 @@ namespace Pellara.Office365.Log
             }
             try
             {
-                return string.Format(first, args);
+                if (first.IndexOf('{') >= 0 || !(args[0] is string))
+                {
+                    return string.Format(first, args);
+                }
             }
             catch (FormatException)
             {
-                if (args[0] is string format)
-                {
-                    var rest = new object[args.Length - 1];
-                    Array.Copy(args, 1, rest, 0, rest.Length);
-                    return first + " " + Format(format, rest);
-                }
-                return first + " " + string.Join(", ", args);
             }
+            if (args[0] is string format)
+            {
+                var rest = new object[args.Length - 1];
+                Array.Copy(args, 1, rest, 0, rest.Length);
+                return first + " " + Format(format, rest);
+            }
+            return first + " " + string.Join(", ", args);
         }
 
         private void Write(LogLevel level, string text)

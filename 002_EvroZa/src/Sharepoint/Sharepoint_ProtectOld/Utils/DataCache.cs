@@ -44,7 +44,7 @@ namespace EvroZa.Utils
             _cacheDic.Add(typeof(IArcWebRoleDefinition), _webRoleDefinitionCache);
             _cacheDic.Add(typeof(IArcView), _viewCache);
             //register the instance for dispose
-            DisposeManager.RegisterInstance(Instance);
+            DisposeManager.RegisterInstance(this);
         }
 
         /// <summary>

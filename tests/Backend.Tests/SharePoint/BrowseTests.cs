@@ -1,0 +1,92 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using Newtonsoft.Json.Linq;
+using SharePointCom;
+using Xunit;
+
+namespace Backend.Tests.SharePoint
+{
+    [Collection("SharePoint")]
+    public class BrowseTests : IDisposable
+    {
+        private readonly SampleSite _site = new SampleSite();
+
+        public void Dispose()
+        {
+            _site.Dispose();
+        }
+
+        private List<SharePointObject> Children(string url)
+        {
+            ISharePointObjectCollection children;
+            Assert.Equal(0, _site.Com.BrowseChildrenForBackup(url, out children));
+            children.ResetPosition();
+            List<SharePointObject> result = new List<SharePointObject>();
+            for (int i = children.GetCount(); i > 0; i--)
+            {
+                result.Add(children.GetNext());
+            }
+            return result;
+        }
+
+        [Fact]
+        public void BrowseShowsRootSubSitesAndSupportedVisibleLists()
+        {
+            JObject site = JObject.Parse(File.ReadAllText(_site.SiteFile));
+            JArray lists = (JArray)site["RootWeb"]["Lists"];
+            lists.Add(new JObject { ["Id"] = Guid.NewGuid(), ["Title"] = "Hidden", ["BaseTemplate"] = 100, ["Hidden"] = true, ["RootFolder"] = new JObject { ["ServerRelativeUrl"] = "/sites/demo/Lists/Hidden" } });
+            lists.Add(new JObject { ["Id"] = Guid.NewGuid(), ["Title"] = "Users", ["BaseTemplate"] = 112, ["RootFolder"] = new JObject { ["ServerRelativeUrl"] = "/sites/demo/_catalogs/users" } });
+            File.WriteAllText(_site.SiteFile, site.ToString());
+
+            SharePointObject root;
+            Assert.Equal(0, _site.Com.BeginBrowseForBackup(SampleSite.Url, SampleSite.User, SampleSite.Password, out root));
+            Assert.Equal("Demo", root.Title);
+            Assert.Equal("8001", root.Type);
+
+            List<SharePointObject> children = Children(root.Url);
+            Assert.Equal(new[] { "Team:8002", "Documents:101", "Customers:8003", "Projects:8003" }, children.Select(c => c.Title + ":" + c.Type));
+            Assert.Equal(new[] { "Announcements:8003" }, Children(children[0].Url).Select(c => c.Title + ":" + c.Type));
+            Assert.Equal(0, _site.Com.EndBrowseForBackup(SampleSite.Url));
+        }
+
+        [Fact]
+        public void WrongPasswordOrUnknownSiteIsReported()
+        {
+            SharePointObject root;
+            Assert.Equal(-2147422207, _site.Com.BeginBrowseForBackup(SampleSite.Url, SampleSite.User, "wrong", out root));
+            Assert.Equal(-2147422204, _site.Com.BeginBrowseForBackup(SampleSite.Url + "x", SampleSite.User, SampleSite.Password, out root));
+            _site.Com.EndBrowseForBackup(SampleSite.Url);
+        }
+
+        [Fact]
+        public void ObserverSeesProgressOfBackup()
+        {
+            Assert.Equal(0, _site.Backup(true, _site.Sub("bk")));
+            Assert.Contains("BackupListTotalCount", _site.Progress.Keys);
+            Assert.Equal(4, _site.Progress.Keys.Count(k => k == "BackupListCurrentCount"));
+            Assert.Contains("DownloadFileCurrentCount", _site.Progress.Keys);
+            Assert.Contains("TransferDataSize", _site.Progress.Keys);
+        }
+
+        [Theory]
+        [InlineData(1)] [InlineData(3)] [InlineData(5)] [InlineData(8)] [InlineData(12)] [InlineData(16)] [InlineData(20)] [InlineData(25)]
+        public void Scratch(int n)
+        {
+            int seen = 0;
+            _site.Progress.Answer = key => key == "Cancelled" && ++seen == n ? -100 : 0;
+            int ret = _site.Backup(true, _site.Sub("bk"));
+            System.IO.File.AppendAllText("/tmp/browse/scratch.txt", n + " ret=" + ret + " lists=" + _site.Progress.Keys.Count(k => k == "BackupListCurrentCount") + " files=" + _site.Progress.Keys.Count(k => k == "DownloadFileCurrentCount") + " " + string.Join(",", _site.Progress.Keys.Where(k => k != "Cancelled")) + "\n");
+        }
+
+        [Fact]
+        public void ObserverAnsweringMinus100CancelsBackup()
+        {
+            _site.Progress.Answer = key => key == "Cancelled" ? -100 : 0;
+            Assert.Equal(0, _site.Backup(true, _site.Sub("bk")));
+            Assert.DoesNotContain("BackupListCurrentCount", _site.Progress.Keys);
+            Assert.DoesNotContain("DownloadFileCurrentCount", _site.Progress.Keys);
+        }
+    }
+}
