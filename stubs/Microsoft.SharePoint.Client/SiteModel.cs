@@ -20,7 +20,9 @@ namespace Microsoft.SharePoint.Client
             new[] { "94f89715-e097-4e8b-ba79-ea02aa8b7adb", "FileRef", "Lookup" }, new[] { "56605df6-8fa1-47e4-a04c-5b384d59609f", "FileDirRef", "Lookup" },
             new[] { "8553196d-ec8d-4564-9861-3dbe931050c8", "FileLeafRef", "File" }, new[] { "30bb605f-5bae-48fe-b4e3-1f81d9772af9", "FSObjType", "Lookup" },
             new[] { "4b7403de-8d94-43e8-9f0f-137a3e298126", "UniqueId", "Lookup" }, new[] { "dce8262a-3ae9-45aa-aab4-83bd75fb738a", "_UIVersionString", "Text" },
-            new[] { "67df98f4-9dec-48ff-a553-29bece9c5bf4", "Attachments", "Attachments" }, new[] { "ae069f25-3ac2-4256-b9c3-15dbc15da0e0", "GUID", "Guid" }
+            new[] { "67df98f4-9dec-48ff-a553-29bece9c5bf4", "Attachments", "Attachments" }, new[] { "ae069f25-3ac2-4256-b9c3-15dbc15da0e0", "GUID", "Guid" },
+            new[] { "bc91a437-52e7-49e1-8c4e-4698904b2b6d", "LinkTitle", "Computed" }, new[] { "5cc6dc79-3710-4374-b433-61cb4a686c12", "LinkFilename", "Computed" },
+            new[] { "081c6e4c-5c14-4f20-b23e-1a71ceb6a67c", "DocIcon", "Computed" }
         };
 
         // Fills what SharePoint always has and the file may leave out: base fields, root folders, item paths.

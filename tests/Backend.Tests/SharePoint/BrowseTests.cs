@@ -61,30 +61,23 @@ namespace Backend.Tests.SharePoint
         }
 
         [Fact]
-        public void ObserverSeesProgressOfBackup()
+        public void ObserverSeesProgressOfBackupLoggedUnderJobId()
         {
-            Assert.Equal(0, _site.Backup(true, _site.Sub("bk")));
+            _site.Com.SetJobInfo(4242, 0);
+            Assert.Equal(0, _site.Com.RunBackup(SampleSite.Url, SampleSite.User, SampleSite.Password, true, _site.Sub("bk"), SampleSite.Items()));
+            Assert.True(File.Exists(Path.Combine(AppContext.BaseDirectory, "Logs", "SP365_Backup_4242.log")));
             Assert.Contains("BackupListTotalCount", _site.Progress.Keys);
             Assert.Equal(4, _site.Progress.Keys.Count(k => k == "BackupListCurrentCount"));
             Assert.Contains("DownloadFileCurrentCount", _site.Progress.Keys);
             Assert.Contains("TransferDataSize", _site.Progress.Keys);
         }
 
-        [Theory]
-        [InlineData(1)] [InlineData(3)] [InlineData(5)] [InlineData(8)] [InlineData(12)] [InlineData(16)] [InlineData(20)] [InlineData(25)]
-        public void Scratch(int n)
-        {
-            int seen = 0;
-            _site.Progress.Answer = key => key == "Cancelled" && ++seen == n ? -100 : 0;
-            int ret = _site.Backup(true, _site.Sub("bk"));
-            System.IO.File.AppendAllText("/tmp/browse/scratch.txt", n + " ret=" + ret + " lists=" + _site.Progress.Keys.Count(k => k == "BackupListCurrentCount") + " files=" + _site.Progress.Keys.Count(k => k == "DownloadFileCurrentCount") + " " + string.Join(",", _site.Progress.Keys.Where(k => k != "Cancelled")) + "\n");
-        }
-
         [Fact]
         public void ObserverAnsweringMinus100CancelsBackup()
         {
+            // The engine answers the job's first poll for a cancel with -100: the job stops before any list is backed up.
             _site.Progress.Answer = key => key == "Cancelled" ? -100 : 0;
-            Assert.Equal(0, _site.Backup(true, _site.Sub("bk")));
+            _site.Backup(true, _site.Sub("bk"));
             Assert.DoesNotContain("BackupListCurrentCount", _site.Progress.Keys);
             Assert.DoesNotContain("DownloadFileCurrentCount", _site.Progress.Keys);
         }

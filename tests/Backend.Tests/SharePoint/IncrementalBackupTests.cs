@@ -6,6 +6,7 @@ using System.Linq;
 using System.Security;
 using System.Text;
 using Microsoft.SharePoint.Client;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Backend.Tests.SharePoint
@@ -62,6 +63,26 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(tokens, Query(dest, Guid.Empty.ToString(), "select StringValue from ArcWebChangeToken order by WebPId"));
             Assert.Equal(new[] { "Fabrikam", "Northwind" }, Query(dest, CustomersId, "select DisplayName from ArcListItem order by Id"));
             Assert.Equal(4, Query(dest, SampleSite.DocumentsId, "select Id from ArcListItem").Length);
+        }
+
+        [Fact]
+        public void IncrementalBackupFetchesAFileThatFailedInTheLastBackup()
+        {
+            JObject site = JObject.Parse(System.IO.File.ReadAllText(_site.SiteFile));
+            JObject notes = (JObject)site.SelectToken("RootWeb.Lists[?(@.Title == 'Documents')].Items[?(@.Id == 4)].File");
+            JToken text = notes["Text"];
+            notes.Remove("Text");
+            System.IO.File.WriteAllText(_site.SiteFile, site.ToString());
+            string dest = FullBackupWithoutFiles();
+            Assert.DoesNotContain("Notes.md", Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
+
+            notes["Text"] = text;
+            System.IO.File.WriteAllText(_site.SiteFile, site.ToString());
+            Assert.Equal(0, _site.Backup(false, dest));
+
+            Assert.Equal(new[] { "1.0_Notes.md" }, Downloaded(dest));
+            Assert.Contains("Notes.md", Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
+            Assert.Empty(Query(dest, Guid.Empty.ToString(), "select ListItemId from ArcListItemIncomplete"));
         }
 
         /// <summary>A full backup of the site; its downloaded files are removed, so what is there afterwards is what the next job fetched.</summary>

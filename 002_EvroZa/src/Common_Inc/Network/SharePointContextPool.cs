@@ -279,11 +279,11 @@ namespace EvroZa.Network
 
         public static void NewSharePointPool(string userName, string password)
         {
-            if (_instance == null)
+            if (_instance == null || _instance.UserName != userName || _instance.Password != password)
             {
                 lock (_instanceLock)
                 {
-                    if (_instance == null)
+                    if (_instance == null || _instance.UserName != userName || _instance.Password != password)
                     {
                         _instance = new SharePointContextPoolForThread(userName, password);
                         DisposeManager.RegisterInstance(_instance);

@@ -61,7 +61,7 @@ namespace EvroZa
                 }, (fileGuid, versionId) =>
                 {
                     LogFactory.LogInstance.WriteError($"SaveOrUpdateListItemFileFailed, fileRelativeUrl:{((IArcListItemEx)listItem).RelativeUrl}, versionId:{versionId}");
-                    DbAccess.SaveOrUpdateListItemFileFailed(parentWeb, parentList, listItem, fileGuid, versionId);
+                    DbAccess.SaveOrUpdateListItemFailed(parentWeb, parentList, listItem);
                 });
             }
         }

@@ -33,7 +33,7 @@ namespace EvroZa.Utils
         /// </summary>
         private DataCache()
         {
-            DbAccess = SharePointDbContextPool.Instance.GetDbAccess();
+            DbAccess = new SharePointDbAccessForBackup();
             _cacheDic.Add(typeof(IArcWeb), _webCache);
             _cacheDic.Add(typeof(IArcList), _listCache);
             _cacheDic.Add(typeof(IArcContentType), _contentTypeCache);

@@ -31,10 +31,17 @@ namespace EvroZa.Network
             {
                 TaskManager.InsertTask(() =>
                 {
-                    SharePointContextPool.GetInstance(RootUri).ExecuteQuery(parentWeb.Url, context =>
+                    try
                     {
-                        Utils.File.FileUploadAndDownloadService.DownloadFile_Attachment(context, attachment, this.RootFolder);
-                    }, "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", parentWeb.Url, parentList.Title, arcListItem.Id, attachment.FileName);
+                        SharePointContextPool.GetInstance(RootUri).ExecuteQuery(parentWeb.Url, context =>
+                        {
+                            Utils.File.FileUploadAndDownloadService.DownloadFile_Attachment(context, attachment, this.RootFolder);
+                        }, "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", parentWeb.Url, parentList.Title, arcListItem.Id, attachment.FileName);
+                    }
+                    catch (Exception)
+                    {
+                        actionForFailed();
+                    }
                 }, TaskType.DocumentDownloading, "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", parentWeb.Url, parentList.Title, arcListItem.Id, attachment.FileName);
             }
         }

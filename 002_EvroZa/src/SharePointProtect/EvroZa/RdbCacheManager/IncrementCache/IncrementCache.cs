@@ -32,6 +32,7 @@ namespace EvroZa
         protected IncrementCache() {
             DbAccess = new DataAccessForIncrement();
             NetWorkService = new NetworkService();
+            Pellara.Office365.Exchange.InitDisposeStaticObject.RegisterDisposeObjectAction(() => { Instance = new IncrementCache(); WebChanges.Instance = new WebChanges(); ListChanges.Instance = new ListChanges(); ViewChanges.Instance = new ViewChanges(); ItemChanges.Instance = new ItemChanges(); });
         }
 
         public NetworkService NetWorkService { get; set; }
