@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using Newtonsoft.Json.Linq;
@@ -27,17 +26,17 @@ namespace Backend.Tests.SharePoint
 
             Assert.Equal(0, _site.Backup(true, dest));
 
-            Assert.Equal(new[] { "Demo:", "Team:Demo" }, Query(dest, WebDb, "select w.Title || ':' || ifnull(p.Title, '') from ArcWeb w left join ArcWeb p on p.PID = w.ParentWebPId order by w.PID"));
-            Assert.Equal(new[] { "Announcements:Team", "Customers:Demo", "Documents:Demo", "Projects:Demo" }, Query(dest, WebDb, "select l.Title || ':' || w.Title from ArcList l join ArcWeb w on w.PID = l.ParentWebPId order by l.Title"));
-            Assert.Equal(new[] { "Ana Lopez", "Demo Admin" }, Query(dest, WebDb, "select Title from ArcUser order by Title"));
-            Assert.Equal(new[] { "Demo Members", "Demo Owners", "Demo Visitors" }, Query(dest, WebDb, "select Title from ArcGroup order by Title"));
-            Assert.Equal(new[] { "Contribute", "Full Control", "Read" }, Query(dest, WebDb, "select Name from ArcWebRoleDefinitionCollection where WebPId = 1 order by Name"));
+            Assert.Equal(new[] { "Demo:", "Team:Demo" }, SampleSite.Query(dest, WebDb, "select w.Title || ':' || ifnull(p.Title, '') from ArcWeb w left join ArcWeb p on p.PID = w.ParentWebPId order by w.PID"));
+            Assert.Equal(new[] { "Announcements:Team", "Customers:Demo", "Documents:Demo", "Projects:Demo" }, SampleSite.Query(dest, WebDb, "select l.Title || ':' || w.Title from ArcList l join ArcWeb w on w.PID = l.ParentWebPId order by l.Title"));
+            Assert.Equal(new[] { "Ana Lopez", "Demo Admin" }, SampleSite.Query(dest, WebDb, "select Title from ArcUser order by Title"));
+            Assert.Equal(new[] { "Demo Members", "Demo Owners", "Demo Visitors" }, SampleSite.Query(dest, WebDb, "select Title from ArcGroup order by Title"));
+            Assert.Equal(new[] { "Contribute", "Full Control", "Read" }, SampleSite.Query(dest, WebDb, "select Name from ArcWebRoleDefinitionCollection where WebPId = 1 order by Name"));
 
-            string[] fields = Query(dest, SampleSite.ProjectsId, "select f.InternalName || ':' || f.TypeAsString from ArcListFieldCollection c join ArcField f on f.PID = c.FieldPId");
+            string[] fields = SampleSite.Query(dest, SampleSite.ProjectsId, "select f.InternalName || ':' || f.TypeAsString from ArcListFieldCollection c join ArcField f on f.PID = c.FieldPId");
             Assert.Subset(new HashSet<string>(fields), new HashSet<string> { "Budget:Number", "DueDate:DateTime", "Status:Choice", "ProjectOwner:User", "Customer:Lookup", "Approved:Boolean" });
-            Assert.Equal(new[] { "Active", "All Items" }, Query(dest, SampleSite.ProjectsId, "select v.Title from ArcListViewCollection c join ArcView v on v.PID = c.ViewPId order by v.Title"));
-            Assert.Equal(new[] { "Item:7" }, Query(dest, SampleSite.ProjectsId, "select t.Name || ':' || (select count(*) from ArcContentTypeFieldLinkCollection l where l.ContentTypePId = t.PID) from ArcContentType t"));
-            var values = JArray.Parse(Query(dest, SampleSite.ProjectsId, "select FieldValues from ArcListItemData where ListItemId = 1").Single())
+            Assert.Equal(new[] { "Active", "All Items" }, SampleSite.Query(dest, SampleSite.ProjectsId, "select v.Title from ArcListViewCollection c join ArcView v on v.PID = c.ViewPId order by v.Title"));
+            Assert.Equal(new[] { "Item:7" }, SampleSite.Query(dest, SampleSite.ProjectsId, "select t.Name || ':' || (select count(*) from ArcContentTypeFieldLinkCollection l where l.ContentTypePId = t.PID) from ArcContentType t"));
+            var values = JArray.Parse(SampleSite.Query(dest, SampleSite.ProjectsId, "select FieldValues from ArcListItemData where ListItemId = 1").Single())
                 .ToDictionary(v => (string)v["FieldKey"], v => (string)v["FieldValue"]);
             Assert.Equal("Website relaunch", values["Title"]);
             Assert.Equal("12500.5", values["Budget"]);
@@ -46,11 +45,11 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(new DateTime(2026, 12, 15).Ticks.ToString(), values["DueDate"]);
             Assert.Contains("Ana Lopez", values["ProjectOwner"]);
             Assert.Contains("Fabrikam", values["Customer"]);
-            Assert.Equal(new[] { "1:spec.txt" }, Query(dest, SampleSite.ProjectsId, "select ListItemId || ':' || FileName from ArcAttachment"));
+            Assert.Equal(new[] { "1:spec.txt" }, SampleSite.Query(dest, SampleSite.ProjectsId, "select ListItemId || ':' || FileName from ArcAttachment"));
 
-            Assert.Equal(new[] { "Budget.csv:3.0:1.0,2.0", "Notes.md:1.0:", "Welcome.txt:1.0:" }, Query(dest, SampleSite.DocumentsId,
+            Assert.Equal(new[] { "Budget.csv:3.0:1.0,2.0", "Notes.md:1.0:", "Welcome.txt:1.0:" }, SampleSite.Query(dest, SampleSite.DocumentsId,
                 "select f.Name || ':' || f.UIVersionLabel || ':' || ifnull((select group_concat(VersionLabel) from (select VersionLabel from ArcFileVersion v where v.FilePId = f.PID order by VersionLabel)), '') from ArcFile f order by f.Name"));
-            Assert.Equal(new[] { "Budget.csv:Reports", "Notes.md:Reports" }, Query(dest, SampleSite.DocumentsId, "select i.FileName || ':' || f.FileName from ArcListItem i join ArcListItem f on f.PID = i.FolderPId order by i.FileName"));
+            Assert.Equal(new[] { "Budget.csv:Reports", "Notes.md:Reports" }, SampleSite.Query(dest, SampleSite.DocumentsId, "select i.FileName || ':' || f.FileName from ArcListItem i join ArcListItem f on f.PID = i.FolderPId order by i.FileName"));
 
             Assert.Equal(SiteFiles(), Downloaded(dest));
             Assert.True(File.Exists(Path.Combine(dest, "Version.log")));
@@ -68,11 +67,11 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(0, _site.Backup(true, team, TeamWeb));
 
             Assert.Equal(new[] { WebDb, SampleSite.ProjectsId }, Catalogs(list));
-            Assert.Equal(new[] { "Projects" }, Query(list, WebDb, "select Title from ArcList"));
+            Assert.Equal(new[] { "Projects" }, SampleSite.Query(list, WebDb, "select Title from ArcList"));
             Assert.Equal(new[] { "/sites/demo/Lists/Projects/Attachments/1/spec.txt" }, Downloaded(list).Keys.ToArray());
             Assert.Equal(new[] { WebDb, "78419c7c-a83e-566c-a98a-a006316c150d" }, Catalogs(team));
-            Assert.Equal(new[] { "Demo", "Team" }, Query(team, WebDb, "select Title from ArcWeb order by PID"));
-            Assert.Equal(new[] { "Announcements" }, Query(team, WebDb, "select Title from ArcList"));
+            Assert.Equal(new[] { "Demo", "Team" }, SampleSite.Query(team, WebDb, "select Title from ArcWeb order by PID"));
+            Assert.Equal(new[] { "Announcements" }, SampleSite.Query(team, WebDb, "select Title from ArcList"));
             Assert.Empty(Downloaded(team));
         }
 
@@ -87,9 +86,9 @@ namespace Backend.Tests.SharePoint
 
             Assert.Equal(0, _site.Backup(true, dest));
 
-            Assert.Equal(new[] { SampleSite.ProjectsId + ":1", SampleSite.DocumentsId + ":2" }, Query(dest, WebDb, "select ListId || ':' || ListItemId from ArcListItemIncomplete order by ListId"));
-            Assert.Equal(new[] { "Budget.csv", "Notes.md", "Reports" }, Query(dest, SampleSite.DocumentsId, "select FileName from ArcListItem order by FileName"));
-            Assert.Equal(new[] { "2", "3" }, Query(dest, SampleSite.ProjectsId, "select Id from ArcListItem order by Id"));
+            Assert.Equal(new[] { SampleSite.ProjectsId + ":1", SampleSite.DocumentsId + ":2" }, SampleSite.Query(dest, WebDb, "select ListId || ':' || ListItemId from ArcListItemIncomplete order by ListId"));
+            Assert.Equal(new[] { "Budget.csv", "Notes.md", "Reports" }, SampleSite.Query(dest, SampleSite.DocumentsId, "select FileName from ArcListItem order by FileName"));
+            Assert.Equal(new[] { "2", "3" }, SampleSite.Query(dest, SampleSite.ProjectsId, "select Id from ArcListItem order by Id"));
             Assert.Equal(4, Downloaded(dest).Count);
             Assert.Contains("Warning_DownloadFileFail_Generic", _site.Progress.Keys);
         }
@@ -139,23 +138,6 @@ namespace Backend.Tests.SharePoint
         private static string[] Catalogs(string dest)
         {
             return Directory.GetFiles(dest, "*_Catalog.sqlite").Select(f => Path.GetFileName(f).Replace("_Catalog.sqlite", "")).OrderBy(n => n).ToArray();
-        }
-
-        private static string[] Query(string dest, string listId, string sql)
-        {
-            var values = new List<string>();
-            using (var connection = new SQLiteConnection(string.Format("Data Source={0};Pooling=False", Path.Combine(dest, listId + "_Catalog.sqlite"))))
-            {
-                connection.Open();
-                using (var reader = new SQLiteCommand(sql, connection).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        values.Add(Convert.ToString(reader[0]));
-                    }
-                }
-            }
-            return values.ToArray();
         }
     }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Data.SQLite;
 using System.IO;
 using System.Linq;
 using System.Security;
@@ -44,9 +43,9 @@ namespace Backend.Tests.SharePoint
 
             Assert.Equal(0, _site.Backup(false, dest));
 
-            Assert.Equal(new[] { "Fabrikam", "Northwind", "Contoso" }, Query(dest, CustomersId, "select DisplayName from ArcListItem order by Id"));
-            Assert.Equal(new[] { "Reports", "Welcome.txt", "Budget.csv" }, Query(dest, SampleSite.DocumentsId, "select FileName from ArcListItem order by Id"));
-            Assert.Equal(new[] { "Budget.csv:3", "Welcome.txt:2" }, Query(dest, SampleSite.DocumentsId, "select Name || ':' || MajorVersion from ArcFile order by Name"));
+            Assert.Equal(new[] { "Fabrikam", "Northwind", "Contoso" }, SampleSite.Query(dest, CustomersId, "select DisplayName from ArcListItem order by Id"));
+            Assert.Equal(new[] { "Reports", "Welcome.txt", "Budget.csv" }, SampleSite.Query(dest, SampleSite.DocumentsId, "select FileName from ArcListItem order by Id"));
+            Assert.Equal(new[] { "Budget.csv:3", "Welcome.txt:2" }, SampleSite.Query(dest, SampleSite.DocumentsId, "select Name || ':' || MajorVersion from ArcFile order by Name"));
             Assert.Equal(new[] { "1.0_Welcome.txt", "2.0_Welcome.txt" }, Downloaded(dest));
             Assert.Equal("Welcome back", System.IO.File.ReadAllText(Path.Combine(dest, "sites", "demo", "Shared Documents", "2.0_Welcome.txt")));
         }
@@ -55,14 +54,14 @@ namespace Backend.Tests.SharePoint
         public void IncrementalBackupWithoutChangesFetchesNothing()
         {
             string dest = FullBackupWithoutFiles();
-            string[] tokens = Query(dest, Guid.Empty.ToString(), "select StringValue from ArcWebChangeToken order by WebPId");
+            string[] tokens = SampleSite.Query(dest, Guid.Empty.ToString(), "select StringValue from ArcWebChangeToken order by WebPId");
 
             Assert.Equal(0, _site.Backup(false, dest));
 
             Assert.Empty(Downloaded(dest));
-            Assert.Equal(tokens, Query(dest, Guid.Empty.ToString(), "select StringValue from ArcWebChangeToken order by WebPId"));
-            Assert.Equal(new[] { "Fabrikam", "Northwind" }, Query(dest, CustomersId, "select DisplayName from ArcListItem order by Id"));
-            Assert.Equal(4, Query(dest, SampleSite.DocumentsId, "select Id from ArcListItem").Length);
+            Assert.Equal(tokens, SampleSite.Query(dest, Guid.Empty.ToString(), "select StringValue from ArcWebChangeToken order by WebPId"));
+            Assert.Equal(new[] { "Fabrikam", "Northwind" }, SampleSite.Query(dest, CustomersId, "select DisplayName from ArcListItem order by Id"));
+            Assert.Equal(4, SampleSite.Query(dest, SampleSite.DocumentsId, "select Id from ArcListItem").Length);
         }
 
         [Fact]
@@ -74,15 +73,15 @@ namespace Backend.Tests.SharePoint
             notes.Remove("Text");
             System.IO.File.WriteAllText(_site.SiteFile, site.ToString());
             string dest = FullBackupWithoutFiles();
-            Assert.DoesNotContain("Notes.md", Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
+            Assert.DoesNotContain("Notes.md", SampleSite.Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
 
             notes["Text"] = text;
             System.IO.File.WriteAllText(_site.SiteFile, site.ToString());
             Assert.Equal(0, _site.Backup(false, dest));
 
             Assert.Equal(new[] { "1.0_Notes.md" }, Downloaded(dest));
-            Assert.Contains("Notes.md", Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
-            Assert.Empty(Query(dest, Guid.Empty.ToString(), "select ListItemId from ArcListItemIncomplete"));
+            Assert.Contains("Notes.md", SampleSite.Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
+            Assert.Empty(SampleSite.Query(dest, Guid.Empty.ToString(), "select ListItemId from ArcListItemIncomplete"));
         }
 
         /// <summary>A full backup of the site; its downloaded files are removed, so what is there afterwards is what the next job fetched.</summary>
@@ -98,23 +97,6 @@ namespace Backend.Tests.SharePoint
         {
             string files = Path.Combine(dest, "sites");
             return Directory.Exists(files) ? Directory.GetFiles(files, "*", SearchOption.AllDirectories).Select(Path.GetFileName).OrderBy(n => n).ToArray() : new string[0];
-        }
-
-        private static string[] Query(string dest, string listId, string sql)
-        {
-            var values = new List<string>();
-            using (var connection = new SQLiteConnection(string.Format("Data Source={0};Pooling=False", Path.Combine(dest, listId + "_Catalog.sqlite"))))
-            {
-                connection.Open();
-                using (var reader = new SQLiteCommand(sql, connection).ExecuteReader())
-                {
-                    while (reader.Read())
-                    {
-                        values.Add(Convert.ToString(reader[0]));
-                    }
-                }
-            }
-            return values.ToArray();
         }
     }
 }

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Data.SQLite;
 using System.IO;
 using SharePointCom;
 using Xunit;
@@ -60,9 +61,27 @@ namespace Backend.Tests.SharePoint
             return Com.RunBackup(Url, User, Password, isFull, dest, Items(urls));
         }
 
+        /// <summary>The first column of a query's rows, from the catalog of a list (or of the webs: Guid.Empty) in a backup folder.</summary>
+        public static string[] Query(string dest, string listId, string sql)
+        {
+            var values = new List<string>();
+            using (var connection = new SQLiteConnection(string.Format("Data Source={0};Pooling=False", Path.Combine(dest, listId + "_Catalog.sqlite"))))
+            {
+                connection.Open();
+                using (var reader = new SQLiteCommand(sql, connection).ExecuteReader())
+                {
+                    while (reader.Read())
+                    {
+                        values.Add(Convert.ToString(reader[0]));
+                    }
+                }
+            }
+            return values.ToArray();
+        }
+
         public void Dispose()
         {
-            System.Data.SQLite.SQLiteConnection.ClearAllPools();
+            SQLiteConnection.ClearAllPools();
             Directory.Delete(Folder, true);
         }
 
