@@ -69,12 +69,18 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject()
         {
-            Ctx.Queue(store =>
+            RemoveFromOwner(this);
+        }
+
+        // Removes the object from the web, list or content type that holds it, as a change of that owner.
+        internal static void RemoveFromOwner(ClientObject obj)
+        {
+            obj.Ctx.Queue(store =>
             {
-                var node = Must;
+                var node = obj.Must;
                 var owner = SiteStore.Owner(node.Parent);
                 node.Remove();
-                store.Record(ChangeType.Update, store.ListOf(owner) == null ? "Web" : "List", store.WebOf(owner), store.ListOf(owner) == null ? Guid.Empty : (Guid)owner["Id"]);
+                RecordOwner(store, owner, ChangeType.Update);
             });
         }
 
@@ -190,13 +196,7 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject()
         {
-            Ctx.Queue(store =>
-            {
-                var node = Must;
-                var owner = SiteStore.Owner(node.Parent);
-                node.Remove();
-                Field.RecordOwner(store, owner, ChangeType.Update);
-            });
+            Field.RemoveFromOwner(this);
         }
     }
 
@@ -239,13 +239,7 @@ namespace Microsoft.SharePoint.Client
 
         public void DeleteObject()
         {
-            Ctx.Queue(store =>
-            {
-                var node = Must;
-                var owner = SiteStore.Owner(node.Parent);
-                node.Remove();
-                Field.RecordOwner(store, owner, ChangeType.Update);
-            });
+            Field.RemoveFromOwner(this);
         }
     }
 
