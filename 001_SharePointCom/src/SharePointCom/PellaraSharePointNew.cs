@@ -333,6 +333,14 @@ namespace SharePointCom
             try
             {
                 ContextForUpgrade.Upgrade(localSession, true);
+            }
+            catch (System.Exception ex)
+            {
+                LogFactory.LogInstance.WriteException(LogLevel.ERROR, ex.Message, ex);
+                throw;
+            }
+            try
+            {
                 LogFactory.LogInstance.WriteInfo(string.Format("BrowseChildrenForRestore begin, ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", parentObject.ParentSiteUrl, parentObject.Url, parentObject.Title, parentObject.Type));
                 if (parentObject.Url == null)
                 {
@@ -410,12 +418,20 @@ namespace SharePointCom
             int ret = 0;
             using (var context = ContextProtectUtil.Protect())
             {
+                try
+                {
+                    ContextForUpgrade.Upgrade(localDestFolder, true);
+                }
+                catch (System.Exception ex)
+                {
+                    LogFactory.LogInstance.WriteException(LogLevel.ERROR, ex.Message, ex);
+                    throw;
+                }
                 TempFolderObj.SetRootTempFolderName(PlanType.Disk);
                 TempFolderObj.TempFolderForBackupObj backupFolder = TempFolderObj.NewBackupTempFolderObj();
 
                 try
                 {
-                    ContextForUpgrade.Upgrade(localDestFolder, true);
                     Stopwatch sw = new Stopwatch();
                     sw.Start();
 

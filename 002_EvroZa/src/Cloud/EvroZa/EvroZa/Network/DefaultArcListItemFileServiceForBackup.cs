@@ -38,8 +38,9 @@ namespace EvroZa.Network
                             Utils.File.FileUploadAndDownloadService.DownloadFile_Attachment(context, attachment, this.RootFolder);
                         }, "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", parentWeb.Url, parentList.Title, arcListItem.Id, attachment.FileName);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        ProgressManager.Instance.FileDownloadFailed(attachment.FileName, ex);
                         actionForFailed();
                     }
                 }, TaskType.DocumentDownloading, "Save [{0}][{1}] List Item [{2}]'s Attachments [{3}]", parentWeb.Url, parentList.Title, arcListItem.Id, attachment.FileName);
