@@ -54,7 +54,7 @@ namespace Microsoft.SharePoint.Client
                 ApplyPending(node);
                 var list = store.ListOf(node);
                 var item = node.Parent?.Parent as JObject;
-                store.Record(ChangeType.Update, list == null ? "Web" : item?["FieldValues"] != null ? "Item" : "List", store.WebOf(node), list == null ? Guid.Empty : (Guid)list["Id"], (int?)item?["Id"] ?? 0);
+                store.Record(ChangeType.Update, list == null ? "Web" : item?["FieldValues"] != null ? "Item" : "List", store.WebOf(node), list == null ? Guid.Empty : (Guid)list["Id"], item?["FieldValues"] != null ? (int)item["Id"] : 0);
             });
         }
     }

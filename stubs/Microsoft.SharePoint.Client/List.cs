@@ -36,7 +36,8 @@ namespace Microsoft.SharePoint.Client
                 }
                 var template = Sp.Templates.FirstOrDefault(t => (int)t["ListTemplateTypeKind"] == parameters.TemplateType);
                 bool library = (int?)template?["BaseType"] == 1;
-                var rootUrl = SiteStore.Rel(web).TrimEnd('/') + (library ? "/" : "/Lists/") + parameters.Title;
+                // Url, when given, is the list's address relative to the web; otherwise it follows the title
+                var rootUrl = SiteStore.Rel(web).TrimEnd('/') + (parameters.Url != null ? "/" + parameters.Url : (library ? "/" : "/Lists/") + parameters.Title);
                 var ctParent = Sp.Chain(web).SelectMany(w => SiteStore.Arr(w, "ContentTypes"))
                     .FirstOrDefault(c => (string)c["Id"] == (library ? "0x0101" : "0x01"));
                 var node = new JObject
@@ -79,6 +80,7 @@ namespace Microsoft.SharePoint.Client
         public Guid TemplateFeatureId { get; set; }
         public int TemplateType { get; set; }
         public string Title { get; set; }
+        public string Url { get; set; }
         public IDictionary<string, string> DataSourceProperties { get; set; }
     }
 

@@ -468,6 +468,11 @@ namespace SharePointCom
                         incrementalBackup.SelectedItems = Convert(backupItems);
 
                         incrementalBackup.Backup();
+                        // an incremental run with no changed list backs up none, and only failed lists fail it
+                        if (FullBackupWorkFlow.m_BackupListFailedCount > 0 && incrementalBackup.GetBackupResult() == BackupResult.Failed)
+                        {
+                            ret = -1;
+                        }
                     }
 
                     sw.Stop();

@@ -20,7 +20,7 @@ namespace SharePointCom
 
         public void SetDbVersion(int versionNumber)
         {
-            if (Instance == null && versionNumber == 0)
+            if (!(Instance is PellaraSharePointOld) && versionNumber == 0)
             {
                 Instance = new PellaraSharePointOld();
             }

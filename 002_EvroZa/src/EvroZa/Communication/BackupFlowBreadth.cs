@@ -124,7 +124,11 @@ namespace EvroZa
                         TaskManager.InsertBatchTask(listList, TaskType.List,
                             (IArcList list, int index) =>
                             {
-                                var temp = _childToParent[list.Id];
+                                ClientObjectWithSelectType temp;
+                                lock (_childToParent)
+                                {
+                                    temp = _childToParent[list.Id];
+                                }
                                 base.EnumList(temp.ClientObject as IArcWeb, temp.SelectType, list);
                             }, "Enum {0} level list", level);
                         // 处理Site，使用多线程
@@ -139,7 +143,11 @@ namespace EvroZa
                                     return;
                                 }
 
-                                var temp2 = _childToParent[web.Id];
+                                ClientObjectWithSelectType temp2;
+                                lock (_childToParent)
+                                {
+                                    temp2 = _childToParent[web.Id];
+                                }
                                 DoBackupForEachSite(web.Url, false, temp2.ClientObject as IArcWeb, ref web, webSelectType);
                             }, "Enum {0} level site", level);
                         TaskManager.Wait();
@@ -184,12 +192,15 @@ namespace EvroZa
         /// <param name="parentWebSelectType"></param>
         protected override void EnumSubWeb(IArcWeb web, bool isRoot, SelectType webSelectType, IArcWeb parentWeb, SelectType parentWebSelectType)
         {
+            lock (_childToParent)
+            {
                 _childToParent.Add(web.Id, new ClientObjectWithSelectType()
                 {
                     ClientObject = parentWeb,
                     SelectType = parentWebSelectType
                 });
                 ClientObjectsStack.Enqueue(web);
+            }
         }
 
         /// <summary>
@@ -200,12 +211,15 @@ namespace EvroZa
         /// <param name="list"></param>
         protected override void EnumList(IArcWeb web, SelectType parentWebSelectType, IArcList list)
         {
+            lock (_childToParent)
+            {
                 _childToParent.Add(list.Id, new ClientObjectWithSelectType()
                 {
                     ClientObject = web,
                     SelectType = parentWebSelectType
                 });
                 ClientObjectsStack.Enqueue(list);
+            }
         }
     }
 }

@@ -169,16 +169,21 @@ namespace EvroZa.Db
             {
                 LogFactory.LogInstance.WriteProg(string.Format("commit transaction start list db context {0}", ListId));
 
-                Context.SaveChanges();
+                try
+                {
+                    Context.SaveChanges();
 
-                _transaction.Commit();
+                    _transaction.Commit();
+                }
+                finally
+                {
+                    ExistListObject(this.ListId);
 
-                ExistListObject(this.ListId);
+                    LogFactory.LogInstance.WriteProg(string.Format("commit transaction end list db context {0}", ListId));
 
-                LogFactory.LogInstance.WriteProg(string.Format("commit transaction end list db context {0}", ListId));
-
-                _transaction.Dispose();
-                _transaction = null;
+                    _transaction.Dispose();
+                    _transaction = null;
+                }
             }
         }
 

@@ -38,7 +38,8 @@ namespace EvroZa.Util
 
                 if (_excutor != null)
                 {
-                    _excutor.InsertTask(() => doAction(item,indexOfItem++), taskType, string.Format(taskDescriptionFormat, args));
+                    int index = indexOfItem++;
+                    _excutor.InsertTask(() => doAction(item,index), taskType, string.Format(taskDescriptionFormat, args));
                 }
                 else
                 {

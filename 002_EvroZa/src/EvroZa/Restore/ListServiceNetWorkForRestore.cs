@@ -286,7 +286,7 @@ namespace EvroZa.Restore
             SharePointContextPoolForThread.GetInstance().ExecuteQuery(ParentWebUrl, context =>
             {
                 newList.RootFolder.UniqueContentTypeOrder = contentTypeIdOfListAfterRestore;
-                newList.Update();
+                newList.RootFolder.Update();
                 context.ExecuteQuery();
             }, "Update content type order for list [{0}] of web [{1}].", ListTitle, ParentWebUrl);
         }

@@ -396,7 +396,7 @@ namespace EvroZa.Restore
             {
                 string listItemRelativeUrlInList = _listUriEx.GetListItemRelativeUrlWithoutList(relativeUrlInServer, false);
                 parentFolderInServer = this.AddFolder(listItemRelativeUrlInList, dictListitemUri2listItemInServer, dictListItemUri2ListItemInDb);
-                _existFolders.Add(relativeUrlInServer, parentFolderInServer);
+                _existFolders[relativeUrlInServer] = parentFolderInServer;
             }
             folder = ListServiceNetWork.CreateFolder(parentFolderInServer, folderUrlToAdd);
             Microsoft.SharePoint.Client.ListItem serverItemOFNewFolder = folder.ListItemAllFields;

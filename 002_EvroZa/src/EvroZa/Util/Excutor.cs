@@ -263,7 +263,8 @@ namespace EvroZa.Util
 
             internal void Terminate(ThreadTerminateReason terminateReason)
             {
-                this._isTerminated = terminateReason;
+                if (terminateReason != ThreadTerminateReason.UnKnown)
+                    this._isTerminated = terminateReason;
             }
 
             public ExecuteTask InsertTask(Action action, TaskType taskType, string taskName, TaskEvent finishedEvent)

@@ -9,7 +9,7 @@ namespace EvroZa.Util
     public static class ListExtension
     {
         // DocumentLibrary, PictureLibrary, XMLForm, WebPageLibrary, DataConnectionLibrary, MySiteDocumentLibrary, PublishingPages, AssetLibrary
-        private static readonly HashSet<int> _documentTemplates = new HashSet<int> { 101, 109, 115, 119, 130, 544, 850, 851 };
+        private static readonly HashSet<int> _documentTemplates = new HashSet<int> { 101, 109, 115, 119, 130, 700, 850, 851 };
 
         // GenericList, Survey, Links, Announcements, Contacts, Events, Tasks, DiscussionBoard, CustomGrid, GanttTasks, PromotedLinks, TasksWithTimelineAndHierarchy, IssueTracking
         private static readonly HashSet<int> _listTemplates = new HashSet<int> { 100, 102, 103, 104, 105, 106, 107, 108, 120, 150, 170, 171, 1100 };

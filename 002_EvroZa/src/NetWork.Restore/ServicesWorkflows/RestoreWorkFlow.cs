@@ -439,6 +439,7 @@ namespace EvroZa
             info.TemplateFeatureId = listInDb.TemplateFeatureId;
             info.TemplateType = listInDb.BaseTemplate;
             info.Title = listTitle;
+            info.Url = listName;
             info.DataSourceProperties = listInDb.DataSource.ConvertStrToDataSource();
             return info;
         }

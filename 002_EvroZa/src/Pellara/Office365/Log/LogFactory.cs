@@ -18,13 +18,16 @@ namespace Pellara.Office365.Log
     }
 
     /// <summary>
-    /// Names the log file of the current job.
+    /// Names the log file of the current job: each job's thread, and the work it hands on, keeps its own.
     /// </summary>
     public static class ThreadData
     {
-        public static string LogFileNameSuffix { get; set; }
+        private static readonly AsyncLocal<string> _logFileNameSuffix = new AsyncLocal<string>();
+        private static readonly AsyncLocal<string> _jobId = new AsyncLocal<string>();
 
-        public static string JobId { get; set; }
+        public static string LogFileNameSuffix { get { return _logFileNameSuffix.Value; } set { _logFileNameSuffix.Value = value; } }
+
+        public static string JobId { get { return _jobId.Value; } set { _jobId.Value = value; } }
     }
 
     public interface ILog

@@ -62,6 +62,7 @@ namespace EvroZa.Network
             List<IArcVersionListItem> versionListItems = new List<IArcVersionListItem>(listItem.File.Versions.Count);
             foreach (var version in listItem.File.Versions)
             {
+                versionListItems.Add(new ArcVersionListItemWithClientObject(listItem, version, arcListItem, listItem.File.UniqueId));
                 TaskManager.InsertTask(() =>
                 {
                     ListItem listItemForVersion = null;

@@ -136,7 +136,7 @@ namespace EvroZa
         {
             IEnumerable<IArcWeb> subWebs = LoadSubWebs(web.Url, web, selectType);
             EnumerableWebSubLists(web, selectType);
-            EnumSubWebs(web.Url, subWebs, parentWeb, selectType);
+            EnumSubWebs(web.Url, subWebs, web, selectType);
         }
 
         protected virtual void EnumSubWebs(UriEx site, IEnumerable<IArcWeb> subWebs, IArcWeb parentWeb, SelectType parentWebSelectType)

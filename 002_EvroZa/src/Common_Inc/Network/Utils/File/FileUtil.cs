@@ -91,6 +91,7 @@ namespace EvroZa.Network.Utils.File
                     }
                     catch (Exception)
                     {
+                        throw;
                     }
                     finally
                     {

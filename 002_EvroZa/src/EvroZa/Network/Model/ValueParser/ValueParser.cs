@@ -355,6 +355,19 @@ namespace EvroZa.Network.Model
 				return JsonConvert.SerializeObject(strings);
 			}
 
+            protected override string SerializeValue(object value, Field field)
+            {
+				if (value is Dictionary<string, object>)
+                {
+					return SerializeDic((Dictionary<string, object>)value);
+                }
+				if (value is TaxonomyFieldValue)
+				{
+					return JsonConvert.SerializeObject(value);
+				}
+				return null;
+            }
+
             protected override string SerializeOtherValue(object value, Field field)
             {
                 if (value == null)
@@ -426,7 +439,7 @@ namespace EvroZa.Network.Model
                 {
 					return null;
                 }
-				if (value.FieldStringOfType == "TaxonomyFieldType")
+				if (value.FieldStringOfType == "TaxonomyFieldType" && value.OtherValue == "Dic")
                 {
 					return DeserializeTax(value.FieldValue);
                 }

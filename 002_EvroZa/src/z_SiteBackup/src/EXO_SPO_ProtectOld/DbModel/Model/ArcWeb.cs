@@ -40,7 +40,7 @@ namespace EvroZa.DbModel
             get; set;
         }
 
-        public uint Language
+        public int Language
         {
             get; set;
         }

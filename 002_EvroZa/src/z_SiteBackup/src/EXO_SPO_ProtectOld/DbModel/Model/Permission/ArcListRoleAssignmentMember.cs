@@ -8,6 +8,7 @@ namespace EvroZa.DbModel.Permission
     public class ArcListRoleAssignmentMember : RoleAssignmentMember
     {
         [Key]
+        [Column(Order = 0)]
         public int ListPId
         {
             get; set;

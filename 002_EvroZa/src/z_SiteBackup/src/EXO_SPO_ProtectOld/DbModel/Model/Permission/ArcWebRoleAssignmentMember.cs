@@ -8,6 +8,7 @@ namespace EvroZa.DbModel.Permission
     public class ArcWebRoleAssignmentMember : RoleAssignmentMember
     {
         [Key]
+        [Column(Order = 0)]
         public int WebPId
         {
             get; set;

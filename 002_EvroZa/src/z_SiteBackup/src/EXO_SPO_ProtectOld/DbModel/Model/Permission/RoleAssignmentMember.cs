@@ -5,6 +5,8 @@ namespace EvroZa.DbModel.Permission
 {
     public class RoleAssignmentMember
     {
+        [Key]
+        [Column(Order = 2)]
         public int Id
         {
             get; set;
