@@ -1,6 +1,6 @@
 // Stands in for System.Management.Automation.Runspaces.RunspaceConfiguration (Windows PowerShell), gone from PowerShell 7:
 // a snap-in added by name becomes a module imported when a runspace opens: Modules/<name> beside the application if there,
-// else <name> on the module path (PSModulePath).
+// else <name> on the module path (PSModulePath). Removing a snap-in that was not added throws, as Windows PowerShell does.
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
@@ -26,7 +26,8 @@ namespace System.Management.Automation.Runspaces
         public void RemovePSSnapIn(string name, out PSSnapInException warning)
         {
             warning = null;
-            snapIns.Remove(name);
+            if (!snapIns.Remove(name))
+                throw new PSArgumentException("Cannot remove the Windows PowerShell snap-in " + name + " because it is not loaded.");
         }
 
         // Lets RunspaceFactory.CreateRunspace(config) and (host, config) bind; a snap-in that cannot be loaded fails Open().

@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text.Json.Nodes;
@@ -220,6 +221,24 @@ namespace Backend.Tests.Exchange
         }
 
         [Fact]
+        public void RestoreMailbox_DayFirstCulture()
+        {
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("en-GB");
+            try
+            {
+                Assert.Equal(0, OpenWithRecoveryDatabase().MountDatabase("RDB1", 30));
+                mw.SetMessageFilters(null, null, null, new DateTime(2026, 1, 13).ToFileTime(), new DateTime(2026, 12, 31).ToFileTime());
+                Assert.Equal(0, mw.RestoreMailbox(Alice, "RDB1", 60));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Equal(new[] { @"\Inbox|a-2", @"\Inbox|a-1", @"\Projects\Apollo|a-3" }, Items(Alice));
+        }
+
+        [Fact]
         public async Task CancelRestoreMailbox()
         {
             Assert.Equal(0, OpenWithRecoveryDatabase().MountDatabase("RDB1", 30));
@@ -229,6 +248,14 @@ namespace Backend.Tests.Exchange
             mw.CancelRestoreMailbox();
             Assert.Equal(55, await restore);
             Assert.Equal(new[] { @"\Inbox|a-2" }, Items(Alice));
+        }
+
+        [Fact]
+        public void DisPose_Exchange2010()
+        {
+            Open((int)ExchangeServerVersion.Ver2010).DisPose();
+            mw = null;
+            Assert.EndsWith("[MonadMgrDlls] Object destoryed", File.ReadAllLines(Path.Combine(AppContext.BaseDirectory, "Logs", "MonadMgrDlls.log")).Last());
         }
 
         [Fact]

@@ -20,7 +20,7 @@ namespace MonadMgrDlls
                 }
                 s2 += s1[i].ToString();
             }
-            return count = Convert.ToInt64(s2);
+            return count = s2.Length == 0 ? 0 : Convert.ToInt64(s2, nRidx);
         }
         static int charToInt(char c)
         {

@@ -155,10 +155,10 @@ namespace MonadMgrDlls
                 m_rspc.Close();
             }
 
-            if (m_rc != null)
+            if (m_rc != null && m_bInit)
             {
                 PSSnapInException warning = null;
-                m_rc.RemovePSSnapIn("Microsoft.Exchange.Management.PowerShell.Admin", out warning);
+                m_rc.RemovePSSnapIn(m_iExchVersion == (int)ExchangeServerVersion.Ver2007_Original ? "Microsoft.Exchange.Management.PowerShell.Admin" : "Microsoft.Exchange.Management.PowerShell.E2010", out warning);
             }
 
 
@@ -221,8 +221,8 @@ namespace MonadMgrDlls
             DateTime dtEndTime = DateTime.FromFileTime(llEndTime);
 
             // Generate the parameter string including message filtering information.
-            Params += " -StartDate " + "'" + dtStartTime.ToString() + "'" + " ";
-            Params += " -EndDate" + " '" + dtEndTime.ToString() + "'" + " ";
+            Params += " -StartDate " + "'" + dtStartTime.ToString(System.Globalization.CultureInfo.InvariantCulture) + "'" + " ";
+            Params += " -EndDate" + " '" + dtEndTime.ToString(System.Globalization.CultureInfo.InvariantCulture) + "'" + " ";
             if (SubjectKeywordsArray != null && SubjectKeywordsArray.Length != 0)
             {
                 Params += " -SubjectKeywords ";
