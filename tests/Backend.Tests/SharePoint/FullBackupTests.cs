@@ -27,6 +27,7 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(0, _site.Backup(true, dest));
 
             Assert.Equal(new[] { "Demo:", "Team:Demo" }, SampleSite.Query(dest, WebDb, "select w.Title || ':' || ifnull(p.Title, '') from ArcWeb w left join ArcWeb p on p.PID = w.ParentWebPId order by w.PID"));
+            Assert.Equal(new[] { "1033", "1033" }, SampleSite.Query(dest, WebDb, "select Language from ArcWeb order by PID"));
             Assert.Equal(new[] { "Announcements:Team", "Customers:Demo", "Documents:Demo", "Projects:Demo" }, SampleSite.Query(dest, WebDb, "select l.Title || ':' || w.Title from ArcList l join ArcWeb w on w.PID = l.ParentWebPId order by l.Title"));
             Assert.Equal(new[] { "Ana Lopez", "Demo Admin" }, SampleSite.Query(dest, WebDb, "select Title from ArcUser order by Title"));
             Assert.Equal(new[] { "Demo Members", "Demo Owners", "Demo Visitors" }, SampleSite.Query(dest, WebDb, "select Title from ArcGroup order by Title"));
@@ -73,6 +74,30 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(new[] { "Demo", "Team" }, SampleSite.Query(team, WebDb, "select Title from ArcWeb order by PID"));
             Assert.Equal(new[] { "Announcements" }, SampleSite.Query(team, WebDb, "select Title from ArcList"));
             Assert.Empty(Downloaded(team));
+        }
+
+        [Fact]
+        public void PersonalLibrariesAndTaxonomyValuesAreBackedUp()
+        {
+            JObject site = JObject.Parse(File.ReadAllText(_site.SiteFile));
+            JObject personal = (JObject)site.SelectToken("RootWeb.Lists[?(@.Title == 'Documents')]").DeepClone();
+            personal["Id"] = Guid.NewGuid();
+            personal["Title"] = "Personal";
+            personal["BaseTemplate"] = 700;
+            personal["RootFolder"] = new JObject { ["UniqueId"] = Guid.NewGuid(), ["ServerRelativeUrl"] = "/sites/demo/Personal" };
+            personal["Items"] = new JArray();
+            ((JArray)site["RootWeb"]["Lists"]).Add(personal);
+            JObject projects = (JObject)site.SelectToken("RootWeb.Lists[?(@.Title == 'Projects')]");
+            ((JArray)projects["Fields"]).Add(new JObject { ["Id"] = Guid.NewGuid(), ["InternalName"] = "Topic", ["StaticName"] = "Topic", ["Title"] = "Topic", ["TypeAsString"] = "TaxonomyFieldType" });
+            projects["Items"][0]["FieldValues"]["Topic"] = new JObject { ["Label"] = "Web", ["TermGuid"] = Guid.NewGuid().ToString(), ["WssId"] = 3 };
+            File.WriteAllText(_site.SiteFile, site.ToString());
+            string dest = _site.Sub("shapes");
+
+            Assert.Equal(0, _site.Backup(true, dest));
+
+            Assert.Contains("Personal", SampleSite.Query(dest, WebDb, "select Title from ArcList"));
+            var values = JArray.Parse(SampleSite.Query(dest, SampleSite.ProjectsId, "select FieldValues from ArcListItemData where ListItemId = 1").Single());
+            Assert.Contains("\"Label\":\"Web\"", (string)values.Single(v => (string)v["FieldKey"] == "Topic")["FieldValue"]);
         }
 
         [Fact]

@@ -43,8 +43,10 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(new DateTime(2026, 11, 6, 10, 0, 0), (DateTime)Item(projects, "Mail migration")["FieldValues"]["Modified"]);
             Assert.Equal("Scope: new home page, shop, blog.\n", Text(relaunch["Attachments"].Single(a => (string)a["FileName"] == "spec.txt")));
             Assert.Equal(new[] { "Mail migration", "Warehouse audit", "Website relaunch" }, projects["Items"].Select(i => (string)i["FieldValues"]["Title"]).OrderBy(t => t));
+            Assert.NotEmpty(projects["RootFolder"]["UniqueContentTypeOrder"]);
 
             JObject documents = List("Documents");
+            Assert.Equal("/sites/demo/Shared Documents", (string)documents["RootFolder"]["ServerRelativeUrl"]);
             Assert.Equal(1, (int)Item(documents, "Reports")["FileSystemObjectType"]);
             JToken budget = Item(documents, "Budget.csv")["File"];
             Assert.EndsWith("/Reports/Budget.csv", (string)Item(documents, "Budget.csv")["FieldValues"]["FileRef"]);
