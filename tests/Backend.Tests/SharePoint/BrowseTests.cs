@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
+using Pellara.Office365.Log;
 using SharePointCom;
 using Xunit;
 
@@ -70,6 +72,45 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(4, _site.Progress.Keys.Count(k => k == "BackupListCurrentCount"));
             Assert.Contains("DownloadFileCurrentCount", _site.Progress.Keys);
             Assert.Contains("TransferDataSize", _site.Progress.Keys);
+        }
+
+        [Fact]
+        public void DatabaseVersionZeroBrowsesABackupWithTheOldImplementation()
+        {
+            string backup = _site.Sub("bk");
+            Assert.Equal(0, _site.Backup(true, backup));
+            string oldLog = Path.Combine(AppContext.BaseDirectory, "Logs", "Browser_Restore_.log");
+            File.Delete(oldLog);
+
+            _site.Com.SetDbVersion(0);
+            ISharePointObjectCollection children;
+            Assert.Equal(0, _site.Com.BrowseChildrenForRestore(backup, new SharePointObject(), out children));
+
+            Assert.True(File.Exists(oldLog));
+            children.ResetPosition();
+            Assert.Equal("Demo", children.GetNext().Title);
+        }
+
+        [Fact]
+        public void JobsOnTwoThreadsEachLogToTheirOwnFile()
+        {
+            var bothNamed = new Barrier(2);
+            Thread[] jobs = new[] { "SP365_Job_A", "SP365_Job_B" }.Select(name => new Thread(() =>
+            {
+                ThreadData.LogFileNameSuffix = name;
+                bothNamed.SignalAndWait();
+                LogFactory.LogInstance.WriteInfo("line of " + name);
+            })).ToArray();
+            Array.ForEach(jobs, job => job.Start());
+            Array.ForEach(jobs, job => job.Join());
+
+            foreach (string name in new[] { "SP365_Job_A", "SP365_Job_B" })
+            {
+                string log = Path.Combine(AppContext.BaseDirectory, "Logs", name + ".log");
+                Assert.True(File.Exists(log));
+                Assert.All(File.ReadAllLines(log), line => Assert.EndsWith("line of " + name, line));
+                File.Delete(log);
+            }
         }
 
         [Fact]

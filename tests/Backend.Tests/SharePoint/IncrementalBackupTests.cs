@@ -25,12 +25,7 @@ namespace Backend.Tests.SharePoint
         public void IncrementalBackupWritesTheChangesAndFetchesOnlyChangedFiles()
         {
             string dest = FullBackupWithoutFiles();
-            var password = new SecureString();
-            foreach (char c in SampleSite.Password)
-            {
-                password.AppendChar(c);
-            }
-            using (var context = new ClientContext(SampleSite.Url) { Credentials = new SharePointOnlineCredentials(SampleSite.User, password) })
+            using (ClientContext context = Context())
             {
                 ListItem item = context.Web.Lists.GetByTitle("Customers").AddItem(new ListItemCreationInformation());
                 item["Title"] = "Contoso";
@@ -65,6 +60,22 @@ namespace Backend.Tests.SharePoint
         }
 
         [Fact]
+        public void IncrementalBackupWhoseChangedListsAllFailFails()
+        {
+            string dest = FullBackupWithoutFiles();
+            using (ClientContext context = Context())
+            {
+                ListItem item = context.Web.Lists.GetByTitle("Customers").AddItem(new ListItemCreationInformation());
+                item["Title"] = "Contoso";
+                item.Update();
+                context.ExecuteQuery();
+            }
+            System.IO.File.WriteAllText(Path.Combine(dest, CustomersId + "_Catalog.sqlite"), "not a catalog");
+
+            Assert.Equal(-1, _site.Backup(false, dest));
+        }
+
+        [Fact]
         public void IncrementalBackupFetchesAFileThatFailedInTheLastBackup()
         {
             JObject site = JObject.Parse(System.IO.File.ReadAllText(_site.SiteFile));
@@ -82,6 +93,16 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(new[] { "1.0_Notes.md" }, Downloaded(dest));
             Assert.Contains("Notes.md", SampleSite.Query(dest, SampleSite.DocumentsId, "select Name from ArcFile"));
             Assert.Empty(SampleSite.Query(dest, Guid.Empty.ToString(), "select ListItemId from ArcListItemIncomplete"));
+        }
+
+        private static ClientContext Context()
+        {
+            var password = new SecureString();
+            foreach (char c in SampleSite.Password)
+            {
+                password.AppendChar(c);
+            }
+            return new ClientContext(SampleSite.Url) { Credentials = new SharePointOnlineCredentials(SampleSite.User, password) };
         }
 
         /// <summary>A full backup of the site; its downloaded files are removed, so what is there afterwards is what the next job fetched.</summary>
