@@ -1,7 +1,9 @@
 using System;
+using System.Data.Entity;
 using System.Data.SQLite;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using EvroZa.Db;
 using EvroZa.DbModel;
 using Pellara.Office365.Exchange.DbUtil;
@@ -83,6 +85,48 @@ namespace Backend.Tests.Catalog
             {
                 Assert.Equal(12, db.Context.ArcUsers.Single().Id);
             }
+        }
+
+        [Fact]
+        public void ACommitThatFailsReleasesTheCatalogForOtherThreads()
+        {
+            new SharePointDbAccessForBackup().SaveArcUsers(new[] { new ArcUser { Id = 12, Title = "Ann" } }, SharePointDbContextPool.ListIdForWeb);
+            var failed = new ManualResetEventSlim();
+            var done = new ManualResetEventSlim();
+            var failing = new Thread(() =>
+            {
+                var db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb);
+                var transaction = db.UsingTransaction();
+                var copy = db.WebContext.ArcUsers.Add(new ArcUser { Id = 12, Title = "Ann" });
+                transaction.IsSuccess = true;
+                try
+                {
+                    transaction.Dispose();
+                }
+                catch (Exception)
+                {
+                    db.Context.Entry(copy).State = EntityState.Detached;
+                }
+                failed.Set();
+                done.Wait();
+            });
+            var next = new Thread(() =>
+            {
+                using (var db = SharePointDbContextPool.Instance.GetDbContextForWeb(SharePointDbContextPool.ListIdForWeb))
+                using (var transaction = db.UsingTransaction())
+                {
+                    transaction.IsSuccess = true;
+                }
+            }) { IsBackground = true };
+
+            failing.Start();
+            failed.Wait();
+            next.Start();
+            bool nextFinished = next.Join(TimeSpan.FromSeconds(10));
+            done.Set();
+            failing.Join();
+
+            Assert.True(nextFinished);
         }
     }
 }
