@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using EvroZa.Network.Utils.File;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -116,6 +117,16 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(new[] { "2", "3" }, SampleSite.Query(dest, SampleSite.ProjectsId, "select Id from ArcListItem order by Id"));
             Assert.Equal(4, Downloaded(dest).Count);
             Assert.Contains("Warning_DownloadFileFail_Generic", _site.Progress.Keys);
+        }
+
+        [Fact]
+        public void ADownloadThatCannotBeCopiedToItsPlaceIsReported()
+        {
+            string temp = FileUtil.InsertDownloadFile(Path.Combine(_site.Folder, "missing", "a.txt"));
+            File.WriteAllText(temp, "data");
+            long size;
+
+            Assert.ThrowsAny<IOException>(() => FileUtil.DownloadFinished(temp, out size));
         }
 
         [Fact]
