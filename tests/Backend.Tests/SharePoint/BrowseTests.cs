@@ -94,8 +94,11 @@ namespace Backend.Tests.SharePoint
         [Fact]
         public void JobsOnTwoThreadsEachLogToTheirOwnFile()
         {
+            string[] names = { "SP365_Job_A", "SP365_Job_B" };
+            Func<string, string> log = name => Path.Combine(AppContext.BaseDirectory, "Logs", name + ".log");
+            Array.ForEach(names, name => File.Delete(log(name)));
             var bothNamed = new Barrier(2);
-            Thread[] jobs = new[] { "SP365_Job_A", "SP365_Job_B" }.Select(name => new Thread(() =>
+            Thread[] jobs = names.Select(name => new Thread(() =>
             {
                 ThreadData.LogFileNameSuffix = name;
                 bothNamed.SignalAndWait();
@@ -104,12 +107,10 @@ namespace Backend.Tests.SharePoint
             Array.ForEach(jobs, job => job.Start());
             Array.ForEach(jobs, job => job.Join());
 
-            foreach (string name in new[] { "SP365_Job_A", "SP365_Job_B" })
+            foreach (string name in names)
             {
-                string log = Path.Combine(AppContext.BaseDirectory, "Logs", name + ".log");
-                Assert.True(File.Exists(log));
-                Assert.All(File.ReadAllLines(log), line => Assert.EndsWith("line of " + name, line));
-                File.Delete(log);
+                Assert.True(File.Exists(log(name)));
+                Assert.All(File.ReadAllLines(log(name)), line => Assert.EndsWith("line of " + name, line));
             }
         }
 
