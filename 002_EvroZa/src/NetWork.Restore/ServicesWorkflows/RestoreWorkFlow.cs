@@ -439,7 +439,7 @@ namespace EvroZa
             info.TemplateFeatureId = listInDb.TemplateFeatureId;
             info.TemplateType = listInDb.BaseTemplate;
             info.Title = listTitle;
-            info.Url = listName;
+            info.Url = ListExtension.IsDocument(listInDb.BaseTemplate) ? listName : "Lists/" + listName;
             info.DataSourceProperties = listInDb.DataSource.ConvertStrToDataSource();
             return info;
         }
