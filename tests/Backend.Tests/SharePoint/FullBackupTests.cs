@@ -3,6 +3,9 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using EvroZa.Network.Utils.File;
+using EvroZa.Util;
+using Pellara.Office365.Exchange.Ex;
+using Pellara.Office365.ThreadEx;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -117,6 +120,21 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(new[] { "2", "3" }, SampleSite.Query(dest, SampleSite.ProjectsId, "select Id from ArcListItem order by Id"));
             Assert.Equal(4, Downloaded(dest).Count);
             Assert.Contains("Warning_DownloadFileFail_Generic", _site.Progress.Keys);
+        }
+
+        [Fact]
+        public void ATaskThatStopsTheJobStopsTheTasksAfterIt()
+        {
+            bool ran = false;
+            using (var manager = new EnumSiteForTreeTaskManager(1, "Stop"))
+            {
+                manager.InsertTask(() => { throw new Office365ExistException("stop", ThreadTerminateReason.ExistThread); }, TaskType.List, "Stop");
+                manager.Wait();
+                Assert.Throws<Office365ExistException>(() => manager.InsertTask(() => ran = true, TaskType.List, "After"));
+                manager.Wait();
+            }
+
+            Assert.False(ran);
         }
 
         [Fact]

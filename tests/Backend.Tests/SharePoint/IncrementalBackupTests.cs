@@ -59,9 +59,12 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(4, SampleSite.Query(dest, SampleSite.DocumentsId, "select Id from ArcListItem").Length);
         }
 
-        [Fact]
-        public void IncrementalBackupWhoseChangedListsAllFailFails()
+        [Theory]
+        [InlineData(1)]
+        [InlineData(0)]
+        public void IncrementalBackupWhoseChangedListsAllFailFails(int dbVersion)
         {
+            _site.Com.SetDbVersion(dbVersion);
             string dest = FullBackupWithoutFiles();
             using (ClientContext context = Context())
             {

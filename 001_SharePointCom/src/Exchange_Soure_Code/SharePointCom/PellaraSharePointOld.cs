@@ -456,6 +456,12 @@ namespace SharePointCom
                         workFlow.DoBackup(rootSiteUrl);
 
                         obj.CopyTempToCurrentCatalog(localDestFolder, true, true);
+
+                        // an incremental run with no changed list backs up none, and only failed lists fail it
+                        if (FullBackupWorkFlow.m_BackupListFailedCount > 0 && workFlow.IsAllListBackupFailed())
+                        {
+                            result = -1;
+                        }
                     }
 
                     sp.Stop();
