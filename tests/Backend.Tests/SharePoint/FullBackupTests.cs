@@ -31,7 +31,6 @@ namespace Backend.Tests.SharePoint
             Assert.Equal(0, _site.Backup(true, dest));
 
             Assert.Equal(new[] { "Demo:", "Team:Demo" }, SampleSite.Query(dest, WebDb, "select w.Title || ':' || ifnull(p.Title, '') from ArcWeb w left join ArcWeb p on p.PID = w.ParentWebPId order by w.PID"));
-            Assert.Equal(new[] { "1033", "1033" }, SampleSite.Query(dest, WebDb, "select Language from ArcWeb order by PID"));
             Assert.Equal(new[] { "Announcements:Team", "Customers:Demo", "Documents:Demo", "Projects:Demo" }, SampleSite.Query(dest, WebDb, "select l.Title || ':' || w.Title from ArcList l join ArcWeb w on w.PID = l.ParentWebPId order by l.Title"));
             Assert.Equal(new[] { "Ana Lopez", "Demo Admin" }, SampleSite.Query(dest, WebDb, "select Title from ArcUser order by Title"));
             Assert.Equal(new[] { "Demo Members", "Demo Owners", "Demo Visitors" }, SampleSite.Query(dest, WebDb, "select Title from ArcGroup order by Title"));

@@ -133,7 +133,7 @@ namespace EvroZa
                 EnableMinimalDownload = web.EnableMinimalDownload,
                 Id = web.Id,
                 IsMultilingual = web.IsMultilingual,
-                Language = (int)web.Language,
+                Language = web.Language,
                 LastItemModifiedDate = web.LastItemModifiedDate,
                 LastItemUserModifiedDate = localServer ? DateTime.MinValue : web.LastItemUserModifiedDate,
                 MasterUrl = web.MasterUrl,

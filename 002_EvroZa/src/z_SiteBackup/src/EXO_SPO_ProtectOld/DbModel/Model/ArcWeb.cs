@@ -40,7 +40,7 @@ namespace EvroZa.DbModel
             get; set;
         }
 
-        public int Language
+        public uint Language
         {
             get; set;
         }
