@@ -54,7 +54,7 @@ namespace EvroZa
 
 		public RestoreToDiskWorkFlow(string localSession, string localDestFolder, Restore.RestoreOption restoreOption, Util.SelectedItemInUrlCollection selectItems)
 		{
-			m_LocalSession = localSession.TrimEnd(new char[1] { '\\' });
+			m_LocalSession = localSession.TrimEnd('\\');
 			m_LocalDestFolder = localDestFolder + "\\Restore_" + DateTime.Now.ToString("yyyyMMddHHmmss");
 			m_RestoreOption = restoreOption;
 			m_SelectItems = selectItems;
@@ -103,21 +103,21 @@ namespace EvroZa
 					}
 				}
 				LogRestoreFiles();
-				foreach (CopyFileInfo item2 in m_listRestoreFilesFromTo)
+				foreach (CopyFileInfo copyFileInfo in m_listRestoreFilesFromTo)
 				{
 					Util.ProgressManager.Instance.IsJobCanceled();
 					Util.ExceptionHandlerFactory.Instance.IsCanceled();
-					string parentDirectory = IOEx.GetParentDirectory(item2.m_To);
+					string parentDirectory = IOEx.GetParentDirectory(copyFileInfo.m_To);
 					if (!IOEx.DirectoryExist(parentDirectory))
 					{
 						IOEx.CreateDirectory(parentDirectory);
 					}
-					LogFactory.LogInstance.WriteInfo(string.Format("Copy file start, {0}", item2.m_From));
-					if (0L == IOEx.FileCopy(item2.m_From, item2.m_To, false))
+					LogFactory.LogInstance.WriteInfo(string.Format("Copy file start, {0}", copyFileInfo.m_From));
+					if (0L == IOEx.FileCopy(copyFileInfo.m_From, copyFileInfo.m_To, false))
 					{
 						isHasErrorWhenCopyFile = true;
 					}
-					LogFactory.LogInstance.WriteInfo(string.Format("Copy file end, {0}", item2.m_From));
+					LogFactory.LogInstance.WriteInfo(string.Format("Copy file end, {0}", copyFileInfo.m_From));
 				}
 				LogFactory.LogInstance.WriteInfo(string.Format("RestoreFile end"));
 				Util.ProgressManager.Instance.RestoreListItems_RestoreListCount(m_RestoreListGuid.Count().ToString());
@@ -170,28 +170,28 @@ namespace EvroZa
 		{
 			foreach (DbModel.ArcListItem item in DbAccess.GetListItemsByItemPid(listId, listItemPid))
 			{
-				if (item.FileSystemObjectType == 1)
+				if (item.FileSystemObjectType == (int)FileSystemObjectType.Folder)
 				{
-					foreach (DbModel.ArcListItem item2 in DbAccess.GetArcListItemsInFolderByFileUrl(item.ParentListId, item))
+					foreach (DbModel.ArcListItem itemInFolder in DbAccess.GetArcListItemsInFolderByFileUrl(item.ParentListId, item))
 					{
-						foreach (DbModel.ArcFile item3 in DbAccess.GetArcFileByListPidAndListItemId(item.ParentListId, item2.ParentListPId, item2.Id))
+						foreach (DbModel.ArcFile arcFile in DbAccess.GetArcFileByListPidAndListItemId(item.ParentListId, itemInFolder.ParentListPId, itemInFolder.Id))
 						{
-							AddFileInfo_For_FileWithVersion(item3, item);
+							AddFileInfo_For_FileWithVersion(arcFile, item);
 						}
 					}
 					continue;
 				}
-				if (item.FileSystemObjectType != 0)
+				if (item.FileSystemObjectType != (int)FileSystemObjectType.File)
 				{
 					continue;
 				}
-				foreach (DbModel.ArcFile item4 in DbAccess.GetArcFileByListPidAndListItemId(item.ParentListId, item.ParentListPId, item.Id))
+				foreach (DbModel.ArcFile arcFile in DbAccess.GetArcFileByListPidAndListItemId(item.ParentListId, item.ParentListPId, item.Id))
 				{
-					AddFileInfo_For_FileWithVersion(item4, item);
+					AddFileInfo_For_FileWithVersion(arcFile, item);
 				}
-				foreach (DbModel.ArcAttachment item5 in DbAccess.GetListItemAttachmentsByListPidAndListItemId(item.ParentListId, item.ParentListPId, item.Id))
+				foreach (DbModel.ArcAttachment attachment in DbAccess.GetListItemAttachmentsByListPidAndListItemId(item.ParentListId, item.ParentListPId, item.Id))
 				{
-					AddFileInfo_For_Attachment(item5);
+					AddFileInfo_For_Attachment(attachment);
 				}
 			}
 			if (!m_RestoreListGuid.Contains(listId))
@@ -202,35 +202,35 @@ namespace EvroZa
 
 		private IEnumerable<DbModel.ArcFileVersion> GetFileVersions(Guid listId, long filePid)
 		{
-			if (!_fileVersionCache.TryGetValue(listId, out var value))
+			if (!_fileVersionCache.TryGetValue(listId, out var versionsOfList))
 			{
-				value = new Dictionary<long, List<DbModel.ArcFileVersion>>();
-				foreach (DbModel.ArcFileVersion fileVersionsOfList in DbAccess.GetFileVersionsOfList(listId))
+				versionsOfList = new Dictionary<long, List<DbModel.ArcFileVersion>>();
+				foreach (DbModel.ArcFileVersion fileVersion in DbAccess.GetFileVersionsOfList(listId))
 				{
-					if (!value.TryGetValue(fileVersionsOfList.FilePId, out var value2))
+					if (!versionsOfList.TryGetValue(fileVersion.FilePId, out var versionsOfFile))
 					{
-						value2 = new List<DbModel.ArcFileVersion>(8);
-						value.Add(fileVersionsOfList.FilePId, value2);
+						versionsOfFile = new List<DbModel.ArcFileVersion>(8);
+						versionsOfList.Add(fileVersion.FilePId, versionsOfFile);
 					}
-					value2.Add(fileVersionsOfList);
+					versionsOfFile.Add(fileVersion);
 				}
-				_fileVersionCache.Add(listId, value);
+				_fileVersionCache.Add(listId, versionsOfList);
 			}
-			if (!value.TryGetValue(filePid, out var value3))
+			if (!versionsOfList.TryGetValue(filePid, out var fileVersions))
 			{
 				return new List<DbModel.ArcFileVersion>(0);
 			}
-			return value3;
+			return fileVersions;
 		}
 
 		private DbModel.ArcListItem GetListItem(Guid listId, int listItemId)
 		{
-			if (!_folderIdToFolderItem.TryGetValue(listId, out var value))
+			if (!_folderIdToFolderItem.TryGetValue(listId, out var folders))
 			{
-				value = CollectionUtil.Dic_ConvertToDictionary(DbAccess.GetArcListItemByType(listId, 1), (DbModel.ArcListItem m) => m.Id);
-				_folderIdToFolderItem.Add(listId, value);
+				folders = CollectionUtil.Dic_ConvertToDictionary(DbAccess.GetArcListItemByType(listId, (int)FileSystemObjectType.Folder), (DbModel.ArcListItem m) => m.Id);
+				_folderIdToFolderItem.Add(listId, folders);
 			}
-			return value[listItemId];
+			return folders[listItemId];
 		}
 
 		protected string GetListItemDirUrl(DbModel.ArcListItem listItemInDb)
@@ -244,24 +244,24 @@ namespace EvroZa
 
 		protected string GetListItemFileUrl(DbModel.ArcListItem listItemInDb)
 		{
-			string text;
+			string dirUrl;
 			if (listItemInDb.FolderPId == 0)
 			{
-				text = listItemInDb.FileDirUrl;
+				dirUrl = listItemInDb.FileDirUrl;
 			}
 			else
 			{
 				DbModel.ArcListItem listItem = GetListItem(listItemInDb.ParentListId, listItemInDb.FolderPId);
-				text = GetListItemFileUrl(listItem);
+				dirUrl = GetListItemFileUrl(listItem);
 			}
-			return $"{text}/{listItemInDb.FileName}";
+			return $"{dirUrl}/{listItemInDb.FileName}";
 		}
 
 		private void AddFileInfo_For_FileWithVersion(DbModel.ArcFile arcFile, DbModel.ArcListItem arcListItem)
 		{
 			string fileName = arcFile.Name;
 			string fileDir;
-			if (arcListItem.FileSystemObjectType == 1)
+			if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
 			{
 				fileDir = arcListItem.FileUrl;
 			}
@@ -298,16 +298,16 @@ namespace EvroZa
 			}
 			else if (m_RestoreOption.VersionOption == EvroZa.Restore.RestoreVersionOption.Latest)
 			{
-				foreach (CopyFileInfo item2 in listLatestFiles)
+				foreach (CopyFileInfo item in listLatestFiles)
 				{
-					AddToRestoreFilesList(item2);
+					AddToRestoreFilesList(item);
 				}
 			}
 			else if (m_RestoreOption.VersionOption == EvroZa.Restore.RestoreVersionOption.LatestMajor)
 			{
-				foreach (CopyFileInfo item3 in listLatestMajorFiles)
+				foreach (CopyFileInfo item in listLatestMajorFiles)
 				{
-					AddToRestoreFilesList(item3);
+					AddToRestoreFilesList(item);
 				}
 			}
 		}
@@ -324,36 +324,35 @@ namespace EvroZa
 
 		private double GetLatestMajorVersion(List<double> listAllVersions)
 		{
-			double num = -1.0;
-			int num2 = 0;
+			double latestMajorVersion = -1.0;
+			int majorVersion = 0;
 			int i = 0;
 			while (i < listAllVersions.Count)
 			{
-				double num3 = listAllVersions[i];
-				num2 = (int)num3;
-				if (num3 - (double)num2 > 0.0)
+				double version = listAllVersions[i];
+				majorVersion = (int)version;
+				if (version - majorVersion > 0.0)
 				{
-					listAllVersions.Remove(num3);
+					listAllVersions.Remove(version);
 				}
 				else
 				{
-					if (num3 > num)
+					if (version > latestMajorVersion)
 					{
-						num = num3;
+						latestMajorVersion = version;
 					}
 					i++;
 				}
 			}
-			return num;
+			return latestMajorVersion;
 		}
 
 		private void AddFileInfo_For_Attachment(DbModel.ArcAttachment attachment)
 		{
 			CopyFileInfo copyFileInfo = new CopyFileInfo();
-			string text = attachment.ServerRelativeUrl;
-			text.LastIndexOf('/');
-			copyFileInfo.m_From = $"{m_LocalSession}{text}";
-			copyFileInfo.m_To = $"{m_LocalDestFolder}{text}";
+			string serverRelativeUrl = attachment.ServerRelativeUrl;
+			copyFileInfo.m_From = $"{m_LocalSession}{serverRelativeUrl}";
+			copyFileInfo.m_To = $"{m_LocalDestFolder}{serverRelativeUrl}";
 			copyFileInfo.m_From = copyFileInfo.m_From.Replace("/", "\\");
 			copyFileInfo.m_To = copyFileInfo.m_To.Replace("/", "\\");
 			copyFileInfo.m_To = ChangePathFromItemIdToItemDisplayName(copyFileInfo.m_To, attachment);
@@ -362,30 +361,30 @@ namespace EvroZa
 
 		private string ChangePathFromItemIdToItemDisplayName(string fileFullPath, DbModel.ArcAttachment attachment)
 		{
-			string text = fileFullPath;
+			string path = fileFullPath;
 			foreach (DbModel.ArcListItem item in DbAccess.GetListItemsByListPidAndItelId(attachment.ListId, attachment.ListPId, attachment.ListItemId))
 			{
 				string displayName = item.DisplayName;
 				string fileName = attachment.FileName;
-				text = IOEx.GetParentDirectory(fileFullPath);
-				int num = text.LastIndexOfAny(new char[2] { '\\', '/' });
-				text = text.Remove(num + 1);
-				text = $"{text}{displayName}\\{fileName}";
+				path = IOEx.GetParentDirectory(fileFullPath);
+				int lastSeparator = path.LastIndexOfAny(new[] { '\\', '/' });
+				path = path.Remove(lastSeparator + 1);
+				path = $"{path}{displayName}\\{fileName}";
 			}
-			return text;
+			return path;
 		}
 
 		private void AddToRestoreFilesList(CopyFileInfo copyFileInfo)
 		{
-			bool flag = false;
+			bool isListed = false;
 			foreach (CopyFileInfo item in m_listRestoreFilesFromTo)
 			{
 				if (item.m_From == copyFileInfo.m_From && item.m_To == copyFileInfo.m_To)
 				{
-					flag = true;
+					isListed = true;
 				}
 			}
-			if (!flag)
+			if (!isListed)
 			{
 				m_listRestoreFilesFromTo.Add(copyFileInfo);
 			}
