@@ -19,8 +19,8 @@ namespace EvroZa
 
         public DefaultArcListServiceForBackup(UriEx rootUri)
         { 
-            ListServiceForMetaData = NetworkServiceFactory.NewArcListServiceForBackupClientdata(rootUri);
-            ListServiceForClientData = NetworkServiceFactory.NewArcListServiceForBackupMetadata(rootUri);
+            ListServiceForMetaData = NetworkServiceFactory.NewArcListServiceForBackupMetadata(rootUri);
+            ListServiceForClientData = NetworkServiceFactory.NewArcListServiceForBackupClientdata(rootUri);
             DataCache = Utils.DataCache.Instance;
             RootUri = rootUri;
         }

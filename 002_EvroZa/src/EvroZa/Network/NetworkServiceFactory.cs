@@ -14,7 +14,7 @@ namespace EvroZa.Network
         {
             return new DefaultArcWebServiceForBackup(rootUrl);
         }
-        public static IArcListServiceForMetaData NewArcListServiceForBackupClientdata(UriEx rootUrl)
+        public static IArcListServiceForMetaData NewArcListServiceForBackupMetadata(UriEx rootUrl)
         {
             return new DefaultArcListServiceForBackup(rootUrl);
         }
@@ -22,7 +22,7 @@ namespace EvroZa.Network
         {
             return new DataConvertToArc();
         }
-        public static IArcListServiceForClientData NewArcListServiceForBackupMetadata(UriEx rootUrl)
+        public static IArcListServiceForClientData NewArcListServiceForBackupClientdata(UriEx rootUrl)
         {
             return new DefaultArcListServiceForBackup(rootUrl);
         }
