@@ -91,11 +91,11 @@ namespace EvroZa
             fileVersions = null;
             if (parentList.IsDocument() && item.HasFile)
             {
-                var listItemService = (item as ArcListItemWithClientObject).ClientObject as ListItem;
-                arcFile = ConvertCSOMToArc(listItemService.File, parentWeb, parentList, item) as ArcModel.ArcFile;
-                fileVersions = new Dictionary<int, ArcModel.ArcFileVersion>(listItemService.File.Versions.Count);
+                var clientListItem = (item as ArcListItemWithClientObject).ClientObject as ListItem;
+                arcFile = ConvertCSOMToArc(clientListItem.File, parentWeb, parentList, item) as ArcModel.ArcFile;
+                fileVersions = new Dictionary<int, ArcModel.ArcFileVersion>(clientListItem.File.Versions.Count);
                 {
-                    foreach (FileVersion fileVersion in listItemService.File.Versions)
+                    foreach (FileVersion fileVersion in clientListItem.File.Versions)
                     {
                         var version = ConvertCSOMToArc(fileVersion, parentWeb, parentList, item, arcFile) as ArcModel.ArcFileVersion;
                         fileVersions.Add(version.ID, version);
@@ -105,14 +105,14 @@ namespace EvroZa
 
             if(item.HasAttachments)
             {
-                var listItemService = (item as ArcListItemWithClientObject).ClientObject as ListItem;
+                var clientListItem = (item as ArcListItemWithClientObject).ClientObject as ListItem;
                 int i = 0;
-                arcAttachments = new List<ArcModel.ArcAttachment>(listItemService.AttachmentFiles.Count);
-                foreach (Attachment attachment in listItemService.AttachmentFiles)
+                arcAttachments = new List<ArcModel.ArcAttachment>(clientListItem.AttachmentFiles.Count);
+                foreach (Attachment attachment in clientListItem.AttachmentFiles)
                 {
-                    var version = ConvertCSOMToArc(attachment, parentWeb, parentList, item) as ArcModel.ArcAttachment;
-                    version.OrderN = i++;
-                    arcAttachments.Add(version);
+                    var arcAttachment = ConvertCSOMToArc(attachment, parentWeb, parentList, item) as ArcModel.ArcAttachment;
+                    arcAttachment.OrderN = i++;
+                    arcAttachments.Add(arcAttachment);
                 }
             }
 

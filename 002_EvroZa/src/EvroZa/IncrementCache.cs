@@ -99,7 +99,7 @@ namespace EvroZa
             foreach (var web in webs) {
                 var webChangeToken = _allWebChangeToken.Where(m => m.WebId == web.Id).FirstOrDefault();
                 if (webChangeToken != null) {
-                    string newChangeToken = NetWorkService.QuerySiteChange(rootUrl, (UriEx)web.Url, webChangeToken.StringValue, selectedTree);
+                    string newChangeToken = NetWorkService.QuerySiteChange(rootUrl, web.Url, webChangeToken.StringValue, selectedTree);
                     dic.Add(web.Id, newChangeToken);
                 }
             }
@@ -115,11 +115,11 @@ namespace EvroZa
                 reason = reason | changeReason;
             }
 
-            if (_allWebIncompleted.ContainsKey((UriEx)webUrl)) {
+            if (_allWebIncompleted.ContainsKey(webUrl)) {
                 reason = reason | ChangeReason.Incompleted;
             }
 
-            if (isContainsPlanChanged && _addWebsForPlanChanged.Contains((UriEx)webUrl)) {
+            if (isContainsPlanChanged && _addWebsForPlanChanged.Contains(webUrl)) {
                 reason = reason | ChangeReason.AddInPlan;
             }
 

@@ -12,7 +12,7 @@ namespace EvroZa.Model
         /// <param name="adminName"></param>
         /// <returns>if current web doesn't in the current site, return false</returns>
         public static bool IsSupport(this IArcWeb web,Pellara.Office365.Util.UriEx rootUrl, string adminName) {
-            if (web.Url.IndexOf((string)rootUrl) < 0)
+            if (web.Url.IndexOf(rootUrl) < 0)
             {
                 return false;
             }

@@ -52,8 +52,7 @@ namespace EvroZa.Network
             ArcListItemWithClientObject arcListItemWithClientObject = arcListItem as ArcListItemWithClientObject;
             SharePointContextPool.GetInstance(RootUri).ExecuteQuery(parentWeb.Url, context =>
             {
-                var listItemObject = arcListItemWithClientObject.ClientObject;
-                var list = context.Web.Lists.GetById(parentList.Id);
+                                var list = context.Web.Lists.GetById(parentList.Id);
                 listItem = list.GetItemById(arcListItem.Id);
                 context.Load(listItem, LoadQueryExpression.expression_listItemForFileBaseInfo);
                 context.ExecuteQuery();
@@ -72,8 +71,7 @@ namespace EvroZa.Network
                         {
                             SharePointContextPool.ExecuteQuery(context, cxt =>
                             {
-                                var listItemObject = arcListItemWithClientObject.ClientObject;
-                                var list = cxt.Web.Lists.GetById(parentList.Id);
+                                                                var list = cxt.Web.Lists.GetById(parentList.Id);
                                 listItemForVersion = list.GetItemById(arcListItem.Id);
                                 cxt.Load(listItemForVersion, LoadQueryExpression.expression_listItemForFile);
                                 cxt.ExecuteQuery();
@@ -102,8 +100,7 @@ namespace EvroZa.Network
                         {
                             SharePointContextPool.ExecuteQuery(context, cxt =>
                             {
-                                var listItemObject = arcListItemWithClientObject.ClientObject;
-                                var list = cxt.Web.Lists.GetById(parentList.Id);
+                                                                var list = cxt.Web.Lists.GetById(parentList.Id);
                                 listItemForLatestVersion = list.GetItemById(arcListItem.Id);
                                 cxt.Load(listItemForLatestVersion, LoadQueryExpression.expression_listItemForFile);
                                 cxt.ExecuteQuery();

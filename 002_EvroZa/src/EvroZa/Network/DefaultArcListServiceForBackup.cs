@@ -73,9 +73,9 @@ namespace EvroZa.Network
         public IEnumerable<IArcListItem> LoadListItems(UriEx siteUrl, IArcWeb parentWeb, IArcList parentList, SelectType parentListSelectType, Func<IEnumerable<IArcListItem>, IArcWeb, IArcList, SelectType, int, int, IEnumerable<IArcListItem>> DoForListItems)
         {
             List<IArcListItem> result = new List<IArcListItem>();
-            var da = ((ArcListWithClientObject)parentList).ClientObject.Fields;
+            var fields = ((ArcListWithClientObject)parentList).ClientObject.Fields;
             var parentListObject = ((ArcListWithClientObject)parentList).ClientObject;
-            var fieldDic = CollectionUtil.Dic_ConvertToDictionary(da, f => f.InternalName);
+            var fieldDic = CollectionUtil.Dic_ConvertToDictionary(fields, f => f.InternalName);
             HashSet<int> dealtItems = new HashSet<int>();
             SharePointContextPool.GetInstance(RootUrl).ExecuteQuery(parentWeb.Url, context =>
             {

@@ -134,9 +134,9 @@ namespace EvroZa.Network
                         context.Load(context.Web.Webs);
                         context.ExecuteQuery();
 
-                        foreach (var arcWeb in context.Web.Webs)
+                        foreach (var subWeb in context.Web.Webs)
                         {
-                            context.Load(arcWeb, SubWebProperties);
+                            context.Load(subWeb, SubWebProperties);
                             context.ExecuteQuery();
                         }
 

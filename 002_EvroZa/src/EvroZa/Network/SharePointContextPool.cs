@@ -115,7 +115,6 @@ namespace EvroZa.Network
                     {
                         if (detail == UriEx.UrlRelationShipDetail.Same)
                         {
-                            var t = kvp.Key;
                             poolTemp = kvp.Value;
                             break;
                         }
@@ -123,7 +122,6 @@ namespace EvroZa.Network
                         {
                             if (UriEx.GetClosest(slashCountTemp, slashCount))
                             {
-                                var t = kvp.Key;
                                 poolTemp = kvp.Value;
                                 slashCount = slashCountTemp;
                             }

@@ -27,7 +27,7 @@ namespace EvroZa.Network.Model
         {
             get
             {
-                return (string)UriEx.Combine((UriEx)_list.ParentWebUrl, (UriEx)Title);
+                return UriEx.Combine(_list.ParentWebUrl, Title);
             }
         }
         public bool Hidden => _list.Hidden;

@@ -135,7 +135,7 @@ namespace EvroZa.Network.Utils.File
 
         public static void DownloadFile_OneVersion(ClientContext cxt, FileVersion version, ListItem listItem, string strRootFolder, IArcList parentList, IArcWeb parentWeb)
         {
-            string filename = listItem.File.ServerRelativeUrl.Replace('/', '\\').Trim(new char[] { '\\' });
+            string filename = listItem.File.ServerRelativeUrl.Replace('/', '\\').Trim('\\');
             string strParentFolder = string.Format("{0}{1}", strRootFolder, filename);
             strParentFolder = IOEx.GetParentDirectory(strParentFolder);
             IOEx.CreateDirectoryIfNotExist(strParentFolder);
@@ -182,7 +182,7 @@ namespace EvroZa.Network.Utils.File
 
         public static void DownloadFile_LatestVersion(ClientContext cxt, ListItem listItem, string strRootFolder, IArcList parentList, IArcWeb parentWeb)
         {
-            string filename = listItem.File.ServerRelativeUrl.Replace('/', '\\').Trim(new char[] { '\\' });
+            string filename = listItem.File.ServerRelativeUrl.Replace('/', '\\').Trim('\\');
             string strParentFolder = string.Format("{0}{1}", strRootFolder, filename);
             strParentFolder = IOEx.GetParentDirectory(strParentFolder);
             IOEx.CreateDirectoryIfNotExist(strParentFolder);
@@ -233,7 +233,7 @@ namespace EvroZa.Network.Utils.File
 
         public static void DownloadFile_Attachment(ClientContext cxt, Attachment attachment, string strRootFolder)
         {
-            string filename = attachment.ServerRelativeUrl.Replace('/', '\\').Trim(new char[] { '\\' });
+            string filename = attachment.ServerRelativeUrl.Replace('/', '\\').Trim('\\');
             string strParentFolder = string.Format("{0}{1}", strRootFolder, filename);
             strParentFolder = IOEx.GetParentDirectory(strParentFolder);
             IOEx.CreateDirectoryIfNotExist(strParentFolder);
