@@ -55,7 +55,7 @@ namespace EvroZa
             if (folderListItemId2FolderListItem == null)
             {
                 folderListItemId2FolderListItem = DbAccessForIncrement
-                    .QueryListItemByType(listId, 1)
+                    .QueryListItemByType(listId, (int)Microsoft.SharePoint.Client.FileSystemObjectType.Folder)
                     .Select(m => new ArcListItemChanges(m))
                     .ToList()
                     .ConvertToDictionary(m => m.Id);
@@ -139,7 +139,7 @@ namespace EvroZa
                 //变化为add的list item只能执行添加操作。
                 if (null != OldListItem && false == listChangeReason.IsAdd() && false == listItemChangeReason.IsAdd() && false == webChangeReason.IsAdd() && false == webChangeReason.IsIncompleted() && false == listChangeReason.IsIncompleted()  && false == isParentFolderRestore)
                 {
-                    if (OldListItem.FileSystemObjectType == 0)
+                    if (OldListItem.FileSystemObjectType == (int)Microsoft.SharePoint.Client.FileSystemObjectType.File)
                     {
                         var attachList = DbAccessForIncrement.QueryAttachments(OldListInDb.Id, OldListInDb.PID, listItem.Id);
                         if (attachList.Count() > 0)
@@ -200,7 +200,7 @@ namespace EvroZa
                 base.DoForListItem(parentWeb, parentList, listItem, parentListSelectType, taskManager);
 
 
-                if (listItemChangeReason.IsFlag(ChangeReason.Rename) && OldListItem != null && false == listChangeReason.IsAdd() && false == webChangeReason.IsAdd() && false == webChangeReason.IsIncompleted() && false == listChangeReason.IsIncompleted() && OldListItem.FileSystemObjectType == 1)
+                if (listItemChangeReason.IsFlag(ChangeReason.Rename) && OldListItem != null && false == listChangeReason.IsAdd() && false == webChangeReason.IsAdd() && false == webChangeReason.IsIncompleted() && false == listChangeReason.IsIncompleted() && OldListItem.FileSystemObjectType == (int)Microsoft.SharePoint.Client.FileSystemObjectType.Folder)
                 {
 
 

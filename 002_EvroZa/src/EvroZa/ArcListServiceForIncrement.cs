@@ -160,7 +160,7 @@ namespace EvroZa
             //构建FolderDirUrl 到 listItem的一个dic key为相对路径
             var listItemsWithObject = listItems.Select(m => m as ArcListItemWithClientObject);
 
-            var folderFileSystemType = 1;
+            var folderFileSystemType = (int)Microsoft.SharePoint.Client.FileSystemObjectType.Folder;
             ArcListItemServiceForIncrement.FolderUrl2ListItem = listItemsWithObject.Where(m=>m.FileSystemType == folderFileSystemType).ConvertToDictionary(m => m.RelativeUrl);
 
             return listItems;

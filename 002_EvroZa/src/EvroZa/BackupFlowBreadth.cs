@@ -124,12 +124,12 @@ namespace EvroZa
                         TaskManager.InsertBatchTask(listList, TaskType.List,
                             (IArcList list, int index) =>
                             {
-                                ClientObjectWithSelectType temp;
+                                ClientObjectWithSelectType parent;
                                 lock (_childToParent)
                                 {
-                                    temp = _childToParent[list.Id];
+                                    parent = _childToParent[list.Id];
                                 }
-                                base.EnumList(temp.ClientObject as IArcWeb, temp.SelectType, list);
+                                base.EnumList(parent.ClientObject as IArcWeb, parent.SelectType, list);
                             }, "Enum {0} level list", level);
                         // 处理Site，使用多线程
                         TaskManager.InsertBatchTask(webList, TaskType.Site,
@@ -143,12 +143,12 @@ namespace EvroZa
                                     return;
                                 }
 
-                                ClientObjectWithSelectType temp2;
+                                ClientObjectWithSelectType parent;
                                 lock (_childToParent)
                                 {
-                                    temp2 = _childToParent[web.Id];
+                                    parent = _childToParent[web.Id];
                                 }
-                                DoBackupForEachSite(web.Url, false, temp2.ClientObject as IArcWeb, ref web, webSelectType);
+                                DoBackupForEachSite(web.Url, false, parent.ClientObject as IArcWeb, ref web, webSelectType);
                             }, "Enum {0} level site", level);
                         TaskManager.Wait();
                         LogFactory.LogInstance.WriteInfo("Finished.", "Count:{0}", ClientObjectsStack.Count);

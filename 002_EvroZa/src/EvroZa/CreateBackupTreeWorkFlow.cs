@@ -24,7 +24,7 @@ namespace EvroZa
         public CreateBackupTreeWorkFlow(string rootUrl, string userName, string password)
             : base(userName, password)
         {
-            ArcWebService = NetworkServiceFactory.NewWebServiceForTree((UriEx)rootUrl);
+            ArcWebService = NetworkServiceFactory.NewWebServiceForTree(rootUrl);
             TaskManager = TaskManagerFactory.NewEnumSiteTreeTaskManager(CloudConfig.Instance.SharepointEnumSiteForTreeThreadCount, null);
         }
 
@@ -173,7 +173,7 @@ namespace EvroZa
 
         protected override bool IsWebInvalid(IArcWeb web)
         {
-            if (web.Url.IndexOf((string)_rootSiteUrl) == 0)
+            if (web.Url.IndexOf(_rootSiteUrl) == 0)
             {
                 return false;
             }

@@ -19,10 +19,10 @@ namespace EvroZa
     {
         public ArcWebChangeToken ConvertToWebChangeToken(IArcWeb web)
         {
-            var web1 = (Web) ((ClientObjectBase<Web>) web).ClientObject;
+            var clientWeb = ((ClientObjectBase<Web>) web).ClientObject;
             return new ArcWebChangeToken()
             {
-                StringValue = web1.CurrentChangeToken.StringValue,
+                StringValue = clientWeb.CurrentChangeToken.StringValue,
                 WebId = web.Id,
                 WebPId = web.PID
             };
@@ -32,7 +32,7 @@ namespace EvroZa
         {
             if (obj is IArcWeb)
             {
-                var web = (Web) ((ClientObjectBase<Web>) (obj as IArcWeb)).ClientObject;
+                var web = ((ClientObjectBase<Web>) (obj as IArcWeb)).ClientObject;
 
                 return ConvertToArcWeb(web);
             }
@@ -97,9 +97,9 @@ namespace EvroZa
 
             if (obj is IArcListItem)
             {
-                var itemItem = ((ClientObjectBase<ListItem>) (obj as IArcListItem)).ClientObject;
+                var listItem = ((ClientObjectBase<ListItem>) (obj as IArcListItem)).ClientObject;
                 
-                return ConvertToArcListItem(itemItem);
+                return ConvertToArcListItem(listItem);
             }
 
             if (obj is IArcView)
@@ -290,7 +290,7 @@ namespace EvroZa
                 SchemaXml = list.SchemaXml,
                 RootFolderId = list.RootFolder.UniqueId,
                 RootFolderName = list.RootFolder.Name,
-                ReadSecurity = localServer ? 0 : (int) list.ReadSecurity,
+                ReadSecurity = localServer ? 0 : list.ReadSecurity,
                 ParserDisabled = list.ParserDisabled,
                 PageRenderType = localServer ? 0 : (int) list.PageRenderType,
                 OnQuickLaunch = list.OnQuickLaunch,

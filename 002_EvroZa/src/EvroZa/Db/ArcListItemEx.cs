@@ -13,11 +13,11 @@ namespace EvroZa.Db
             bool isList = (list.BaseTemplate == (int)Microsoft.SharePoint.Client.ListTemplateType.GenericList) || (list.BaseTemplate == (int)Microsoft.SharePoint.Client.ListTemplateType.CustomGrid);
             if (isList)
             {
-                return (string)UriEx.Combine(UriEx.Combine((UriEx)webRelativeUrl, (UriEx)"Lists"), (UriEx)list.RootFolderName);
+                return UriEx.Combine(UriEx.Combine(webRelativeUrl, "Lists"), list.RootFolderName);
             }
             else
             {
-                return (string)UriEx.Combine((UriEx)webRelativeUrl, (UriEx)list.RootFolderName);
+                return UriEx.Combine(webRelativeUrl, list.RootFolderName);
             }
         }
 

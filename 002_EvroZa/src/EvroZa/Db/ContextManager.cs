@@ -46,9 +46,9 @@ namespace EvroZa.Db
         public void Output()
         {
             Pellara.Office365.Log.LogFactory.LogInstance.WriteProg("{DbContext} Count", "{0}", _dic.Count);
-            foreach (var va in _dic)
+            foreach (var entry in _dic)
             {
-                if (!va.Value.Disposal) { Pellara.Office365.Log.LogFactory.LogInstance.WriteError("{DbContext} Not Disposal", "Context {0} ListId {1}", va.Value.ContextGuid, va.Value.ListId); }
+                if (!entry.Value.Disposal) { Pellara.Office365.Log.LogFactory.LogInstance.WriteError("{DbContext} Not Disposal", "Context {0} ListId {1}", entry.Value.ContextGuid, entry.Value.ListId); }
             }
         }
     }

@@ -134,7 +134,6 @@ namespace EvroZa.Db
         /// <param name="pID">The list PID.</param>
         public IEnumerable<ArcListItem> GetDirectChildItemsForList(long pID, out int listBaseTemplate)
         {
-            var listItems = new List<ArcListItem>();
             try
             {
                 SharePointDbContextPool.InitPool(this.localSessionPath);
@@ -160,7 +159,6 @@ namespace EvroZa.Db
         /// <param name="pID">The folder item PID.</param>
         public IEnumerable<ArcListItem> GetItemsForFolder(long pID, long listPID, out int listBaseTemplate)
         {
-            var listItems = new List<ArcListItem>();
             try
             {
                 SharePointDbContextPool.InitPool(localSessionPath);

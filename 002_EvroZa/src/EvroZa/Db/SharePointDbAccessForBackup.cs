@@ -103,7 +103,7 @@ namespace EvroZa.Db
                         int index = 0;
                         foreach (ArcContentType arcContentType in arcContentTypes)
                         {
-                            ArcWebContentTypeCollection arcWebFields = new ArcWebContentTypeCollection()
+                            ArcWebContentTypeCollection arcWebContentType = new ArcWebContentTypeCollection()
                             {
                                 WebPId = arcWeb.PID,
                                 WebId = arcWeb.Id,
@@ -111,7 +111,7 @@ namespace EvroZa.Db
                                 ContentTypeId = arcContentType.ContentTypeId,
                                 OrderN = index++,
                             };
-                            dbContext.WebContext.ArcWebContentTypes.Add(arcWebFields);
+                            dbContext.WebContext.ArcWebContentTypes.Add(arcWebContentType);
                         }
                         dbContext.SaveChanges(true);
                         disposal.IsSuccess = true;
@@ -137,7 +137,7 @@ namespace EvroZa.Db
                         int index = 0;
                         foreach (var arcContentType in arcContentTypes)
                         {
-                            ArcWebAvailableContentTypeCollection arcWebFields = new ArcWebAvailableContentTypeCollection()
+                            ArcWebAvailableContentTypeCollection arcWebAvailableContentType = new ArcWebAvailableContentTypeCollection()
                             {
                                 WebId = arcWeb.Id,
                                 WebPId = arcWeb.PID,
@@ -145,7 +145,7 @@ namespace EvroZa.Db
                                 ContentTypePId = arcContentType.PID,
                                 OrderN = index++,
                             };
-                            dbContext.WebContext.ArcWebAvailableContentTypes.Add(arcWebFields);
+                            dbContext.WebContext.ArcWebAvailableContentTypes.Add(arcWebAvailableContentType);
                         }
                         dbContext.SaveChanges(true);
                         disposal.IsSuccess = true;
@@ -191,14 +191,14 @@ namespace EvroZa.Db
                     try
                     {
                         int index = 0;
-                        foreach (var arcTasksField in arcFields)
+                        foreach (var arcField in arcFields)
                         {
                             ArcWebFieldsCollection arcWebFields = new ArcWebFieldsCollection()
                             {
                                 WebPId = arcWeb.PID,
                                 WebId = arcWeb.Id,
-                                FieldPId = arcTasksField.PID,
-                                FieldId = arcTasksField.Id,
+                                FieldPId = arcField.PID,
+                                FieldId = arcField.Id,
                                 OrderN = index++,
                             };
                             dbContext.WebContext.ArcWebFields.Add(arcWebFields);
@@ -476,12 +476,12 @@ namespace EvroZa.Db
                     try
                     {
                         int index = 0;
-                        foreach (var arcTasksField in arcFields)
+                        foreach (var arcField in arcFields)
                         {
                             ArcListFieldCollection arcListField = new ArcListFieldCollection()
                             {
-                                FieldPId = arcTasksField.PID,
-                                FieldId = arcTasksField.Id,
+                                FieldPId = arcField.PID,
+                                FieldId = arcField.Id,
                                 ListPId = arcList.PID,
                                 ListId = arcList.Id,
                                 OrderN = index++,
@@ -756,10 +756,10 @@ namespace EvroZa.Db
                             ListPId = parentList.PID,
                             ListItemId = listItem.Id,
                         };
-                        ArcListItemIncomplete useless = dbContext.WebContext.ArcListItemIncomplete.Where(m => m.ListId == parentList.Id
+                        ArcListItemIncomplete existing = dbContext.WebContext.ArcListItemIncomplete.Where(m => m.ListId == parentList.Id
                             && m.ListItemId == listItem.Id)
                             .FirstOrDefault();
-                        if (null == useless)
+                        if (null == existing)
                         {
                             dbContext.WebContext.ArcListItemIncomplete.Add(arcListItemIncomplete);
                             dbContext.SaveChanges(true);

@@ -170,10 +170,10 @@ namespace EvroZa.Db
         {
             lock (_contextPool)
             {
-                ContextThreadList contextCPintKey = new ContextThreadList((sender as ArcSharePointDbContextBase).ListId);
-                if (_contextPool.ContainsKey(contextCPintKey))
+                ContextThreadList contextKey = new ContextThreadList((sender as ArcSharePointDbContextBase).ListId);
+                if (_contextPool.ContainsKey(contextKey))
                 {
-                    _contextPool.Remove(contextCPintKey);
+                    _contextPool.Remove(contextKey);
                 }
             }
         }
