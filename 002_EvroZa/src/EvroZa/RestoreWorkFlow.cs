@@ -129,7 +129,7 @@ namespace EvroZa
             #endregion
             ListServiceNetWork = new ListServiceNetWorkForRestore()
             {
-                ParentWebUrl = (UriEx)ParentWeb.Url,
+                ParentWebUrl = ParentWeb.Url,
                 ListTitle = list.ListInDb.Title
             };
             return RestoreList(list);

@@ -7,7 +7,7 @@ namespace EvroZa
     {
         internal static Service.IArcWebService NewArcWebService(string rootUrl)
         {
-            return new DefaultArcWebServiceForBackup((UriEx)rootUrl);
+            return new DefaultArcWebServiceForBackup(rootUrl);
         }
 
         internal static Service.IArcListService NewArcListService(UriEx rootUrl)

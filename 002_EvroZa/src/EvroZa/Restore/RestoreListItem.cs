@@ -52,7 +52,6 @@ namespace EvroZa.Restore
                 ListNewName = parentList.RootFolder.Name;
                 ListOldName = parentListInDb.RootFolderName;
                 ParentWebUrl = parentWeb.Url;
-                IsNewList = isNew;
                 Pellara.Office365.Util.UriEx uriExSubDirInClub;
                 if (Pellara.Office365.Util.UriEx.Sub(parentWeb.Url, parentWeb.ServerRelativeUrl, false, out uriExSubDirInClub))
                 {
@@ -183,7 +182,7 @@ namespace EvroZa.Restore
             }
             public void AddListItemsToSelected(DbModel.ArcListItem listItem) {
                 Pellara.Office365.Util.UriEx urlOfListItem = new Pellara.Office365.Util.UriEx(this._listUriEx.GetListItemRelativeUrlWithoutList(this._FuncGetListItemFileUrl(listItem), true));
-                if (listItem.FileSystemObjectType == 1)
+                if (listItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                 {
                     _selectedFolders.Add(urlOfListItem, listItem);
                 }
@@ -212,7 +211,7 @@ namespace EvroZa.Restore
         }
         public void InitAllListItemsInDb() {
             _listItemsInDb = DbAccess.GetListItems(ParentListInDb.Id, ParentListInDb.PID);
-            int folderType = 1;
+            int folderType = (int)FileSystemObjectType.Folder;
             _listItemFoldersInDb = _listItemsInDb.Where(m=>m.FileSystemObjectType ==folderType);
             _folderIdToListItem = CollectionUtil.Dic_ConvertToDictionary(_listItemFoldersInDb, m => m.Id, null);
             _newFieldInternalName2OldFieldInternalName = new Dictionary<string, string>(OldFieldInDb2CurrentFieldInServer.Count);
@@ -258,12 +257,12 @@ namespace EvroZa.Restore
         }
 
         private void InitAllListItemsInDb(Pellara.Office365.Exchange.Util.TreeNode<Browser.TreeData, string> child) {
-            Browser.TreeData dataOfTreeNode = child.Data as Browser.TreeData;
-            DbModel.ArcListItem removeItem = _dictAllListItemPId2ListItemInDb[dataOfTreeNode.Data.Pid];
-            _SelectItems.AddListItemsToSelected(removeItem);
+            Browser.TreeData dataOfTreeNode = child.Data;
+            DbModel.ArcListItem selectedItem = _dictAllListItemPId2ListItemInDb[dataOfTreeNode.Data.Pid];
+            _SelectItems.AddListItemsToSelected(selectedItem);
             if (dataOfTreeNode.SelectType == Util.SelectType.ItsChildSelected)
             {                
-                if (removeItem.FileSystemObjectType == 1)
+                if (selectedItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                 {
                     if (child.Childrens.Count > 0)
                     {
@@ -276,9 +275,9 @@ namespace EvroZa.Restore
             }
             else if (dataOfTreeNode.SelectType == Util.SelectType.DirectSelect || dataOfTreeNode.SelectType == Util.SelectType.ItsParentSelected)
             {
-                if (removeItem.FileSystemObjectType == 1)
+                if (selectedItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                 {
-                    var allDescendents = GetAllDesendents(removeItem);
+                    var allDescendents = GetAllDesendents(selectedItem);
                     foreach (var desendent in allDescendents) { 
                         _SelectItems.AddListItemsToSelected(desendent);
                     }
@@ -301,7 +300,7 @@ namespace EvroZa.Restore
                 {
                     foreach (var listItem in listItems) {
                         descendents.Add(listItem);
-                        if (listItem.FileSystemObjectType == 1)
+                        if (listItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                         {
                             queue.Enqueue(listItem.Id);
                         }
@@ -329,13 +328,13 @@ namespace EvroZa.Restore
             Dictionary<Pellara.Office365.Util.UriEx, DbModel.ArcListItem> dictListItemUri2ListItemInDb = new Dictionary<Pellara.Office365.Util.UriEx, DbModel.ArcListItem>();
             foreach (var listItem in _listItemsInDb)
             {
-                bool v = true;
-                var s = GetListItemFileUrl(listItem, out v);
-                if (!v)
+                bool isSuccess = true;
+                var fileUrl = GetListItemFileUrl(listItem, out isSuccess);
+                if (!isSuccess)
                 {
                     continue;
                 }
-                Pellara.Office365.Util.UriEx uri = new Pellara.Office365.Util.UriEx(_listUriEx.GetListItemRelativeUrlWithoutList(s.ToString(), true));
+                Pellara.Office365.Util.UriEx uri = new Pellara.Office365.Util.UriEx(_listUriEx.GetListItemRelativeUrlWithoutList(fileUrl.ToString(), true));
                 dictListItemUri2ListItemInDb.Add(uri, listItem);
             } 
             //Collection how many list item has been deleted and how many list item has been added.
@@ -367,7 +366,7 @@ namespace EvroZa.Restore
 
         protected void AddFolders(List<Pellara.Office365.Util.UriEx> addListItemUris,Dictionary<Pellara.Office365.Util.UriEx, Microsoft.SharePoint.Client.ListItem> dictListitemUri2listItemInServer, Dictionary<Pellara.Office365.Util.UriEx, DbModel.ArcListItem> dictListItemUri2ListItemInDb)
         {
-            int fileSystemObjectTypeOfFolder = 1;
+            int fileSystemObjectTypeOfFolder = (int)FileSystemObjectType.Folder;
             foreach (var addListItemUri in addListItemUris) {
                 DbModel.ArcListItem listItemInDb = dictListItemUri2ListItemInDb[addListItemUri];
                 if (this._SelectItems.IsValid(addListItemUri) == true && listItemInDb.FileSystemObjectType == fileSystemObjectTypeOfFolder)

@@ -37,7 +37,7 @@ namespace EvroZa.Restore
                 {
                     if (!_CreatedFolders.Contains(eachListItemUri))
                     {
-                        if (itemInDb.FileSystemObjectType == 0)
+                        if (itemInDb.FileSystemObjectType == (int)FileSystemObjectType.File)
                         {
                             var fileUrl = "";
                             ArcFile fileInDb = null;
@@ -240,7 +240,7 @@ namespace EvroZa.Restore
             {
                 ProgressManager.Instance.RestoreOneFile_Start(list.Title, fileServerRelativeUrl, localfile.m_LocalFilePath, localfile.m_LocalFileName);
                 SharePointContextPoolForThread.GetInstance().ExecuteQuery(
-                    (UriEx)this.ParentWeb.Url,
+                    this.ParentWeb.Url,
                     (ctx) =>
                     {
                         if (existFileInServer != null)
@@ -395,7 +395,7 @@ namespace EvroZa.Restore
             try
             {
                 SharePointContextPoolForThread.GetInstance().ExecuteQuery(
-                    (UriEx)this.ParentWeb.Url,
+                    this.ParentWeb.Url,
                     (context) =>
                     {
                         var listItemRelativeUrlInServer = _listUriEx.GetListItemRelativeUrlWithoutList(GetListItemFileUrl(listItemInDb), true);

@@ -227,7 +227,6 @@ namespace EvroZa.Util
         }
         private RetryTimeOutHelper(Action action, string description, RetryTimeOutParamBuilder retryTimeOutParamters)
         {
-            int timeOutInS = retryTimeOutParamters.TimeOutInSeconds;
             int retryCount = retryTimeOutParamters.RetryCount;
             int currentCount = 1;
             bool isTimeOut = false;             

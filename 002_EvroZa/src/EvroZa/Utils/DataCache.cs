@@ -194,7 +194,7 @@ namespace EvroZa.Utils
                         (fields, web, SetIArcFieldPID, SharePointDbContextPool.ListIdForWeb, false);
         }
 
-        private static void SetIArcGroupPID(IArcFolder iArcFolder, ArcFolder arcFolder)
+        private static void SetIArcFolderPID(IArcFolder iArcFolder, ArcFolder arcFolder)
         {
             iArcFolder.PID = arcFolder.PID;
         }
@@ -203,7 +203,7 @@ namespace EvroZa.Utils
         {
             AddClientObjectMetaDatas
                         <IArcWeb, ArcWeb, Guid, IArcFolder, ArcFolder, Guid>
-                        (folders, web, SetIArcGroupPID, SharePointDbContextPool.ListIdForWeb);
+                        (folders, web, SetIArcFolderPID, SharePointDbContextPool.ListIdForWeb);
         }
         public void AddWebGroups(IEnumerable<IArcGroup> groups, IArcWeb web)
         {

@@ -119,9 +119,7 @@ namespace EvroZa.Util.Tree
             var parents = otherTree.GetParents(currentNodeInOtherTree.Data, false);
             if (parents != null)
             {
-                var reverse = parents;
-
-                foreach (var parent in reverse)
+                foreach (var parent in parents)
                 {
                     if (parent != otherTree.Root)
                     {
