@@ -1581,7 +1581,7 @@ namespace MonadMgrDlls
             DB_info_list = new DatabaseInfoArray(1000);
             DB_info_list.DBCount = 0;
 			//if version is not 2007, see version to monad command
-			if ( m_iExchVersion == 6 )
+			if ( m_iExchVersion == (int)ExchangeServerVersion.Ver2007_Original )
 			{
 				retVal = GetAllDatabaseInfoFromExchange2007(strServerName, ref DB_info_list);
 			}
