@@ -9,7 +9,6 @@ namespace MonadMgrDlls
     {
         public static long StringToInt64(string s, int nRidx)
         {
-            long count = 0;
             string s1 = s.ToLower();
             string s2 = "";
             for (int i = 0; i < s1.Length; i++)
@@ -20,7 +19,7 @@ namespace MonadMgrDlls
                 }
                 s2 += s1[i].ToString();
             }
-            return count = s2.Length == 0 ? 0 : Convert.ToInt64(s2, nRidx);
+            return s2.Length == 0 ? 0 : Convert.ToInt64(s2, nRidx);
         }
         static int charToInt(char c)
         {
