@@ -434,11 +434,11 @@ namespace MonadMgrDlls
                 catch (RuntimeException ex)
                 {
                     string msg = ex.Message;
-                    string myString = "0x80070046";  //database is already mounted
+                    string alreadyMountedError = "0x80070046";  //database is already mounted
 
                     m_ErrorCode = 1;
                     trc.Trace(TLogLevel.ERROR, msg);
-                    if (msg.IndexOf(myString) != -1)
+                    if (msg.IndexOf(alreadyMountedError) != -1)
                     {
                         trc.Trace(TLogLevel.EMERG, "Catch exception of 0x80070046, reset m_ErrorCode to zero.");
                         m_ErrorCode = 0;
