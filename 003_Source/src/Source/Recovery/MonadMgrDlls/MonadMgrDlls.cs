@@ -1316,7 +1316,7 @@ namespace MonadMgrDlls
             // Variables declaration and initialization
             //
             string nCmd = "";
-            string name = "";
+            string getUserCmd = "";
             string command1, command2, command3;
             int retVal = 0;
             trc.Trace(TLogLevel.EMERG, "MWInvoke::CreateMailUser - begin");
@@ -1324,9 +1324,9 @@ namespace MonadMgrDlls
                 && (UserPrincpalName != null) && (!(UserPrincpalName.Equals(""))) && (OrganizationalUni != null) && (!(OrganizationalUni.Equals(""))))
             {
 
-                name = "Get-User -Identity " + "'" + HelpClass.wrapStringParamer(UserPrincpalName) + "'";
+                getUserCmd = "Get-User -Identity " + "'" + HelpClass.wrapStringParamer(UserPrincpalName) + "'";
 
-                trc.Trace(TLogLevel.EMERG, "Command: {0}", name);
+                trc.Trace(TLogLevel.EMERG, "Command: {0}", getUserCmd);
 
                 ICollection<PSObject> usrresult = null;
 
@@ -1334,7 +1334,7 @@ namespace MonadMgrDlls
                 {
                     IList errList;
                     IEnumerable pipEnum = null;
-                    usrresult = m_ri.Invoke(name, pipEnum, out errList);
+                    usrresult = m_ri.Invoke(getUserCmd, pipEnum, out errList);
                 }
                 catch (RuntimeException ex)
                 {
