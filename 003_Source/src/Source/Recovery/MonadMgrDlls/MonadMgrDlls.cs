@@ -434,11 +434,11 @@ namespace MonadMgrDlls
                 catch (RuntimeException ex)
                 {
                     string msg = ex.Message;
-                    string myString = "0x80070046";  //database is already mounted
+                    string alreadyMountedError = "0x80070046";  //database is already mounted
 
                     m_ErrorCode = 1;
                     trc.Trace(TLogLevel.ERROR, msg);
-                    if (msg.IndexOf(myString) != -1)
+                    if (msg.IndexOf(alreadyMountedError) != -1)
                     {
                         trc.Trace(TLogLevel.EMERG, "Catch exception of 0x80070046, reset m_ErrorCode to zero.");
                         m_ErrorCode = 0;
@@ -1316,7 +1316,7 @@ namespace MonadMgrDlls
             // Variables declaration and initialization
             //
             string nCmd = "";
-            string name = "";
+            string getUserCmd = "";
             string command1, command2, command3;
             int retVal = 0;
             trc.Trace(TLogLevel.EMERG, "MWInvoke::CreateMailUser - begin");
@@ -1324,9 +1324,9 @@ namespace MonadMgrDlls
                 && (UserPrincpalName != null) && (!(UserPrincpalName.Equals(""))) && (OrganizationalUni != null) && (!(OrganizationalUni.Equals(""))))
             {
 
-                name = "Get-User -Identity " + "'" + HelpClass.wrapStringParamer(UserPrincpalName) + "'";
+                getUserCmd = "Get-User -Identity " + "'" + HelpClass.wrapStringParamer(UserPrincpalName) + "'";
 
-                trc.Trace(TLogLevel.EMERG, "Command: {0}", name);
+                trc.Trace(TLogLevel.EMERG, "Command: {0}", getUserCmd);
 
                 ICollection<PSObject> usrresult = null;
 
@@ -1334,7 +1334,7 @@ namespace MonadMgrDlls
                 {
                     IList errList;
                     IEnumerable pipEnum = null;
-                    usrresult = m_ri.Invoke(name, pipEnum, out errList);
+                    usrresult = m_ri.Invoke(getUserCmd, pipEnum, out errList);
                 }
                 catch (RuntimeException ex)
                 {
@@ -1581,7 +1581,7 @@ namespace MonadMgrDlls
             DB_info_list = new DatabaseInfoArray(1000);
             DB_info_list.DBCount = 0;
 			//if version is not 2007, see version to monad command
-			if ( m_iExchVersion == 6 )
+			if ( m_iExchVersion == (int)ExchangeServerVersion.Ver2007_Original )
 			{
 				retVal = GetAllDatabaseInfoFromExchange2007(strServerName, ref DB_info_list);
 			}
