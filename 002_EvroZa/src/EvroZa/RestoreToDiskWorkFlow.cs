@@ -147,7 +147,7 @@ namespace EvroZa
 
 		private void GetFilesInList(Guid listId, long listPid)
 		{
-			IEnumerable<DbModel.ArcListItem> listItemsWhichIsFile = DbAccess.GetListItemsWhichIsFile(listId, listPid, 0);
+			IEnumerable<DbModel.ArcListItem> listItemsWhichIsFile = DbAccess.GetListItemsWhichIsFile(listId, listPid, (int)FileSystemObjectType.File);
 			IEnumerable<DbModel.ArcFile> arcFilesByListPid = DbAccess.GetArcFilesByListPid(listId, listPid);
 			foreach (DbModel.ArcListItem listItemInDb in listItemsWhichIsFile)
 			{
