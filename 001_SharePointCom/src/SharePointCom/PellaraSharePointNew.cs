@@ -64,8 +64,8 @@ namespace SharePointCom
             int count = iSharePointObjectCollection.GetCount();
             for (int i = 0; i < count; i++)
             {
-                SharePointObject SharePointObject = iSharePointObjectCollection.GetNext();
-                string message = string.Format("ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", SharePointObject.ParentSiteUrl, SharePointObject.Url, SharePointObject.Title, SharePointObject.Type);
+                SharePointObject spObject = iSharePointObjectCollection.GetNext();
+                string message = string.Format("ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", spObject.ParentSiteUrl, spObject.Url, spObject.Title, spObject.Type);
                 LogFactory.LogInstance.WriteInfo(message);
             }
         }
@@ -166,11 +166,11 @@ namespace SharePointCom
                         root = context.Web;
                     }, "Load web [{0}] for tree", parentSPObject.CurrentUrl);
 
-                    foreach (var rootWeb in root.Webs)
+                    foreach (var subWeb in root.Webs)
                     {
                         var subObject = new SharePointObject();
-                        subObject.SetUrl(new UrlAndGuid(SPItemType.Web, parentSPObject.RootUrl, rootWeb.Id, rootWeb.Url));
-                        subObject.Title = rootWeb.Title;
+                        subObject.SetUrl(new UrlAndGuid(SPItemType.Web, parentSPObject.RootUrl, subWeb.Id, subWeb.Url));
+                        subObject.Title = subWeb.Title;
                         subObject.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.SubSite);
                         allChildren.AddItem(subObject);
                     }
