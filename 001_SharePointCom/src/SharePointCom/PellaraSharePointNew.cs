@@ -274,8 +274,7 @@ namespace SharePointCom
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Folder);
                     }
-                    TypeAndPID typeAndPID = null;
-                    typeAndPID = new TypeAndPID(SPItemType.List, arcList.Id, arcList.PID, "");
+                    TypeAndPID typeAndPID = new TypeAndPID(SPItemType.List, arcList.Id, arcList.PID, "");
                     child.SetUrl_RB(typeAndPID);
                     var parentUrlList = new List<TypeAndPID>();
                     parentUrlList.AddRange(parentObject.GetParentSiteUrl_RB());
@@ -286,21 +285,21 @@ namespace SharePointCom
             }
             else if (arcObjs is IEnumerable<ArcListItem>)
             {
-                foreach (var arcList in arcObjs as IEnumerable<ArcListItem>)
+                foreach (var arcListItem in arcObjs as IEnumerable<ArcListItem>)
                 {
                     var child = new SharePointObject();
                     SPItemType childType = SPItemType.ListItem;
-                    child.Title = arcList.DisplayName;
+                    child.Title = arcListItem.DisplayName;
                     if (ListExtension.IsDocument(listBaseTemplate))
                     {
-                        child.Title = arcList.FileName;
+                        child.Title = arcListItem.FileName;
                     }
-                    if (arcList.FileSystemObjectType == (int)FileSystemObjectType.Folder)
+                    if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Folder);
                         childType = SPItemType.Folder;
                     }
-                    else if (arcList.FileSystemObjectType == (int)FileSystemObjectType.File)
+                    else if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.File)
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Other);
                         childType = SPItemType.File;
@@ -309,9 +308,8 @@ namespace SharePointCom
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Other);
                     }
-                    var parentSiteList = parentObject.GetParentSiteUrl_RB();
-                    TypeAndPID currentUrl = GetListPID_RB(parentObject);
-                    TypeAndPID typeAndPID = new TypeAndPID(childType, currentUrl.ListId, arcList.PID, "");
+                    TypeAndPID listPID = GetListPID_RB(parentObject);
+                    TypeAndPID typeAndPID = new TypeAndPID(childType, listPID.ListId, arcListItem.PID, "");
                     child.SetUrl_RB(typeAndPID);
                     var parentUrlList = new List<TypeAndPID>();
                     parentUrlList.AddRange(parentObject.GetParentSiteUrl_RB());
