@@ -342,8 +342,8 @@ namespace SharePointCom
                 LogFactory.LogInstance.WriteInfo(string.Format("BrowseChildrenForRestore begin, ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", parentObject.ParentSiteUrl, parentObject.Url, parentObject.Title, parentObject.Type));
                 if (parentObject.Url == null)
                 {
-                    ArcWeb pa = db.GetRootWebForBrowser();
-                    BuildBrowseItem(pa, parentObject, resault);
+                    ArcWeb rootWeb = db.GetRootWebForBrowser();
+                    BuildBrowseItem(rootWeb, parentObject, resault);
                 }
                 else
                 {
@@ -353,13 +353,12 @@ namespace SharePointCom
                         var arcWebs = db.GetWebs(currentUrl.Pid);
                         BuildBrowseItem(arcWebs, parentObject, resault);
 
-                        var arcList = db.GetLists(currentUrl.Pid);
-                        BuildBrowseItem(arcList, parentObject, resault);
+                        var arcLists = db.GetLists(currentUrl.Pid);
+                        BuildBrowseItem(arcLists, parentObject, resault);
                     }
                     else if (currentUrl.Type == SPItemType.List)
                     {
                         int typeListItems = 0;
-                        var Folders = parentObject.GetParentSiteUrl_RB();
                         TypeAndPID webPID = GetWebPId_RB(parentObject);
                         var arcListItems = db.GetDirectChildItemsForList(currentUrl.Pid, out typeListItems);
                         BuildBrowseItem(arcListItems, parentObject, resault, typeListItems);
@@ -367,7 +366,6 @@ namespace SharePointCom
                     else if (currentUrl.Type == SPItemType.Folder)
                     {
                         int typeListItems = 0;
-                        TypeAndPID webPID = GetWebPId_RB(parentObject);
                         TypeAndPID listPID = GetListPID_RB(parentObject);
                         var arcListItems = db.GetItemsForFolder(currentUrl.Pid, listPID.Pid, out typeListItems);
                         BuildBrowseItem(arcListItems, parentObject, resault, typeListItems);
