@@ -42,7 +42,7 @@ namespace SharePointCom
                     if (_context == null)
                     {
                         _context = ContextProtectUtil.Protect();
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(PlanType.Disk);
                     }
                 }
             }
@@ -285,12 +285,12 @@ namespace SharePointCom
                         child.Title = item.FileName;
                     }
 
-                    if (item.FileSystemObjectType == 1)
+                    if (item.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                     {
                         child.Type = DisplayItemType.Folder.GetTypeString();
                         type = SPBase.SPItemType.Folder;
                     }
-                    else if (item.FileSystemObjectType == 0)
+                    else if (item.FileSystemObjectType == (int)FileSystemObjectType.File)
                     {
                         child.Type = DisplayItemType.Other.GetTypeString();
                         type = SPBase.SPItemType.File;
@@ -408,7 +408,7 @@ namespace SharePointCom
                 using (ContextProtectUtil.Protect())
                 {
              
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(PlanType.Disk);
 
                     Stopwatch sp = new Stopwatch();
                     sp.Start();
@@ -497,7 +497,7 @@ namespace SharePointCom
                 using (ContextProtectUtil.Protect())
                 {
                    
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(PlanType.Disk);
 
                     LogRestoreToDisk(localSession, localDestFolder, restoreOptions, restoreItems);
 
@@ -540,7 +540,7 @@ namespace SharePointCom
                 using (ContextProtectUtil.Protect())
                 {
                     
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(PlanType.Disk);
 
                     LogRestoreToOriginal(rootSiteUrl, userName, password, localSession, restoreOptions, restoreItems);
 
