@@ -144,24 +144,24 @@ namespace SharePointCom
             
 
             allChildren = new SharePointObjectCollection();
-            UrlAndGuid o = UrlAndGuid.Deserialize(spObjectPath);
+            UrlAndGuid parentSPObject = UrlAndGuid.Deserialize(spObjectPath);
 
-            if (o.Type == SPBase.SPItemType.Web)
+            if (parentSPObject.Type == SPBase.SPItemType.Web)
             {
                 Microsoft.SharePoint.Client.Web root = null;
 
-                SharePointContextPool.GetInstance(o.RootUrl).ExecuteQuery(o.CurrentUrl, (context) =>
+                SharePointContextPool.GetInstance(parentSPObject.RootUrl).ExecuteQuery(parentSPObject.CurrentUrl, (context) =>
                 {
                     context.Load(context.Web.Webs);
                     context.Load(context.Web.Lists);
                     context.ExecuteQuery();
                     root = context.Web;
-                }, "Load web [{0}] for tree", o.CurrentUrl);
+                }, "Load web [{0}] for tree", parentSPObject.CurrentUrl);
 
                 foreach (var spWeb in root.Webs)
                 {
                     SharePointObject child = new SharePointObject();
-                    child.SetUrl(new UrlAndGuid(SPBase.SPItemType.Web, o.RootUrl, spWeb.Id, spWeb.Url));
+                    child.SetUrl(new UrlAndGuid(SPBase.SPItemType.Web, parentSPObject.RootUrl, spWeb.Id, spWeb.Url));
                     child.Title = spWeb.Title;
                     child.Type = DisplayItemType.SubSite.GetTypeString();
                     allChildren.AddItem(child);
@@ -172,7 +172,7 @@ namespace SharePointCom
                     if (l.BaseTemplate.IsSupport() && !l.Hidden)
                     {
                         SharePointObject child = new SharePointObject();
-                        child.SetUrl(new UrlAndGuid(SPBase.SPItemType.List, o.RootUrl, l.Id, l.Title));
+                        child.SetUrl(new UrlAndGuid(SPBase.SPItemType.List, parentSPObject.RootUrl, l.Id, l.Title));
                         child.Title = l.Title;
                         child.Type = DisplayItemType.Folder.GetTypeString();
                         allChildren.AddItem(child);
@@ -258,8 +258,7 @@ namespace SharePointCom
                     SharePointObject child = new SharePointObject();
                     child.Title = list.Title;
                     child.Type = DisplayItemType.Folder.GetTypeString();
-                    TypeAndPID url = null;
-                    url = new TypeAndPID(SPBase.SPItemType.List, list.Id, list.PID, "");
+                    TypeAndPID url = new TypeAndPID(SPBase.SPItemType.List, list.Id, list.PID, "");
                     child.SetUrl_RB(url);
 
 
