@@ -419,13 +419,13 @@ namespace SharePointCom
                     if (isFull)
                     {
                         LogFactory.LogInstance.WriteInfo("Start Full Backup");
-                        TempFolderObj.TempFolderForBackupObj obj = TempFolderObj.NewBackupTempFolderObj();
-                        SharePointDbContextPool.InitPool(obj.GetCurrentCatalogTempFolder());
+                        TempFolderObj.TempFolderForBackupObj backupFolder = TempFolderObj.NewBackupTempFolderObj();
+                        SharePointDbContextPool.InitPool(backupFolder.GetCurrentCatalogTempFolder());
                         SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, password);
                         FullBackupWorkFlow workFlow = new FullBackupWorkFlow(userName, password, localDestFolder);
                         workFlow.SelectedItems = Convert(backupItems);
                         workFlow.DoBackup(rootSiteUrl);
-                        obj.CopyTempToCurrentCatalog(localDestFolder, true, false);
+                        backupFolder.CopyTempToCurrentCatalog(localDestFolder, true, false);
 
                         if (workFlow.IsAllListBackupFailed())
                         {
@@ -442,10 +442,10 @@ namespace SharePointCom
                     {
                         LogFactory.LogInstance.WriteInfo("Start Incremental Backup");
 
-                        TempFolderObj.TempFolderForBackupObj obj = TempFolderObj.NewBackupTempFolderObj();
-                        String currentCatalogTempFolder = obj.GetCurrentCatalogTempFolder();
+                        TempFolderObj.TempFolderForBackupObj backupFolder = TempFolderObj.NewBackupTempFolderObj();
+                        String currentCatalogTempFolder = backupFolder.GetCurrentCatalogTempFolder();
 
-                        obj.CopyLastCatalogToTempFolder(localDestFolder);
+                        backupFolder.CopyLastCatalogToTempFolder(localDestFolder);
 
                         SharePointDbContextPool.InitPool(currentCatalogTempFolder);
                         SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, password);
@@ -454,7 +454,7 @@ namespace SharePointCom
                         workFlow.SelectedItems = Convert(backupItems);
                         workFlow.DoBackup(rootSiteUrl);
 
-                        obj.CopyTempToCurrentCatalog(localDestFolder, true, true);
+                        backupFolder.CopyTempToCurrentCatalog(localDestFolder, true, true);
 
                         // an incremental run with no changed list backs up none, and only failed lists fail it
                         if (FullBackupWorkFlow.m_BackupListFailedCount > 0 && workFlow.IsAllListBackupFailed())
