@@ -47,9 +47,9 @@ namespace SharePointCom
 
             if (dictSink.TryGetValue(topic, out list))
             {
-                foreach (var i in list)
+                foreach (var observer in list)
                 {
-                    rc = i.OnProgress(topic, key, value);
+                    rc = observer.OnProgress(topic, key, value);
                     if (rc == -100)
                     {
                         ExceptionHandlerFactory.Instance.CancelTask();
