@@ -64,8 +64,8 @@ namespace SharePointCom
             int count = iSharePointObjectCollection.GetCount();
             for (int i = 0; i < count; i++)
             {
-                SharePointObject SharePointObject = iSharePointObjectCollection.GetNext();
-                string message = string.Format("ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", SharePointObject.ParentSiteUrl, SharePointObject.Url, SharePointObject.Title, SharePointObject.Type);
+                SharePointObject spObject = iSharePointObjectCollection.GetNext();
+                string message = string.Format("ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", spObject.ParentSiteUrl, spObject.Url, spObject.Title, spObject.Type);
                 LogFactory.LogInstance.WriteInfo(message);
             }
         }
@@ -166,11 +166,11 @@ namespace SharePointCom
                         root = context.Web;
                     }, "Load web [{0}] for tree", parentSPObject.CurrentUrl);
 
-                    foreach (var rootWeb in root.Webs)
+                    foreach (var subWeb in root.Webs)
                     {
                         var subObject = new SharePointObject();
-                        subObject.SetUrl(new UrlAndGuid(SPItemType.Web, parentSPObject.RootUrl, rootWeb.Id, rootWeb.Url));
-                        subObject.Title = rootWeb.Title;
+                        subObject.SetUrl(new UrlAndGuid(SPItemType.Web, parentSPObject.RootUrl, subWeb.Id, subWeb.Url));
+                        subObject.Title = subWeb.Title;
                         subObject.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.SubSite);
                         allChildren.AddItem(subObject);
                     }
@@ -274,8 +274,7 @@ namespace SharePointCom
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Folder);
                     }
-                    TypeAndPID typeAndPID = null;
-                    typeAndPID = new TypeAndPID(SPItemType.List, arcList.Id, arcList.PID, "");
+                    TypeAndPID typeAndPID = new TypeAndPID(SPItemType.List, arcList.Id, arcList.PID, "");
                     child.SetUrl_RB(typeAndPID);
                     var parentUrlList = new List<TypeAndPID>();
                     parentUrlList.AddRange(parentObject.GetParentSiteUrl_RB());
@@ -286,21 +285,21 @@ namespace SharePointCom
             }
             else if (arcObjs is IEnumerable<ArcListItem>)
             {
-                foreach (var arcList in arcObjs as IEnumerable<ArcListItem>)
+                foreach (var arcListItem in arcObjs as IEnumerable<ArcListItem>)
                 {
                     var child = new SharePointObject();
                     SPItemType childType = SPItemType.ListItem;
-                    child.Title = arcList.DisplayName;
+                    child.Title = arcListItem.DisplayName;
                     if (ListExtension.IsDocument(listBaseTemplate))
                     {
-                        child.Title = arcList.FileName;
+                        child.Title = arcListItem.FileName;
                     }
-                    if (arcList.FileSystemObjectType == (int)FileSystemObjectType.Folder)
+                    if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Folder);
                         childType = SPItemType.Folder;
                     }
-                    else if (arcList.FileSystemObjectType == (int)FileSystemObjectType.File)
+                    else if (arcListItem.FileSystemObjectType == (int)FileSystemObjectType.File)
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Other);
                         childType = SPItemType.File;
@@ -309,9 +308,8 @@ namespace SharePointCom
                     {
                         child.Type = DisplayItemTypeEx.GetTypeString(DisplayItemType.Other);
                     }
-                    var parentSiteList = parentObject.GetParentSiteUrl_RB();
-                    TypeAndPID currentUrl = GetListPID_RB(parentObject);
-                    TypeAndPID typeAndPID = new TypeAndPID(childType, currentUrl.ListId, arcList.PID, "");
+                    TypeAndPID listPID = GetListPID_RB(parentObject);
+                    TypeAndPID typeAndPID = new TypeAndPID(childType, listPID.ListId, arcListItem.PID, "");
                     child.SetUrl_RB(typeAndPID);
                     var parentUrlList = new List<TypeAndPID>();
                     parentUrlList.AddRange(parentObject.GetParentSiteUrl_RB());
@@ -344,8 +342,8 @@ namespace SharePointCom
                 LogFactory.LogInstance.WriteInfo(string.Format("BrowseChildrenForRestore begin, ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", parentObject.ParentSiteUrl, parentObject.Url, parentObject.Title, parentObject.Type));
                 if (parentObject.Url == null)
                 {
-                    ArcWeb pa = db.GetRootWebForBrowser();
-                    BuildBrowseItem(pa, parentObject, resault);
+                    ArcWeb rootWeb = db.GetRootWebForBrowser();
+                    BuildBrowseItem(rootWeb, parentObject, resault);
                 }
                 else
                 {
@@ -355,13 +353,12 @@ namespace SharePointCom
                         var arcWebs = db.GetWebs(currentUrl.Pid);
                         BuildBrowseItem(arcWebs, parentObject, resault);
 
-                        var arcList = db.GetLists(currentUrl.Pid);
-                        BuildBrowseItem(arcList, parentObject, resault);
+                        var arcLists = db.GetLists(currentUrl.Pid);
+                        BuildBrowseItem(arcLists, parentObject, resault);
                     }
                     else if (currentUrl.Type == SPItemType.List)
                     {
                         int typeListItems = 0;
-                        var Folders = parentObject.GetParentSiteUrl_RB();
                         TypeAndPID webPID = GetWebPId_RB(parentObject);
                         var arcListItems = db.GetDirectChildItemsForList(currentUrl.Pid, out typeListItems);
                         BuildBrowseItem(arcListItems, parentObject, resault, typeListItems);
@@ -369,7 +366,6 @@ namespace SharePointCom
                     else if (currentUrl.Type == SPItemType.Folder)
                     {
                         int typeListItems = 0;
-                        TypeAndPID webPID = GetWebPId_RB(parentObject);
                         TypeAndPID listPID = GetListPID_RB(parentObject);
                         var arcListItems = db.GetItemsForFolder(currentUrl.Pid, listPID.Pid, out typeListItems);
                         BuildBrowseItem(arcListItems, parentObject, resault, typeListItems);

@@ -42,7 +42,7 @@ namespace SharePointCom
                     if (_context == null)
                     {
                         _context = ContextProtectUtil.Protect();
-                        TempFolderObj.SetRootTempFolderName(1);
+                        TempFolderObj.SetRootTempFolderName(PlanType.Disk);
                     }
                 }
             }
@@ -144,24 +144,24 @@ namespace SharePointCom
             
 
             allChildren = new SharePointObjectCollection();
-            UrlAndGuid o = UrlAndGuid.Deserialize(spObjectPath);
+            UrlAndGuid parentSPObject = UrlAndGuid.Deserialize(spObjectPath);
 
-            if (o.Type == SPBase.SPItemType.Web)
+            if (parentSPObject.Type == SPBase.SPItemType.Web)
             {
                 Microsoft.SharePoint.Client.Web root = null;
 
-                SharePointContextPool.GetInstance(o.RootUrl).ExecuteQuery(o.CurrentUrl, (context) =>
+                SharePointContextPool.GetInstance(parentSPObject.RootUrl).ExecuteQuery(parentSPObject.CurrentUrl, (context) =>
                 {
                     context.Load(context.Web.Webs);
                     context.Load(context.Web.Lists);
                     context.ExecuteQuery();
                     root = context.Web;
-                }, "Load web [{0}] for tree", o.CurrentUrl);
+                }, "Load web [{0}] for tree", parentSPObject.CurrentUrl);
 
                 foreach (var spWeb in root.Webs)
                 {
                     SharePointObject child = new SharePointObject();
-                    child.SetUrl(new UrlAndGuid(SPBase.SPItemType.Web, o.RootUrl, spWeb.Id, spWeb.Url));
+                    child.SetUrl(new UrlAndGuid(SPBase.SPItemType.Web, parentSPObject.RootUrl, spWeb.Id, spWeb.Url));
                     child.Title = spWeb.Title;
                     child.Type = DisplayItemType.SubSite.GetTypeString();
                     allChildren.AddItem(child);
@@ -172,7 +172,7 @@ namespace SharePointCom
                     if (l.BaseTemplate.IsSupport() && !l.Hidden)
                     {
                         SharePointObject child = new SharePointObject();
-                        child.SetUrl(new UrlAndGuid(SPBase.SPItemType.List, o.RootUrl, l.Id, l.Title));
+                        child.SetUrl(new UrlAndGuid(SPBase.SPItemType.List, parentSPObject.RootUrl, l.Id, l.Title));
                         child.Title = l.Title;
                         child.Type = DisplayItemType.Folder.GetTypeString();
                         allChildren.AddItem(child);
@@ -258,8 +258,7 @@ namespace SharePointCom
                     SharePointObject child = new SharePointObject();
                     child.Title = list.Title;
                     child.Type = DisplayItemType.Folder.GetTypeString();
-                    TypeAndPID url = null;
-                    url = new TypeAndPID(SPBase.SPItemType.List, list.Id, list.PID, "");
+                    TypeAndPID url = new TypeAndPID(SPBase.SPItemType.List, list.Id, list.PID, "");
                     child.SetUrl_RB(url);
 
 
@@ -285,12 +284,12 @@ namespace SharePointCom
                         child.Title = item.FileName;
                     }
 
-                    if (item.FileSystemObjectType == 1)
+                    if (item.FileSystemObjectType == (int)FileSystemObjectType.Folder)
                     {
                         child.Type = DisplayItemType.Folder.GetTypeString();
                         type = SPBase.SPItemType.Folder;
                     }
-                    else if (item.FileSystemObjectType == 0)
+                    else if (item.FileSystemObjectType == (int)FileSystemObjectType.File)
                     {
                         child.Type = DisplayItemType.Other.GetTypeString();
                         type = SPBase.SPItemType.File;
@@ -408,7 +407,7 @@ namespace SharePointCom
                 using (ContextProtectUtil.Protect())
                 {
              
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(PlanType.Disk);
 
                     Stopwatch sp = new Stopwatch();
                     sp.Start();
@@ -420,13 +419,13 @@ namespace SharePointCom
                     if (isFull)
                     {
                         LogFactory.LogInstance.WriteInfo("Start Full Backup");
-                        TempFolderObj.TempFolderForBackupObj obj = TempFolderObj.NewBackupTempFolderObj();
-                        SharePointDbContextPool.InitPool(obj.GetCurrentCatalogTempFolder());
+                        TempFolderObj.TempFolderForBackupObj backupFolder = TempFolderObj.NewBackupTempFolderObj();
+                        SharePointDbContextPool.InitPool(backupFolder.GetCurrentCatalogTempFolder());
                         SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, password);
                         FullBackupWorkFlow workFlow = new FullBackupWorkFlow(userName, password, localDestFolder);
                         workFlow.SelectedItems = Convert(backupItems);
                         workFlow.DoBackup(rootSiteUrl);
-                        obj.CopyTempToCurrentCatalog(localDestFolder, true, false);
+                        backupFolder.CopyTempToCurrentCatalog(localDestFolder, true, false);
 
                         if (workFlow.IsAllListBackupFailed())
                         {
@@ -443,10 +442,10 @@ namespace SharePointCom
                     {
                         LogFactory.LogInstance.WriteInfo("Start Incremental Backup");
 
-                        TempFolderObj.TempFolderForBackupObj obj = TempFolderObj.NewBackupTempFolderObj();
-                        String currentCatalogTempFolder = obj.GetCurrentCatalogTempFolder();
+                        TempFolderObj.TempFolderForBackupObj backupFolder = TempFolderObj.NewBackupTempFolderObj();
+                        String currentCatalogTempFolder = backupFolder.GetCurrentCatalogTempFolder();
 
-                        obj.CopyLastCatalogToTempFolder(localDestFolder);
+                        backupFolder.CopyLastCatalogToTempFolder(localDestFolder);
 
                         SharePointDbContextPool.InitPool(currentCatalogTempFolder);
                         SharePointContextPool.NewSharePointPool(rootSiteUrl, userName, password);
@@ -455,7 +454,7 @@ namespace SharePointCom
                         workFlow.SelectedItems = Convert(backupItems);
                         workFlow.DoBackup(rootSiteUrl);
 
-                        obj.CopyTempToCurrentCatalog(localDestFolder, true, true);
+                        backupFolder.CopyTempToCurrentCatalog(localDestFolder, true, true);
 
                         // an incremental run with no changed list backs up none, and only failed lists fail it
                         if (FullBackupWorkFlow.m_BackupListFailedCount > 0 && workFlow.IsAllListBackupFailed())
@@ -497,7 +496,7 @@ namespace SharePointCom
                 using (ContextProtectUtil.Protect())
                 {
                    
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(PlanType.Disk);
 
                     LogRestoreToDisk(localSession, localDestFolder, restoreOptions, restoreItems);
 
@@ -540,7 +539,7 @@ namespace SharePointCom
                 using (ContextProtectUtil.Protect())
                 {
                     
-                    TempFolderObj.SetRootTempFolderName(1);
+                    TempFolderObj.SetRootTempFolderName(PlanType.Disk);
 
                     LogRestoreToOriginal(rootSiteUrl, userName, password, localSession, restoreOptions, restoreItems);
 
