@@ -22,11 +22,6 @@ namespace Pellara.Office365.Exchange.Util
             _rootTempFolder = Path.Combine(Path.GetTempPath(), "Pellara", "SP365_" + planType);
         }
 
-        public static void SetRootTempFolderName(int planType)
-        {
-            SetRootTempFolderName((PlanType)planType);
-        }
-
         public static TempFolderForBackupObj NewBackupTempFolderObj()
         {
             if (_rootTempFolder == null)
