@@ -52,7 +52,7 @@ namespace EvroZa.Network
             ArcListItemWithClientObject arcListItemWithClientObject = arcListItem as ArcListItemWithClientObject;
             SharePointContextPool.GetInstance(RootUri).ExecuteQuery(parentWeb.Url, context =>
             {
-                                var list = context.Web.Lists.GetById(parentList.Id);
+                var list = context.Web.Lists.GetById(parentList.Id);
                 listItem = list.GetItemById(arcListItem.Id);
                 context.Load(listItem, LoadQueryExpression.expression_listItemForFileBaseInfo);
                 context.ExecuteQuery();
@@ -71,7 +71,7 @@ namespace EvroZa.Network
                         {
                             SharePointContextPool.ExecuteQuery(context, cxt =>
                             {
-                                                                var list = cxt.Web.Lists.GetById(parentList.Id);
+                                var list = cxt.Web.Lists.GetById(parentList.Id);
                                 listItemForVersion = list.GetItemById(arcListItem.Id);
                                 cxt.Load(listItemForVersion, LoadQueryExpression.expression_listItemForFile);
                                 cxt.ExecuteQuery();
@@ -100,7 +100,7 @@ namespace EvroZa.Network
                         {
                             SharePointContextPool.ExecuteQuery(context, cxt =>
                             {
-                                                                var list = cxt.Web.Lists.GetById(parentList.Id);
+                                var list = cxt.Web.Lists.GetById(parentList.Id);
                                 listItemForLatestVersion = list.GetItemById(arcListItem.Id);
                                 cxt.Load(listItemForLatestVersion, LoadQueryExpression.expression_listItemForFile);
                                 cxt.ExecuteQuery();
