@@ -870,7 +870,7 @@ namespace EvroZa
             Microsoft.SharePoint.Client.ContentType ctInServer;
             if (dbContentTypeIdToNewContentType.TryGetValue(viewInDb.ContentTypeId, out ctInServer))
             {
-                isChange |= CompareUtil.Compare(viewInServer.ContentTypeId.StringValue, viewInDb.ContentTypeId,
+                isChange |= CompareUtil.Compare(viewInServer.ContentTypeId.StringValue, ctInServer.Id.StringValue,
                 delegate ()
                 {
                     viewInServer.ContentTypeId = ctInServer.Id;

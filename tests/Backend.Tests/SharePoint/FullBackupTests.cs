@@ -2,9 +2,12 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
 using EvroZa.Network.Utils.File;
 using EvroZa.Util;
 using Pellara.Office365.Exchange.Ex;
+using Pellara.Office365.Exchange.Util.Setting;
 using Pellara.Office365.ThreadEx;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -59,6 +62,25 @@ namespace Backend.Tests.SharePoint
             Assert.True(File.Exists(Path.Combine(dest, "Version.log")));
             Assert.Contains("BackupListTotalCount", _site.Progress.Keys);
             Assert.Contains("DownloadFileCurrentCount", _site.Progress.Keys);
+        }
+
+        [Fact]
+        public void FilesDownloadedOnSeveralThreadsAreAllCounted()
+        {
+            var values = new List<string>();
+            ProgressManager.Instance?.Dispose();
+            ProgressManager.InitProgressManager(p => values.Add(p.m_key + ":" + p.m_value), Environment.CurrentManagedThreadId);
+            try
+            {
+                Parallel.For(0, 20000, i => ProgressManager.Instance.FileDownloadSuccess("a.txt", "1.0", 1, 1));
+                ProgressManager.Instance.FileDownloadSuccess("a.txt", "1.0", 1, 1);
+            }
+            finally
+            {
+                ProgressManager.Instance.Dispose();
+            }
+
+            Assert.Equal("DownloadFileCurrentCount:20001", values.Last(v => v.StartsWith("DownloadFileCurrentCount")));
         }
 
         [Fact]
@@ -122,6 +144,24 @@ namespace Backend.Tests.SharePoint
         }
 
         [Fact]
+        public void AFailedVersionDownloadLogsTheServerError()
+        {
+            JObject site = JObject.Parse(File.ReadAllText(_site.SiteFile));
+            ((JObject)site.SelectTokens("$..Versions[*]").First()).Remove("Text");
+            File.WriteAllText(_site.SiteFile, site.ToString());
+            string logs = CloudConfig.Instance.LogFolder;
+            foreach (string log in Directory.Exists(logs) ? Directory.GetFiles(logs, "SP365*.log") : new string[0])
+            {
+                File.Delete(log);
+            }
+
+            Assert.Equal(0, _site.Backup(true, _site.Sub("version")));
+
+            string text = string.Concat(Directory.GetFiles(logs, "SP365*.log").Select(File.ReadAllText));
+            Assert.Contains("Message:File Not Found.", text);
+        }
+
+        [Fact]
         public void ATaskThatStopsTheJobStopsTheTasksAfterIt()
         {
             bool ran = false;
@@ -134,6 +174,20 @@ namespace Backend.Tests.SharePoint
             }
 
             Assert.False(ran);
+        }
+
+        [Fact]
+        public void ATaskInsertedAfterTheManagerQuitIsRefused()
+        {
+            var manager = new EnumSiteForTreeTaskManager(1, "Quit");
+            using (var finished = new AutoResetEvent(false))
+            {
+                manager.SetFinishedWaitHandle(finished);
+                Assert.True(finished.WaitOne(10000));
+            }
+
+            Assert.Throws<InvalidOperationException>(() => manager.InsertTask(() => { }, TaskType.List, "After"));
+            manager.Dispose();
         }
 
         [Fact]

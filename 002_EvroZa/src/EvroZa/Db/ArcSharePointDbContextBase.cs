@@ -74,8 +74,7 @@ namespace EvroZa.Db
 
         public void DecRef()
         {
-            Interlocked.Decrement(ref _refCounter);
-            if (Interlocked.CompareExchange(ref _refCounter, 0, 0) == 0)
+            if (Interlocked.Decrement(ref _refCounter) == 0)
             {
                 //说明已经没有对context的引用了，所以将其释放掉，并保存修改
                 if (_transaction != null)

@@ -29,7 +29,15 @@ namespace EvroZa.DbModel
             get; set;
         }
 
+        [NotMapped]
         public uint MaxItemsPerThrottledOperation
+        {
+            get { return (uint)MaxItemsPerThrottledOperationValue; } set { MaxItemsPerThrottledOperationValue = value; }
+        }
+
+        // EF6 maps no uint: the value is kept in this column
+        [Column("MaxItemsPerThrottledOperation")]
+        public long MaxItemsPerThrottledOperationValue
         {
             get; set;
         }

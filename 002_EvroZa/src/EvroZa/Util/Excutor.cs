@@ -79,17 +79,17 @@ namespace EvroZa.Util
             LogFactory.LogInstance.WriteInfo(string.Format("{0} SetFinishedEventAndIfFinishedThenQuit.", this.Name));
             this.WaitInternalThreadRunning();
 
-            if (this._threadEnded)
-            {
-                if (finishedEvent != null)
-                {
-                    finishedEvent.Set();
-                }
-                return;
-            }
-
             lock (this._waitingEvent)
             {
+                if (this._threadEnded)
+                {
+                    if (finishedEvent != null)
+                    {
+                        finishedEvent.Set();
+                    }
+                    return;
+                }
+
                 this._waitingEvent.Add(finishedEvent);
             }
                 
@@ -110,7 +110,7 @@ namespace EvroZa.Util
             this.WaitInternalThreadRunning();
             lock (this._taskManagerLock)
             {
-                if (this._excutorTaskManager == null)
+                if (this._excutorTaskManager == null || this._threadEnded)
                 {
                     throw new InvalidOperationException("the task manger is null, please notice your call way. Maybe the way is wrong.");
                 }

@@ -380,7 +380,7 @@ namespace EvroZa.Util
             {
                 m_topic = null,
                 m_key = SPConstants.TopicKey_DownloadFileCurrentCount,
-                m_value = (++m_DownloadFileCurrentCount).ToString(),
+                m_value = Interlocked.Increment(ref _DownloadFileCurrentCount).ToString(),
             };
 
             EnqueueQueue(progressParam);
@@ -624,7 +624,7 @@ namespace EvroZa.Util
             {
                 m_topic = null,
                 m_key = SPConstants.TopicKey_BackupListCurrentCount,
-                m_value = (++m_BackupListCurrentCount).ToString(),
+                m_value = Interlocked.Increment(ref _BackupListCurrentCount).ToString(),
             };
 
             EnqueueQueue(progressParam);
@@ -640,7 +640,7 @@ namespace EvroZa.Util
             {
                 m_topic = null,
                 m_key = SPConstants.TopicKey_BackupListCurrentCount,
-                m_value = (++m_BackupListCurrentCount).ToString(),
+                m_value = Interlocked.Increment(ref _BackupListCurrentCount).ToString(),
             };
 
             EnqueueQueue(progressParam);

@@ -10,7 +10,7 @@ namespace EvroZa.Util
     public class RetryTimeOutHelper : IDisposable
     {
         private static Queue<OneTaskAction> _AllTasks = new Queue<OneTaskAction>();
-        public static Random _random = new Random();
+        public static Random _random = Random.Shared;
         public static IDisposable DoAction(Action actionToDo,string description,RetryTimeOutParamBuilder retryTimeOutParamters=null)
         {
             return new RetryTimeOutHelper(actionToDo, description, retryTimeOutParamters==null?RetryTimeOutParamBuilder.Default:retryTimeOutParamters);

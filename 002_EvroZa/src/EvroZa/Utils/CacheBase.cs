@@ -63,13 +63,16 @@ namespace EvroZa.Utils
         {
             var key = GetKeyByData(data);
             TInDb dataForDb = default(TInDb);
-            if (keyToDataForDb.TryGetValue(key, out dataForDb))
+            lock (Lock)
             {
-                return dataForDb;
-            }
-            else
-            {
-                throw new NotSupportedException("Not support , please add the key value first.");
+                if (keyToDataForDb.TryGetValue(key, out dataForDb))
+                {
+                    return dataForDb;
+                }
+                else
+                {
+                    throw new NotSupportedException("Not support , please add the key value first.");
+                }
             }
 
         }

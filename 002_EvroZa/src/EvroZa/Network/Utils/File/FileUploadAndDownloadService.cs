@@ -164,7 +164,7 @@ namespace EvroZa.Network.Utils.File
                     }
                     finally
                     {
-                        if (fileStream != null) fileStream.Value.Dispose();
+                        if (fileStream != null && fileStream.Value != null) fileStream.Value.Dispose();
                         if (fileHold != null) fileHold.Dispose();
                     }
 
