@@ -340,11 +340,11 @@ function New-MailUser
 {
     [CmdletBinding(SupportsShouldProcess)]
     param([Parameter(Mandatory)][string]$Name, [Parameter(Mandatory)][string]$ExternalEmailAddress, [Parameter(Mandatory)][string]$UserPrincipalName,
-        [string]$OrganizationalUnit, [Parameter(Mandatory)][securestring]$Password, [string]$Alias, [string]$DisplayName)
+        [string]$OrganizationalUnit, [Parameter(Mandatory)][securestring]$Password, [string]$Alias, [string]$DisplayName, [string]$FirstName)
     $s = Get-State
     if (-not (Test-NewUser $s $Name $UserPrincipalName)) { return }
     $u = [pscustomobject]@{ Name = $Name; UserPrincipalName = $UserPrincipalName; Alias = $(if ($Alias) { $Alias } else { $Name -replace '\s', '' })
-        DisplayName = $(if ($DisplayName) { $DisplayName } else { $Name }); OrganizationalUnit = $OrganizationalUnit; RecipientType = 'MailUser'; ExternalEmailAddress = $ExternalEmailAddress }
+        DisplayName = $(if ($DisplayName) { $DisplayName } else { $Name }); FirstName = $FirstName; OrganizationalUnit = $OrganizationalUnit; RecipientType = 'MailUser'; ExternalEmailAddress = $ExternalEmailAddress }
     $s.Users += $u
     Save-State $s
     $u

@@ -92,6 +92,9 @@ namespace Backend.Tests.Exchange
             Assert.Equal(2, list.DBCount);
             Assert.Equal(("Mailbox Database", "Server", "EX01", ""), (list.DBInfo_Array[0].sDisplayName, list.DBInfo_Array[0].strMasterType, list.DBInfo_Array[0].strActiveServer, list.DBInfo_Array[0].sSGName));
             Assert.True(list.DBInfo_Array[1].bIsPublicFolderDatabase);
+            Edit(s => s["Databases"].AsArray().Add(new JsonObject { ["Name"] = null, ["StorageGroup"] = "First Storage Group", ["Public"] = false }));
+            Assert.Equal(0, mw.GetAllDatabaseInfo("EX01", out list)); // a database without a name is left out
+            Assert.Equal((2, "Public Folder Database"), (list.DBCount, list.DBInfo_Array[1].sDisplayName));
         }
 
         [Fact]
@@ -145,6 +148,9 @@ namespace Backend.Tests.Exchange
             Assert.Equal(3, list.imbItemCount);
             Assert.Equal(("Bob Jones", "b2b2b2b2-0000-4000-8000-000000000002", 31744L), (list.cmmbItem[1].sDisplayName, list.cmmbItem[1].sGuid, list.cmmbItem[1].ExtendedSize));
             Assert.Equal(13, mw.GetMailboxTable("Nope", out _, 30));
+            Edit(s => s["Mailboxes"].AsArray().Add(new JsonObject { ["DisplayName"] = null, ["MailboxGuid"] = Guid.NewGuid().ToString(), ["Database"] = "Mailbox Database", ["Items"] = new JsonArray() }));
+            Assert.Equal(0, mw.GetMailboxTable("Mailbox Database", out list, 30)); // a mailbox without a name is left out
+            Assert.Equal(3, list.imbItemCount);
         }
 
         [Fact]
@@ -266,7 +272,8 @@ namespace Backend.Tests.Exchange
             Assert.Equal(("UserMailbox", true), ((string)erin["RecipientType"], (bool)erin["ResetPasswordOnNextLogon"]));
             Assert.Equal(52, mw.CreateMailbox("Erin Lee", "Mailbox Database", "contoso.local/Users", "x", "erin@contoso.local", null, null, null, null, null, false, null));
             Assert.Equal(0, mw.CreateMailUser("Gina Park", "Gina", "pw", "gina@fabrikam.example", "gina@contoso.local", "contoso.local/Users", "gina"));
-            Assert.Equal("MailUser", (string)State()["Users"].AsArray().First(u => (string)u["Name"] == "Gina Park")["RecipientType"]);
+            JsonNode gina = State()["Users"].AsArray().First(u => (string)u["Name"] == "Gina Park");
+            Assert.Equal(("MailUser", "Gina Park", "Gina"), ((string)gina["RecipientType"], (string)gina["DisplayName"], (string)gina["FirstName"]));
             Assert.Equal(0, mw.CreateMailUser("Dave Brown", "Dave", "pw", "d@x.example", "dave@contoso.local", "contoso.local/Users", null)); // exists: left as it is
             Assert.Equal(0, mw.EnableMailbox("Mailbox Database", "dave@contoso.local", "Dave Brown", null));
             Assert.Equal(54, mw.EnableMailbox("Mailbox Database", "alice@contoso.local", "Alice Smith", null));

@@ -101,7 +101,7 @@ namespace CTraceLog
             RegistryKey rk = Registry.LocalMachine;
             if (rk != null)
             {
-                RegistryKey rkSub = rk.OpenSubKey(sD2DInstallPathRegKey);
+                using RegistryKey rkSub = rk.OpenSubKey(sD2DInstallPathRegKey);
                 if (rkSub != null)
                 {
                    String sValue = (String)rkSub.GetValue("Path");

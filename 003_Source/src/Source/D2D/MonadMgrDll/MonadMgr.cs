@@ -62,18 +62,18 @@ namespace MonadMgrDlls
 
         public override void Write(string value)
         {
-            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, value);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, "{0}", value);
         }
 
         public override void Write
             (ConsoleColor foregroundColor, ConsoleColor backgroundColor, string value)
         {
-            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, value);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, "{0}", value);
         }
 
         public override void WriteDebugLine(string message)
         {
-            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, message);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, "{0}", message);
         }
 
         public override void WriteErrorLine(string message)
@@ -82,17 +82,17 @@ namespace MonadMgrDlls
 
         public override void WriteLine(string value)
         {
-            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, value);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, "{0}", value);
         }
 
         public override void WriteVerboseLine(string message)
         {
-            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, message);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, "{0}", message);
         }
 
         public override void WriteWarningLine(string message)
         {
-            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, message);
+            trc.Trace((int)CTraceLog.TraceLog.LogLevel.TRC_DEBUG, "{0}", message);
         }
 
         public override PSHostRawUserInterface RawUI
@@ -159,7 +159,7 @@ namespace MonadMgrDlls
 
         public override System.Globalization.CultureInfo CurrentUICulture
         {
-            get { return System.Globalization.CultureInfo.CurrentCulture; }
+            get { return System.Globalization.CultureInfo.CurrentUICulture; }
         }
 
         public override Guid InstanceId

@@ -675,6 +675,7 @@ namespace MonadMgrDlls
                 iIteration++;
 
             }
+            Array.Resize(ref FullMBItems, iIteration);
 
         Cleanup:
             if (FullMBItems == null)
@@ -1371,7 +1372,7 @@ namespace MonadMgrDlls
 
                 if (FirstName != null && (!("".Equals(FirstName))))
                 {
-                    nCmd = nCmd + " -DisplayName " + "'" + HelpClass.wrapStringParamer(FirstName) + "'" + " ";
+                    nCmd = nCmd + " -FirstName " + "'" + HelpClass.wrapStringParamer(FirstName) + "'" + " ";
                 }
 
                 trc.Trace(TLogLevel.EMERG, "Command: {0}", nCmd);
@@ -1653,6 +1654,7 @@ namespace MonadMgrDlls
                 databaseinfoItem[i].bIsPublicFolderDatabase = false;
 				i++;
 			}
+			Array.Resize(ref databaseinfoItem, i);
 			DBNum = 0;
             for (; DBNum < 1000 && DBNum < databaseinfoItem.GetLength(0); DBNum++)
             {
@@ -1709,6 +1711,7 @@ namespace MonadMgrDlls
                 publicfolderdatabseinfoItem[i].bIsPublicFolderDatabase = true;
 				i++;
 			}
+			Array.Resize(ref publicfolderdatabseinfoItem, i);
 
 			i = 0;
 			for (; DBNum < 1000 && i < publicfolderdatabseinfoItem.GetLength(0); DBNum++, i++)
@@ -1826,6 +1829,7 @@ namespace MonadMgrDlls
 				databaseinfoItem[i].strActiveServer = dbInfo.Members["ServerName"].Value.ToString();
 				i++;
 			}
+			Array.Resize(ref databaseinfoItem, i);
 
 			DBNum = 0;
 			for ( ; DBNum < 1000 && DBNum < databaseinfoItem.GetLength(0); DBNum++)
@@ -1895,6 +1899,7 @@ namespace MonadMgrDlls
 				publicfolderdatabseinfoItem[i].strActiveServer = dbInfo.Members["ServerName"].Value.ToString();
 				i++;
 			}
+			Array.Resize(ref publicfolderdatabseinfoItem, i);
 
 			i = 0;
 			for ( ; DBNum < 1000 && i < publicfolderdatabseinfoItem.GetLength(0); DBNum++, i++)
