@@ -25,9 +25,10 @@ namespace SharePointCom
                     {
                         if (_siteTypeHash == null)
                         {
-                            _siteTypeHash = new HashSet<string>();
-                            _siteTypeHash.Add(DisplayItemType.RootSite.GetTypeString());
-                            _siteTypeHash.Add(DisplayItemType.SubSite.GetTypeString());
+                            HashSet<string> siteTypeHash = new HashSet<string>();
+                            siteTypeHash.Add(DisplayItemType.RootSite.GetTypeString());
+                            siteTypeHash.Add(DisplayItemType.SubSite.GetTypeString());
+                            _siteTypeHash = siteTypeHash;
                         }
                     }
                 }

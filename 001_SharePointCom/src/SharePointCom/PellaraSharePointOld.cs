@@ -363,8 +363,9 @@ namespace SharePointCom
                 LogFactory.LogInstance.WriteInfo(string.Format("BrowseChildrenForRestore end, ParentSiteUrl:{0},Url:{1},Title:{2},Type:{3}", parentObject.ParentSiteUrl, parentObject.Url, parentObject.Title, parentObject.Type));
                 return result;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                LogFactory.LogInstance.WriteException(LogLevel.Error, "BrowseChildrenForRestore exception and failed", ex, true);
                 result = -1;
                 return result;
             }
