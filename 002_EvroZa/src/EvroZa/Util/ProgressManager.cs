@@ -14,24 +14,6 @@ namespace EvroZa.Util
     {
         private ILog m_Log;
 
-        private static int m_BackupListCurrentCount
-        {
-            get
-            {
-                lock (_lockFor_Count)
-                {
-                    return _BackupListCurrentCount;
-                }
-            }
-            set
-            {
-                lock (_lockFor_Count)
-                {
-                    _BackupListCurrentCount = value;
-                }
-            }
-        }
-
         public static int m_DownloadFileTotalCount
         {
             get
@@ -46,24 +28,6 @@ namespace EvroZa.Util
                 lock (_lockFor_Count)
                 {
                     _DownloadFileTotalCount = value;
-                }
-            }
-        }
-
-        private static int m_DownloadFileCurrentCount
-        {
-            get
-            {
-                lock (_lockFor_Count)
-                {
-                    return _DownloadFileCurrentCount;
-                }
-            }
-            set
-            {
-                lock (_lockFor_Count)
-                {
-                    _DownloadFileCurrentCount = value;
                 }
             }
         }
